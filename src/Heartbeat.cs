@@ -10,7 +10,7 @@ using Il2CppInterop.Runtime.Attributes;
 using UnityEngine;
 using CaptainCalls = DetectiveRoutine.Model.CaptainCalls;
 
-namespace DetectiveRoutine;
+namespace DetectiveRoutine.Effects;
 
 /// <summary>
 /// Its Update drives all the routine systems once per frame.
@@ -145,7 +145,7 @@ public class Heartbeat : MonoBehaviour
         // A default place means no place is pinned on the board.
         string msg = place == default
             ? "Pin a place from the map to the case board first."
-            : Warrants.File(place, CaseBoard.GroundsFor(place.Evidence, CaseBoard.PinnedIds()));
-        SOD.Common.Lib.GameMessage.Broadcast(msg);
+            : Warrants.File(place, CaseBoard.GroundsFor(place.Evidence, CaseBoard.PinnedIds()), null);
+        SOD.Common.Lib.GameMessage.Broadcast(msg, InterfaceController.GameMessageType.DialogMessage, InterfaceControls.Icon.Search);
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using DetectiveRoutine.Journal;
 using DetectiveRoutine.Model;
 using SOD.Common.Helpers.DialogObjects;
 

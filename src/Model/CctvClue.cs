@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DetectiveRoutine.Compat;
-using DetectiveRoutine.Services;
 using UnityEngine;
 
 namespace DetectiveRoutine.Model;

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SOD.Common;
 using UnityEngine;
-using DetectiveRoutine.Model.Judged;
-using Reports = DetectiveRoutine.Model.Judged.Reports;
+using Reports = DetectiveRoutine.Model.Reports;
 
 namespace DetectiveRoutine.Model;
 

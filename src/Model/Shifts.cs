@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DetectiveRoutine.ModMind;
-using DetectiveRoutine.UI;
 using SOD.Common.Lib;
 using BepInEx.Logging;
 using UnityEngine;
