@@ -25,6 +25,22 @@ public static class CruncherTyping
     /// <summary>True while Hold was called this frame or the one before.</summary>
     public static bool Active => Time.frameCount - _frame <= 1;
 
+    /// <summary>
+    /// True while the player actually types into this app: the app is on screen, the player is
+    /// working this computer, and the computer the player sits at is this one. Any other
+    /// moment, keys belong to the game.
+    /// </summary>
+    public static bool Typing(CruncherAppContent app)
+    {
+        var controller = app?.controller;
+        if (controller == null || !app.gameObject.activeInHierarchy || !controller.playerControlled)
+            return false;
+        var mine = Player.Instance?.computerInteractable;
+        var here = controller.ic?.interactable;
+        // Compared by native pointer, as two wrappers of one interactable need not be one object.
+        return mine != null && here != null && mine.Pointer == here.Pointer;
+    }
+
     [HarmonyPrefix]
     public static void Prefix(InputController __instance)
     {

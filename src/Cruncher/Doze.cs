@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using DetectiveRoutine.Dialog;
 using DetectiveRoutine.Model;
-using SOD.Common;
+using SOD.Common.Lib;
 using UnityEngine;
 
 namespace DetectiveRoutine.Cruncher;
@@ -114,7 +114,7 @@ public static class Doze {
             // Nobody notices you before this.
             _noticeAt = now + UnityEngine.Random.Range(NoticeMin, NoticeMax);
             Plugin.Log.LogInfo($"[doze] dozed off over the report (would take {_minutes:0} min in bed), nap up to {hours:0.0}h");
-            Lib.GameMessage.Broadcast("You dozed off over the report.");
+            GameMessage.Broadcast("You dozed off over the report.");
             Fade(true);
             return State.Asleep;
         } catch (Exception e) {
@@ -316,7 +316,7 @@ public static class Doze {
         Plugin.Log.LogInfo($"[doze] woke up after {slept * 60f:0} min ({why}){(said != null ? ": \"" + said + "\"" : "")}");
         if (said == null) return;
         try {
-            Lib.GameMessage.ShowPlayerSpeech(said, 3.5f, true);
+            GameMessage.ShowPlayerSpeech(said, 3.5f, true);
         } catch (Exception e) { Plugin.Log.LogWarning($"[doze] couldn't say it: {e.Message}"); }
     }
 

@@ -556,17 +556,17 @@ public class PrintsApp(IntPtr ptr) : CruncherAppContent(ptr)
         {
             foreach (var r in Reports.Pending.Where(r => r.Kind == Kind.PrintSearch))
                 screen.Queue.Add(new LabRow(Fingerprints.Format(r.Pattern ?? "", true), OnOf(r.Pattern),
-                    "write it up", "#A85F00", "in Reports"));
+                    "write it up", "#A85F00", "in Reports", false));
             foreach (var p in PrintSearch.Pending)
                 screen.Queue.Add(new LabRow(Fingerprints.Format(p.Pattern, true), OnOf(p.Pattern),
-                    "at the lab", "#2343A8", $"about {Math.Max(1, Mathf.CeilToInt(p.ReadyAt - now))}h left"));
+                    "at the lab", "#2343A8", $"about {Math.Max(1, Mathf.CeilToInt(p.ReadyAt - now))}h left", false));
             foreach (var r in Reports.Filed(now).Where(r => r.Kind == Kind.PrintSearch))
             {
                 // A filed print report counts as answered only once no lab job with the same
                 // pattern is still pending.
                 if (!PrintSearch.Pending.Any(p => p.Pattern == r.Pattern))
                     screen.Queue.Add(new LabRow(Fingerprints.Format(r.Pattern ?? "", true), OnOf(r.Pattern),
-                        "answered", "#1C7A35", "see your vmail", KeepPending: true));
+                        "answered", "#1C7A35", "see your vmail", Ready: true));
             }
         }
 
@@ -632,6 +632,10 @@ public class PrintsApp(IntPtr ptr) : CruncherAppContent(ptr)
 
     [HideFromIl2Cpp]
     private NewAddress? Station() => controller?.ic?.interactable?.node?.gameLocation?.thisAsAddress;
+
+    // Keys are read only while the player types here.
+    [HideFromIl2Cpp]
+    private bool Typing() => CruncherTyping.Typing(this);
 
     // Not every path exists on every page, so a miss is only a warning.
     [HideFromIl2Cpp]

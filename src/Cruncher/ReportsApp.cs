@@ -184,11 +184,13 @@ public class ReportsApp : CruncherAppContent
                 _lastTime = now;
                 // The report is refreshed on the same quarter-second clock as the redraw.
                 if (Time.unscaledTime >= _nextRefresh) Reports.Refresh(_writing);
+                // Dozing off over the report holds the writing until you wake.
+                var asleep = delta < 1f && Doze.Tick(delta) == Doze.State.Asleep;
                 // A frame's game-time delta is spent only when it is positive and under one hour;
                 // a clock jump (sleep, load, skip) or a step backwards writes nothing. Write
                 // returns true once the report is finished, which ends writing and rebuilds the
                 // list.
-                var spent = delta > 0f && delta < 1f && Reports.Write(_writing, delta * Reports.WriteRate());
+                var spent = !asleep && delta > 0f && delta < 1f && Reports.Write(_writing, delta * Reports.WriteRate());
                 if (spent)
                 {
                     StopWriting();
@@ -541,7 +543,7 @@ public class ReportsApp : CruncherAppContent
         if (_confirmDiscard == r) { s.Body.Add(""); s.Body.Add(ConfirmNote(r)); }
         if (r.Kind == Kind.Transfer && _writing == null) s.Actions.Add(new RetroAction("Change division", CycleTarget));
         if (Reports.IsRequest(r.Kind) && _writing == null) s.Actions.Add(new RetroAction(_confirmDiscard == r ? "Confirm" : "Discard", Discard));
-        s.Actions.Add(new RetroAction(_writing != null ? "Stop" : "Write", Toggle, primary: _writing != null));
+        s.Actions.Add(new RetroAction(_writing != null ? "Stop" : "Write", Toggle, Pressed: _writing != null));
         return s;
     }
 
@@ -827,6 +829,7 @@ public class ReportsApp : CruncherAppContent
         if (r.Kind == Kind.Transfer && Transfer.Target(r) == null) { Show(); return; }
         _confirmDiscard = null;
         _writing = r;
+        Doze.Start();
         // Writing starts from the current game time, so the first frame's delta covers only the
         // time since the press.
         _lastTime = SessionData.Instance.gameTime;
@@ -841,6 +844,7 @@ public class ReportsApp : CruncherAppContent
     {
         if (_writing == null) return;
         _writing = null;
+        Doze.Stop();
         var data = SessionData.Instance;
         // The speed is put back only if it is still x3, so a speed the player chose while writing
         // is left alone. When the speed before writing was itself x3, it falls back to x1 rather

@@ -819,8 +819,8 @@ internal sealed class RosterRetroView
             percent_.KeepWithPrevious = true;
             lines.Add(percent_);
 
-            RetroUi.Line kept = RetroUi.Line.TextLine("Setbacks", $"{current.Setbacks} / {DivisionCases.Budget}",
-                RetroUi.Grey, current.Setbacks >= DivisionCases.Budget - 2 ? RetroUi.Amber : RetroUi.Grey);
+            RetroUi.Line kept = RetroUi.Line.TextLine("Setbacks", $"{current.Setbacks} / {DivisionCases.SetbackSize}",
+                RetroUi.Grey, current.Setbacks >= DivisionCases.SetbackSize - 2 ? RetroUi.Amber : RetroUi.Grey);
             kept.KeepWithPrevious = true;
             lines.Add(kept);
 

@@ -50,7 +50,7 @@ public static class StationLogin
                 if (player == null || selection == null || !AtStation(__instance.controller))
                     return;
 
-                var options = new List<ComputerOSMultiSelect.OSMultiOption>();
+                var options = new Il2CppSystem.Collections.Generic.List<ComputerOSMultiSelect.OSMultiOption>();
 
                 if (selection.allOptions != null)
                 {

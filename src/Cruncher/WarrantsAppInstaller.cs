@@ -4,7 +4,7 @@ using BepInEx.Core.Logging.Interpolation;
 using DetectiveRoutine.Cruncher.Retro;
 using DetectiveRoutine.Model;
 using HarmonyLib;
-using SOD.Common;
+using SOD.Common.Lib;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -131,8 +131,8 @@ public static class WarrantsAppInstaller
             govDatabaseVanilla, sourceContent, holder, enforcerOffice, ReportsName,
             addLogic: content => content.AddComponent<ReportsApp>());
 
-        // Only when the prints bridge is loaded
-        CruncherAppPreset prints = PartialPrintsBridge.Loaded
+        // Only when a prints database (Loops & Whorls or PartialPrints) is loaded
+        CruncherAppPreset prints = Fingerprints.Loaded
             ? MakeApp(
                 govDatabaseVanilla, sourceContent, holder, enforcerOffice, PrintsName,
                 addLogic: content => content.AddComponent<PrintsApp>())
@@ -218,13 +218,13 @@ public static class WarrantsAppInstaller
     {
         // Menu keys are the lower-case app names, for example "warrants" maps to "Warrant
         // Requests".
-        Lib.DdsStrings.AddOrUpdate("computer", AppName.ToLowerInvariant(), WarrantsLabel);
-        Lib.DdsStrings.AddOrUpdate("computer", ReportsName.ToLowerInvariant(), ReportsLabel);
-        Lib.DdsStrings.AddOrUpdate("computer", RosterName.ToLowerInvariant(), RosterLabel);
+        DdsStrings.AddOrUpdate("computer", AppName.ToLowerInvariant(), WarrantsLabel);
+        DdsStrings.AddOrUpdate("computer", ReportsName.ToLowerInvariant(), ReportsLabel);
+        DdsStrings.AddOrUpdate("computer", RosterName.ToLowerInvariant(), RosterLabel);
         // The Forensics label is only added when its app was built.
-        if (PartialPrintsBridge.Loaded)
+        if (Fingerprints.Loaded)
         {
-            Lib.DdsStrings.AddOrUpdate("computer", PrintsName.ToLowerInvariant(), PrintsLabel);
+            DdsStrings.AddOrUpdate("computer", PrintsName.ToLowerInvariant(), PrintsLabel);
         }
     }
 

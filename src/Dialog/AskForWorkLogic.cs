@@ -121,7 +121,7 @@ public class AskForWorkLogic : IDialogLogic
         string chase = heldBy == null ? "a case" : DivisionCases.RefOf(heldBy);
         // Every type that is not a summons is worded as a canvass, e.g. "Knock on doors in
         // {building}, {floors}: {people}".
-        string how = next.Type == Tasks.TaskType.SummonsWitness
+        string how = next.Type == Tasks.Type.Summons
             ? "There's someone to find and serve a summons on. I've put a description in writing"
             : $"Knock on doors in {next.Building}, {Tasks.FloorsText(next)}: {Tasks.PeopleText(next)}";
         // The how sentence has no full stop of its own. It gets one when it is joined here, e.g.

@@ -1,6 +1,6 @@
 using System;
 using DetectiveRoutine.Model;
-using SOD.Common;
+using Lib = SOD.Common.Lib;
 using SOD.Common.Helpers.DialogObjects;
 using UnityEngine;
 

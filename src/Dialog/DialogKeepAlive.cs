@@ -1,7 +1,7 @@
 using System;
 using HarmonyLib;
 using SOD.Common.Helpers.DialogObjects;
-using static SOD.Common.Lib;
+using SOD.Common.Lib;
 using UnityEngine;
 
 namespace DetectiveRoutine.Dialog

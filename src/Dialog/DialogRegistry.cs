@@ -1,7 +1,7 @@
 using System.Linq;
 using DetectiveRoutine.Model;
 using SOD.Common;
-using static SOD.Common.Lib;
+using SOD.Common.Lib;
 using SOD.Common.Helpers.DialogObjects;
 
 namespace DetectiveRoutine.Dialog

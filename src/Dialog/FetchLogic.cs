@@ -83,7 +83,7 @@ public class FetchLogic : SOD.Common.Helpers.DialogObjects.IDialogLogic
 
     /// The citizen they are asking about: the most recent element of the active case that is
     /// a citizen other than the player and the one asked, read back to front.
-    private static Human Target(Human saysTo)
+    internal static Human Target(Human saysTo)
     {
         var ties = CasePanelController.Instance?.activeCase?.caseElements;
         if (ties == null)

@@ -29,7 +29,7 @@ public static class CarryablePrintouts
         if (_ours != null) return _ours;
 
         // Work on a clone so the Screwdriver's own preset keeps its Take entry.
-        var copy = Object.Instantiate(carry);
+        var copy = UnityEngine.Object.Instantiate(carry);
         copy.name = "CarryablePrintout";
         // Keeps Unity's unused-asset sweep from unloading the clone while printed presets still
         // point at it.

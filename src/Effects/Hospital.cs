@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using SOD.Common;
+using Lib = SOD.Common.Lib;
 
 namespace DetectiveRoutine.Effects;
 

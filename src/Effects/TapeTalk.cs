@@ -21,6 +21,67 @@ namespace DetectiveRoutine.Effects
         private static float _nextCheck;
         private static readonly Dictionary<int, float> _lastLog = new Dictionary<int, float>();
 
+        // Real seconds: how often the look is checked, how long the player must keep looking at
+        // one enforcer before anything happens, and how long before the same enforcer is
+        // described in the log again.
+        private const float CheckEvery = 0.25f;
+        private const float LookSeconds = 1f;
+        private const float LogAgain = 30f;
+
+        // The enforcer the player looks at. Once looked at for LookSeconds, a stale alert is
+        // cleared (FixTapeTalk), and with DebugLogging on he is described once per look, with
+        // whether he offers the talk.
+        public static void Tick()
+        {
+            var fix = Plugin.Cfg.FixTapeTalk.Value;
+            var debug = Plugin.Cfg.DebugLogging.Value;
+            if (!fix && !debug)
+                return;
+            // Unscaled real time, so the pace holds whatever the game speed.
+            var now = Time.unscaledTime;
+            if (now < _nextCheck)
+                return;
+            _nextCheck = now + CheckEvery;
+
+            var ic = InteractionController.Instance;
+            var target = ic?.currentLookingAtInteractable?.interactable;
+            var human = target?.isActor?.TryCast<Human>();
+            // Only enforcers other than the player; looking away ends the look.
+            if (human == null || human.isPlayer || !human.isEnforcer)
+            {
+                _looked = IntPtr.Zero;
+                return;
+            }
+            // A new face starts a new look. Compared by native pointer, as two wrappers of one
+            // enforcer need not be the same managed object.
+            if (human.Pointer != _looked)
+            {
+                _looked = human.Pointer;
+                _lookedSince = now;
+                _lookedLogged = false;
+                return;
+            }
+            if (now - _lookedSince < LookSeconds)
+                return;
+            // Left alone while the player is in dialog or locked into an interaction, as in
+            // Unstick.
+            if (ic.dialogMode || ic.lockedInInteraction != null)
+                return;
+
+            if (fix)
+                ClearStaleAlert(human, target);
+
+            if (!debug || _lookedLogged)
+                return;
+            _lookedLogged = true;
+            // The same enforcer looked at again and again is described at most every LogAgain
+            // seconds.
+            if (_lastLog.TryGetValue(human.humanID, out var last) && now - last < LogAgain)
+                return;
+            _lastLog[human.humanID] = now;
+            Plugin.Log.LogInfo($"[tape] looking at {human.GetCitizenName()}: {Describe(human)}; talk {TalkOffer(target)}");
+        }
+
         // With DebugLogging on: who put something up, and in what state.
         static void LogPlacement(Actor who, string what)
         {

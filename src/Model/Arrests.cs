@@ -492,6 +492,17 @@ public static partial class Arrests
     private static void Notify(string text, InterfaceControls.Icon icon) =>
         SOD.Common.Lib.GameMessage.Broadcast(text, InterfaceController.GameMessageType.notification, icon);
 
+    // The division's word on an arrest: a letter signed by the reviewer, else by the division's
+    // captain. Without a captain, the mail's default sender signs it.
+    private static void Letter(Company division, string text, string label, IEnumerable<string> lines = null)
+    {
+        var captain = _reviewer ?? division?.director;
+        var signer = captain ?? WarrantMail.Sender();
+        // Without a captain and without a default sender, no letter is written.
+        if (signer == null) return;
+        WarrantMail.Letter(signer, text, "ARREST WARRANT", MailLinks.CaptainSignature(captain, division), label, lines);
+    }
+
     private static void Debug(string text)
     {
         if (Plugin.Cfg.DebugLogging.Value)
@@ -507,6 +518,69 @@ public static partial class Arrests
         if (ended.Count <= KeepHistory) return;
         foreach (var op in ended.OrderBy(o => o.GrantedAt).Take(ended.Count - KeepHistory))
             _ops.Remove(op);
+    }
+
+    private static void Dispatch(Human target, Application pending, Company division)
+    {
+        var targetOfficer = IsOfficer(target);
+        // An officer or division staff suspect is briefed and sized as armed, even if the
+        // application left the box unticked.
+        var believedArmed = pending.Armed || targetOfficer;
+        var size = Danger(believedArmed, out var victims);
+        var murderer = IsMurderer(target.humanID);
+        var armed = ReallyArmed(target.humanID);
+        // The team is picked around the player's own division when there is one, and otherwise
+        // around the division of the station the request named.
+        var team = PickTeam(target, size, Employment.Division ?? division);
+
+        var now = SessionData.Instance.gameTime;
+        var op = new Operation
+        {
+            TargetId = target.humanID,
+            TargetName = pending.TargetName,
+            CaseId = pending.CaseId,
+            StationId = pending.StationId,
+            Danger = size,
+            Victims = victims,
+            Firearm = armed,
+            Murderer = murderer,
+            MarkedArmed = pending.Armed,
+            Assessment = believedArmed == armed ? Assessment.Matched : armed ? Assessment.Under : Assessment.Over,
+            Reassessed = targetOfficer && !pending.Armed,   // an officer is treated as armed anyway
+            Team = team,
+            State = OpState.EnRoute,
+            GrantedAt = now,
+            Deadline = now + Math.Max(0.1f, Plugin.Cfg.ArrestTimeoutHours.Value)
+        };
+        _ops.Add(op);
+        // Trim only removes ended operations, so the new one stays.
+        Trim();
+        CaptainLeaves(op, now);
+
+        Plugin.Log.LogInfo($"[arrest] warrant granted for {op.TargetName}: team size {size} ({victims} known victims, marked armed {op.MarkedArmed}); " +
+                           $"truth: killer {murderer}, armed {armed} -> assessment {op.Assessment}; " +
+                           $"{Officers(op)} officers{(LeadingCaptain(op) != null ? " + the captain" : "")}: " +
+                           string.Join(", ", team.Select(Describe)));
+        SendTeam(op, target);
+        Notify($"Arrest warrant for {op.TargetName} granted. Team dispatched: {TeamNames(op)}.", CustodyIcon);
+
+        var briefed = op.MarkedArmed ? ", briefed that the suspect is armed" : "";
+        // The captain speaks of going along only when the captain signed the letter.
+        var captain = LeadingCaptain(op);
+        string lead;
+        if (captain != null && SignedBy(division, captain))
+        {
+            var with = op.Team.Where(m => !IsOwnCaptain(m)).Select(MemberLink).ToList();
+            lead = with.Count == 0 ? $"I'm going along myself{briefed}. "
+                                   : $"I'm going along myself and leading the team: {string.Join(", ", with)}{briefed}. ";
+        }
+        else
+            lead = $"Team dispatched: {(team.Count == 0 ? "the duty patrol" : string.Join(", ", team.Select(MemberLink)))}{briefed}. ";
+
+        Letter(division,
+            $"Arrest warrant for {MailLinks.Citizen(target, op.TargetName)} granted. {OneOfOurs(target, division, granted: true)}{lead}" +
+            "You don't need to be there; I'll let you know when the suspect is in custody.",
+            "arrest warrant for " + op.TargetName);
     }
 
     // A line for the captain's letter when the suspect is an officer themselves.

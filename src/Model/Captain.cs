@@ -232,7 +232,7 @@ public static class Captain
 
     SessionData.Instance.ParseTimeData(time, ref hour, ref day, ref year, ref month, ref number);
     // With no captain, only Monday is the first day, whatever the hour.
-    if (job == null) return day == SessionData.WeekDay.MONDAY;
+    if (job == null) return day == SessionData.WeekDay.monday;
     // The first day counts only while he is on duty and not out.
     if (!OnDuty(time) || Arrests.CaptainOut(time)) return false;
 
@@ -244,9 +244,9 @@ public static class Captain
   // Monday-first, in SessionData.WeekDay's own order.
   private static readonly SessionData.WeekDay[] MondayFirst =
   [
-    SessionData.WeekDay.MONDAY, SessionData.WeekDay.TUESDAY, SessionData.WeekDay.WEDNESDAY,
-    SessionData.WeekDay.THURSDAY, SessionData.WeekDay.FRIDAY, SessionData.WeekDay.SATURDAY,
-    SessionData.WeekDay.SUNDAY
+    SessionData.WeekDay.monday, SessionData.WeekDay.tuesday, SessionData.WeekDay.wednesday,
+    SessionData.WeekDay.thursday, SessionData.WeekDay.friday, SessionData.WeekDay.saturday,
+    SessionData.WeekDay.sunday
   ];
 
   /// <summary>Whether <paramref name="job"/> works <paramref name="day"/>, reading its <c>workDaysList</c>.</summary>
@@ -276,8 +276,8 @@ public static class Captain
 
     SessionData.WeekDay[] monToFri =
     [
-      SessionData.WeekDay.MONDAY, SessionData.WeekDay.TUESDAY, SessionData.WeekDay.WEDNESDAY,
-      SessionData.WeekDay.THURSDAY, SessionData.WeekDay.FRIDAY
+      SessionData.WeekDay.monday, SessionData.WeekDay.tuesday, SessionData.WeekDay.wednesday,
+      SessionData.WeekDay.thursday, SessionData.WeekDay.friday
     ];
     var current = job.workDaysList;
     // This is a set comparison: exactly five entries, each weekday present. Any other list,

@@ -55,7 +55,7 @@ public static class CaseBoard
         foreach (var element in entries)
         {
             if (element == null || string.IsNullOrEmpty(element.id) ||
-                !Toolbox.Instance.TryGetEvidence(element.id, ref evidence) || evidence == null)
+                !Toolbox.Instance.TryGetEvidence(element.id, out evidence) || evidence == null)
                 continue;
             // Outdoor locations are left out.
             var address = (evidence.TryCast<EvidenceLocation>()?.locationController);
@@ -80,7 +80,7 @@ public static class CaseBoard
             foreach (var element in entries)
             {
                 if (element != null && !string.IsNullOrEmpty(element.id) &&
-                    Toolbox.Instance.TryGetEvidence(element.id, ref itemEvidence) && itemEvidence != null)
+                    Toolbox.Instance.TryGetEvidence(element.id, out itemEvidence) && itemEvidence != null)
                 {
                     var witness = itemEvidence.TryCast<EvidenceCitizen>()?.witnessController;
                     // The first pinned citizen card matching by humanID wins; later duplicates are
@@ -111,7 +111,7 @@ public static class CaseBoard
         foreach (var element in entries)
         {
             if (element == null || string.IsNullOrEmpty(element.id) ||
-                !Toolbox.Instance.TryGetEvidence(element.id, ref evidence) || evidence == null)
+                !Toolbox.Instance.TryGetEvidence(element.id, out evidence) || evidence == null)
                 continue;
             if (evidence.TryCast<EvidenceFingerprint>() == null) continue;
 

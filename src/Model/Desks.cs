@@ -326,6 +326,56 @@ namespace DetectiveRoutine.Model
             }
         }
 
+        // Makes the desk and its drawers yours, seats you at it and puts your name placard on it.
+        // Called on every employment tick, so a claim the game or a load has dropped is renewed.
+        public static void Claim(NewAddress office, FurnitureLocation desk)
+        {
+            var player = Player.Instance;
+            if (player == null) return;
+
+            Own(office, desk, FurnitureClass.OwnershipClass.IndividualDesk, player, own: true);
+
+            var drawersLoc = Drawers(office, desk);
+            if (drawersLoc != null)
+                Own(office, drawersLoc, FurnitureClass.OwnershipClass.IndividualStorage, player, own: true);
+
+            // Your work post becomes this desk's spot; it is only set when it points elsewhere, so
+            // the claim renewed on every tick does not keep resetting it.
+            var spot = WorkSpot(desk);
+            if (spot != null && (player.workPosition == null || player.workPosition.Pointer != spot.Pointer))
+            {
+                player.SetWorkFurniture(spot);
+                Plugin.Log.LogInfo($"[job] you work at {desk.furniture.name} #{desk.id} now");
+            }
+
+            EnsurePlacard(office, desk, player);
+        }
+
+        // Takes a person off every piece of furniture in the office, clears them as owner of the
+        // furniture's built-in interactables and, when their work post is in this office, clears
+        // that too. Returns how many pieces of furniture were freed.
+        public static int Vacate(NewAddress office, Human h)
+        {
+            var freed = UnownFurniture(office, h);
+            foreach (var f in freed) ClearIntegrated(f, h);
+
+            // The work post is cleared wherever it stands in the office, owned or not, so the
+            // person no longer takes the desk in Free.
+            var post = h.workPosition?.furnitureParent;
+            if (post != null)
+            {
+                foreach (var f in Furniture(office))
+                {
+                    if (f.Pointer != post.Pointer) continue;
+                    h.SetWorkFurniture(null);
+                    break;
+                }
+            }
+
+            // The caller reports the count, so nothing is logged here.
+            return freed.Count;
+        }
+
         // Takes every furniture claim away from people who are not on the company roster,
         // leaving the player's alone. Returns how many claims were dropped.
         public static int DropStrangers(NewAddress office)

@@ -81,7 +81,7 @@ public static class Discipline
                     new[] { "Well, that's four. You're dismissed. Hand in your badge at the front desk on your way out. It was never boring, I'll give you that.", "And that's the set. You're dismissed. Hand in your badge at the front desk on your way out; try not to badge your way back in." });
                 break;
         }
-        Captain.Memo(subject, $"|receiver.casualname|, {what} {said}", spoken: true);
+        Captain.Memo(subject, $"|receiver.casualname|, {what} {said}");
         // Dismissal comes after the memo, so the captain's announcement goes out before the job
         // ends.
         if (Strikes >= 4) Employment.Dismiss();

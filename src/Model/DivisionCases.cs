@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
-using SOD.Common;
+using Lib = SOD.Common.Lib;
 using UnityEngine;
 
 namespace DetectiveRoutine.Model

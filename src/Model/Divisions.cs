@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
-using SOD.Common;
+using Lib = SOD.Common.Lib;
 using SOD.Common.Helpers;
 using UnityEngine;
 
@@ -389,7 +389,7 @@ namespace DetectiveRoutine.Model
             return list;
         }
 
-        private static List<Company> AllDivisions()
+        internal static List<Company> AllDivisions()
         {
             var list = new List<Company>();
             var dir = CityData.Instance?.companyDirectory;
@@ -640,9 +640,9 @@ namespace DetectiveRoutine.Model
                     string letter = LetterOf(__instance.name);
                     if (letter == null) return;
 
-                    // This reference comparison keeps the division being named out of its own
-                    // check.
-                    var others = AllDivisions().Where(c => c != __instance).ToList();
+                    // Native pointers are compared, so the division being named is kept out of
+                    // its own check even through another wrapper.
+                    var others = AllDivisions().Where(c => c.Pointer != __instance.Pointer).ToList();
                     // Nothing is renamed unless another division already uses the same letter.
                     if (!others.Any(c => LetterOf(c.name) == letter)) return;
 

@@ -541,7 +541,7 @@ public static partial class Employment
             {
                 return _detectivePreset = model;
             }
-            var preset = Object.Instantiate(model);
+            var preset = UnityEngine.Object.Instantiate(model);
             preset.name = JobName;
             preset.presetName = JobName;
             // Keeps the runtime copy from being unloaded as an unused asset.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
-using SOD.Common;
+using Lib = SOD.Common.Lib;
 using SOD.Common.Helpers;
 using UnityEngine;
 using DetectiveRoutine.Cruncher;

@@ -17,7 +17,7 @@ namespace DetectiveRoutine.Model;
 public static class Fingerprints
 {
     /// <summary>L&amp;W's own plugin id.</summary>
-    public const string LoopsGuid = "ekem.loopsandwhorls";
+    public const string LoopsGuid = "melvaro.loopsandwhorls";
     /// <summary>
     /// Looked up by full name in every loaded assembly, so the mod's assembly is never referenced
     /// directly.
@@ -162,10 +162,10 @@ public static class Fingerprints
               : new string(pattern.Where(c => !char.IsWhiteSpace(c)).ToArray()).ToUpperInvariant();
 
     /// <summary>A print as the player should be shown it.</summary>
-    public static string Format(string code, bool compact = false)
+    public static string Format(string code, bool preview = false)
     {
         if (Loops)
-            return compact ? Short(code) : Get<string>("Format", code, compact) ?? code;
+            return preview ? Short(code) : Get<string>("Format", code, preview) ?? code;
 
         return code;
     }

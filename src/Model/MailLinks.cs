@@ -18,12 +18,12 @@ public static class MailLinks
     private const string Prefix = "<link=dr";
 
     /// <summary>
-    /// Group 1 is the kind (c citizen, a address, t telephone, s street), group 2 the numeric id,
+    /// Group 1 is the kind (c citizen, a address, t telephone, s street, i item), group 2 the numeric id,
     /// group 3 the label. Singleline lets a label span lines; the lazy match stops at the first
     /// closing tag, so a label must not itself hold a link.
     /// </summary>
     private static readonly System.Text.RegularExpressions.Regex Token =
-        new(@"<link=dr([cats])(\d+)>(.*?)</link>", System.Text.RegularExpressions.RegexOptions.Singleline);
+        new(@"<link=dr([catsi])(\d+)>(.*?)</link>", System.Text.RegularExpressions.RegexOptions.Singleline);
 
     public static string Citizen(Human human, string text)
     {
@@ -57,6 +57,18 @@ public static class MailLinks
         if (captain == null) return Division(division);
         return "Captain " + Name(captain) + ", " + Division(division);
     }
+
+    /// <summary>
+    /// An item, by the id its interactable is saved under. A null item yields the text unlinked.
+    /// </summary>
+    public static string Item(Interactable item, string text)
+    {
+        if (item == null) return text;
+        return ItemId(item.id, text);
+    }
+
+    // Example: id 3120 and text "a kitchen knife" give "<link=dri3120>a kitchen knife</link>".
+    public static string ItemId(int id, string text) => $"{Prefix}i{id}>{text}</link>";
 
     public static string Street(StreetController street, string text)
     {
@@ -139,12 +151,13 @@ public static class MailLinks
                     var phoneLink = phone != null ? Strings.AddOrGetLink(phone) : null;
                     return phoneLink != null ? $"<link={phoneLink.id}>{label}</link>" : label;
                 }
-                // Any kind other than c, s or t ends up here as an address; the regex only admits
-                // those four letters.
+                // Any kind other than c, s, i or t ends up here as an address; the regex only
+                // admits those five letters.
                 Evidence evidence = m.Groups[1].Value switch
                 {
                     "c" => CitizenEvidence(id),
                     "s" => StreetEvidence(id),
+                    "i" => ItemEvidence(id),
                     _ => AddressEvidence(id),
                 };
                 if (evidence == null) return label;
@@ -190,6 +203,18 @@ public static class MailLinks
             if (street != null && street.streetID == streetID)
                 return street.evidenceEntry;
         return null;
+    }
+
+    // An item's evidence entry: the interactable saved under its id, or failing that the
+    // evidence the game files as "I" and the id, as items carried in a wallet are.
+    private static Evidence ItemEvidence(int id)
+    {
+        var items = CityData.Instance?.savableInteractableDictionary;
+        if (items != null && items.TryGetValue(id, out Interactable item) && item?.evidence != null)
+            return item.evidence;
+        return Toolbox.Instance != null && Toolbox.Instance.TryGetEvidence("I" + id, out Evidence evidence)
+            ? evidence
+            : null;
     }
 
     private static Evidence AddressEvidence(int addressID)

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using BepInEx.Logging;
-using SOD.Common;
+using Lib = SOD.Common.Lib;
 using UnityEngine;
 
 namespace DetectiveRoutine.Model;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SOD.Common;
+using Lib = SOD.Common.Lib;
 using UnityEngine;
 using Reports = DetectiveRoutine.Model.Reports;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Il2CppInterop.Runtime;
-using SOD.Common;
+using Lib = SOD.Common.Lib;
 using UnityEngine;
 
 namespace DetectiveRoutine.Model;
@@ -245,7 +245,7 @@ public static class Rest
         string langue = null;
         // Only the earliest pending shift that starts inside the rest is touched; later ones stand
         // as they are.
-        var next = Shifts.All.Where(s => s.State == Shifts.State.Pending && s.Start > now && s.Start < restUntil)
+        var next = Shifts.All.Where(s => s.State == Shifts.State.Scheduled && s.Start > now && s.Start < restUntil)
             .OrderBy(s => s.Start).FirstOrDefault();
         if (next != null)
         {

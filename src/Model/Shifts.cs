@@ -35,6 +35,7 @@ public static class Shifts
         public bool Reported { get; set; }
         public bool Paid { get; set; }
         public bool Extra { get; set; }
+        public bool Moved { get; set; }                     // start pushed back for rest
         public string CancelReason { get; set; }            // "leave" / "hospital"
     }
 
@@ -108,7 +109,7 @@ public static class Shifts
             var dayStart = midnight + (24f * d);
             // Reads the weekday at noon, well clear of either midnight, so the day boundary cannot
             // shift the result.
-            data.ParseTimeData(dayStart + 12f, out _, out var wday, out _, out _, out _);
+            var wday = WeekDayAt(dayStart + 12f);
             if (!days.Contains(wday)) continue;
 
             var s = dayStart + startHour;
@@ -228,7 +229,7 @@ public static class Shifts
         for (var day = 0; day <= 8; day++)
         {
             var dayStart = midnight + (24f * day);
-            data.ParseTimeData(dayStart + 12f, out _, out var wday, out _, out _, out _);
+            var wday = WeekDayAt(dayStart + 12f);
 
             // On a work day the extra shift starts when the regular one ends. With hours 9 to 17,
             // that is 17 to 25, which is 5PM to 1AM. On a day off it takes the regular 9 to 17.
@@ -360,9 +361,9 @@ public static class Shifts
                 Notify($"Your {(s.Extra ? "extra " : "")}shift starts at {Clock(s.Start)}. Sign in at a division cruncher.", ReminderIcon);
             }
 
-            // Worked, late or not: the report falls due in the last hour unless a call-out covers the shift.
+            // Worked, late or not: the report falls due in the last hour unless a call-out or an assignment covers the shift.
             if ((s.State == State.OnTime || s.State == State.Late) && !s.Reported
-                && now >= s.End - 1f && !CallOuts.CoversShift(s))
+                && now >= s.End - 1f && !CallOuts.CoversShift(s) && !Tasks.CoversShift(s))
                 Reports.Expect(Reports.Kind.Shift, (s.Extra ? "Extra shift" : "Shift") + " report: " + Label(s), s.Start);
 
             // A shift is only missed once its whole span has passed with no sign-in. Cancelled
@@ -399,9 +400,20 @@ public static class Shifts
 
     public static string Clock(float t) => SessionData.Instance.GameTimeToClock12String(t, false);
 
+    // The game hands the parts of a time back by ref only.
+    static SessionData.WeekDay WeekDayAt(float t)
+    {
+        float hour = 0;
+        SessionData.WeekDay day = default;
+        int date = 0, year = 0;
+        SessionData.Month month = default;
+        SessionData.Instance.ParseTimeData(t, ref hour, ref day, ref date, ref month, ref year);
+        return day;
+    }
+
     public static string Day(float t)
     {
-        SessionData.Instance.ParseTimeData(t, out _, out var day, out _, out _, out _);
+        var day = WeekDayAt(t);
         var name = day.ToString();
         // Capitalises the enum name, so "monday" becomes "Monday".
         return char.ToUpperInvariant(name[0]) + name.Substring(1);

@@ -159,7 +159,7 @@ public static partial class Tasks
             // When true, the open story, murder or retirement case stays active. Picking up the
             // printout (byPlayer) always makes the board case active.
             var takeActive = !byPlayer && current != null && (
-                current.caseType == Case.CaseType.murder ||
+                current.caseType == Case.CaseType.Murder ||
                 current.caseType == Case.CaseType.mainStory ||
                 current.caseType == Case.CaseType.retirement);
             if (!takeActive) panel.SetActiveCase(board);

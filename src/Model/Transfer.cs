@@ -359,5 +359,5 @@ public static class Transfer
     }
 
     static void Notify(string text, InterfaceControls.Icon icon)
-        => SOD.Common.Lib.GameMessage.Broadcast(text, InterfaceController.GameMessageType.NORMAL, icon);
+        => SOD.Common.Lib.GameMessage.Broadcast(text, InterfaceController.GameMessageType.notification, icon);
 }

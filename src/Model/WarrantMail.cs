@@ -75,11 +75,43 @@ public static class WarrantMail
     public static void Reset() => _records = new List<Record>();
 
     /// <summary>
+    /// Sends the search warrant for the address, signed by the signer (the captain or whoever
+    /// stands in), else by the division's captain, else by the usual sender.
+    /// </summary>
+    public static void Send(NewAddress address, float hours, Company division, Human? signer = null)
+    {
+        try
+        {
+            var captain = signer ?? division?.director;
+            var sender = captain ?? Sender();
+            if (Player.Instance == null || sender == null)
+            {
+                Plugin.Log.LogWarning("[warrant] no one to send the warrant letter from");
+                return;
+            }
+
+            var from = SessionData.Instance.gameTime;
+            var text =
+                $"The bearer, |receiver.name|, is authorised to enter and search {MailLinks.AddressLink(address)}. " +
+                $"Valid for {hours:0} hours from {SessionData.Instance.GameTimeToClock12String(from, false)}." +
+                (division == null ? "" :
+                 " Issued by " + MailLinks.Division(division, "Enforcer Division") +
+                 (captain == null ? "." : ", approved by Captain " + MailLinks.Name(captain, "") + "."));
+            // No header or footer: warrant letters use the shared SEARCH WARRANT frame.
+            Letter(sender, text, null, null, "warrant letter for " + address.name);
+        }
+        catch (System.Exception ex)
+        {
+            Plugin.Log.LogError($"[warrant] could not send the warrant letter: {ex}");
+        }
+    }
+
+    /// <summary>
     /// Sends a letter from a sender to the detective (or to the given recipient): the
     /// header, the text, any extra lines and the footer.
     /// </summary>
     public static void Letter(Human sender, string text, string? header, string? footer,
-                              string label, IEnumerable<string>? lines = null, Human? recipient = null)
+                              string label, IEnumerable<string>? lines = null, Human? to = null)
     {
         // Any failure is logged and swallowed, so a letter that can't be sent never breaks the
         // caller.
@@ -92,7 +124,7 @@ public static class WarrantMail
             var sections = new List<string> { header ?? HeaderText, text };
             if (lines != null) sections.AddRange(lines);
             sections.Add(footer ?? FooterText);
-            bool sent = Vmail.Send(sender, sections, label, recipient);
+            bool sent = Vmail.Send(sender, sections, label, to);
             Plugin.Log.LogInfo(sent ? "[mail] " + label + " sent by " + sender.GetCitizenName()
                                     : "[mail] the game refused to create the " + label);
         }

@@ -291,7 +291,7 @@ internal static partial class RetroUi
 
     internal static TextMeshProUGUI Label(Transform parent, string text, float size, Color colour,
         float x0, float y0, float x1, float y1,
-        TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft, FontSpec font = null, float minSize = 0f)
+        TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft, FontSpec font = null, float rowsSize = 0f)
     {
         font ??= BodyFont;
         var r = Rect(parent, "Text", x0, y0, x1, y1);
@@ -307,11 +307,11 @@ internal static partial class RetroUi
         t.richText = true;
         t.fontSize = Size(size);
         // A minimum to shrink to, for rows whose text may be of any length.
-        if (minSize > 0 && minSize < size)
+        if (rowsSize > 0 && rowsSize < size)
         {
             t.enableAutoSizing = true;
             t.fontSizeMax = Size(size);
-            t.fontSizeMin = Size(minSize);
+            t.fontSizeMin = Size(rowsSize);
         }
         t.color = colour;
         t.alignment = align;

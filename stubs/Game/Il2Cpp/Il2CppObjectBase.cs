@@ -9,17 +9,20 @@ namespace Il2CppInterop.Runtime.InteropTypes
     {
         private static long _next = 0x1000;
 
-        public IntPtr Pointer { get; }
+        public IntPtr Pointer { get; private set; }
 
-        public Il2CppObjectBase() { Pointer = new IntPtr(Interlocked.Add(ref _next, 8)); }
+        public Il2CppObjectBase() { Pointer = NewPointer(); }
 
         public Il2CppObjectBase(IntPtr pointer)
         {
-            Pointer = pointer != IntPtr.Zero ? pointer : new IntPtr(Interlocked.Add(ref _next, 8));
+            Pointer = pointer != IntPtr.Zero ? pointer : NewPointer();
         }
 
         /// <summary>A fresh pointer, for objects made through their (IntPtr) constructor.</summary>
         public static IntPtr NewPointer() => new IntPtr(Interlocked.Add(ref _next, 8));
+
+        /// <summary>A copy (Unity's Instantiate) is another object, so it gets a pointer of its own.</summary>
+        internal void Repoint() => Pointer = NewPointer();
 
         public T TryCast<T>() where T : class => this as T;
 
@@ -34,5 +37,7 @@ namespace Il2CppSystem
     {
         public Object() { }
         public Object(IntPtr pointer) : base(pointer) { }
+
+        public Type GetIl2CppType() => new Type(GetType());
     }
 }
