@@ -141,6 +141,9 @@ public static class Doze {
 
     public static void Forget() => WokenBy = -1;
 
+    /// <summary>A new game or a load: no nap under way or asked for, nobody who woke you, nobody to tell.</summary>
+    public static void Reset() { _since = -1f; _force = false; WokenBy = -1; AskedSecret = false; _tellBy = -1; }
+
     public static bool AskedSecret { get; set; }
 
     public static void TickTell() {
@@ -266,7 +269,7 @@ public static class Doze {
         WokenLine = line;
         WokenAt = SessionData.Instance.gameTime;
         // If they can't walk up to you, they say it from where they stand.
-        if (CitizenContact.Approach.Start(who, "", "woke you, says so", null, null, 0.25f, 10, false, true, 3f, 0f) == null)
+        if (CitizenContact.Approach.Start(who, line, "woke you, says so", null, null, 0.25f, 10, false, true, 3f, 0f) == null)
             Remarks.Say(who, line, 0.25f, "woke you", 1.2f);
     }
 

@@ -1197,8 +1197,8 @@ namespace DetectiveRoutine.Cruncher
                 entry.Hint != null ? string.Join(" ", HintText(entry.Hint).Where(l => l.Length > 0).Take(1)) :
                 entry.Op != null ? Arrests.WhyNot(Arrests.HumanById(entry.Op.TargetId)) ?? $"Name {entry.Op.TargetName} on your Resolution Form to apply for an arrest warrant again." :
                 entry.Suspect != null && !entry.FromForm ? $"Your Resolution Form names someone else. Name {entry.Name} there to apply again." :
-                entry.Suspect == null ? (Warrants.WhyNot(SessionData.Instance.gameTime) ?? Reports.ExpectWarrant(entry.Place!, entry.Grounds.Count, Station())) :
-                (Arrests.WhyNot(entry.Suspect.Human) ?? Reports.ExpectArrest(entry.Suspect, entry.Grounds.Count, Station(), ArmedFor(entry)));
+                entry.Suspect == null ? (Warrants.WhyNot(SessionData.Instance.gameTime, Filer()) ?? Reports.ExpectWarrant(entry.Place!, entry.Grounds.Count, Station(), Filer())) :
+                ((Filer() == Warrants.PlayerFiler ? Arrests.WhyNot(entry.Suspect.Human) : ColleagueArrests.WhyNot(Filer())) ?? Reports.ExpectArrest(entry.Suspect, entry.Grounds.Count, Station(), ArmedFor(entry), Filer()));
             Show();
             // The result is also broadcast as a game notification, so it is seen on a page
             // scrolled away from the result line.
@@ -1211,6 +1211,10 @@ namespace DetectiveRoutine.Cruncher
         /// </summary>
         [HideFromIl2Cpp]
         private NewAddress? Station() => controller?.ic?.interactable?.node?.gameLocation?.thisAsAddress;
+
+        /// <summary>Whose account files the request: the player's own, or whoever is logged in here.</summary>
+        [HideFromIl2Cpp]
+        private int Filer() => CruncherUser.Current(controller) is { isPlayer: false } h ? h.humanID : Warrants.PlayerFiler;
 
         #region Vanilla layout
 

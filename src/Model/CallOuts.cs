@@ -528,9 +528,9 @@ public static class CallOuts
         }
         else if (early != null)
         {
-            // The check-in goes through only when the early shift is OnTime. In any other state
-            // the detective just gets the notice.
-            if (early.State == Shifts.State.OnTime)
+            // The check-in goes through only while the early shift is still Scheduled. In any other
+            // state the detective just gets the notice.
+            if (early.State == Shifts.State.Scheduled)
                 Shifts.CheckIn(call.CalledAt, early);
             else
                 Notify("Call-out: you're on the scene. That counts as signing in for today.", OnSceneIcon);

@@ -80,9 +80,10 @@ public static partial class Colleagues
         // an empty table.
         _rels = (rels ?? new List<Rel>()).GroupBy(r => r.Id).ToDictionary(g => g.Key, g => g.Last());
         // Per-tick proximity and room state is dropped, so nothing carries over from before the
-        // load.
+        // load; nor does the last greeting's game time, which belongs to the other session.
         _wasNear.Clear();
         _room = IntPtr.Zero;
+        _lastGreet = -100f;
     }
 
     public static void Reset()

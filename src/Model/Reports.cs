@@ -478,7 +478,8 @@ public static class Reports
         // Set before the reading loop, so the next Tick measures from now.
         _lastTick = now;
         var read = new List<(Report Report, bool? Accepted)>();
-        foreach (var r in _reports)
+        // Over a copy: a returned assignment is expected again while the list is read.
+        foreach (var r in _reports.ToList())
             if (r.Done && r.ReadAt < 0 && CaptainReads(r.Kind))
             {
                 // A report with no read time yet gets the full ReadHours. This tick's reading is

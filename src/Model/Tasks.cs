@@ -1144,6 +1144,8 @@ public static partial class Tasks
         Colleagues.Event(a.ColleagueId, Colleagues.Kind.TaskDone, 2f);
 
         var reward = PayReward(a);
+        // The accepted report stood in for the shift report, so the shift is paid as reported.
+        if (a.Mandatory) foreach (var s in Shifts.All) if (Math.Abs(s.Start - a.ShiftStart) < 0.01f) s.Reported = true;
         Log($"[tasks] #{a.Id} completed: {Label(a)}{(reward > 0 ? $", reward Cr {reward}" : "")}");
         // Written after Help, so c.Closed tells the letter whether this work closed the case.
         DoneLetter(a, c, division, reward);
@@ -1466,7 +1468,7 @@ public static partial class Tasks
         {
             // SUMMONS: the subject is a living civilian, not an enforcer, and nobody
             // else already has them summonsed.
-            case DivisionCases.Kind.MissingPerson or DivisionCases.Kind.Fraud:
+            case DivisionCases.Kind.MissingPerson or DivisionCases.Kind.Fraud or DivisionCases.Kind.Assault:
             {
                 // For fraud, the person summoned is the company's owner, not the case's human.
                 var target = c.Kind == DivisionCases.Kind.Fraud ? Director(c.CompanyId) : Arrests.HumanById(c.HumanId);

@@ -509,7 +509,7 @@ public static class Warrants
         Tasks.Reset();
         Rest.Reset();
         Remarks.Reset();
-        Cruncher.Coffee.Reset(); Cruncher.Note.Reset();
+        Cruncher.Coffee.Reset(); Cruncher.Note.Reset(); Cruncher.Doze.Reset();
         Colleagues.Reset();
     }
 

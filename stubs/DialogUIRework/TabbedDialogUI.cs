@@ -100,7 +100,11 @@ namespace DialogUIRework
             return "Other";
         }
 
-        /// <summary>The options on offer: what the thing talked to offers, and its person's evidence card offers, once each.</summary>
+        /// <summary>
+        /// The options on offer: what the thing talked to offers, and its person's evidence card
+        /// offers, once each, if the game's own check (DialogController.TestSpecialCaseAvailability)
+        /// shows them.
+        /// </summary>
         private static List<EvidenceWitness.DialogOption> Offered(Interactable talkingTo)
         {
             var options = new List<EvidenceWitness.DialogOption>();
@@ -114,6 +118,9 @@ namespace DialogUIRework
             if (card?.dialogOptions != null)
                 foreach (var option in card.dialogOptions)
                     if (option != null && !options.Contains(option)) options.Add(option);
+            var dialog = DialogController.Instance;
+            var citizen = talkingTo.isActor?.TryCast<Citizen>();
+            if (dialog != null) options.RemoveAll(o => !dialog.TestSpecialCaseAvailability(o.preset, citizen, o.jobRef));
             return options;
         }
     }

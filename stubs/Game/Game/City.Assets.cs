@@ -12,12 +12,12 @@ public static partial class City
     public static class Assets
     {
         // Addresses.
-        public static AddressPreset CityHallLobby, EnforcerOffice, Apartment, BuildingLobby, Diner, Office;
+        public static AddressPreset CityHallLobby, EnforcerOffice, Apartment, BuildingLobby, Diner, Office, HospitalWard;
         // Companies and jobs.
         public static CompanyPreset CityHallCompany, EnforcerBranch, DinerCompany, OfficeCompany;
         public static OccupationPreset Clerk, Receptionist, Captain, Enforcer, Owner, Cook, Waiter, Manager, Secretary;
         // Rooms and homes.
-        public static RoomTypePreset LobbyRoom, OfficeRoom, LivingRoom, Bedroom, DiningRoom, Kitchen, StreetRoom;
+        public static RoomTypePreset LobbyRoom, OfficeRoom, LivingRoom, Bedroom, DiningRoom, Kitchen, StreetRoom, WardRoom;
         public static RoomConfiguration PublicRoom, RestrictedRoom;
         public static ResidencePreset Flat;
         // Furniture and the spots on it.
@@ -25,7 +25,7 @@ public static partial class City
         public static FurniturePreset Desk, Drawers, PhotoBoard, ReceptionDesk;
         // Interactables.
         public static InteractablePreset DeskSpot, ReceptionSpot, OfficeCruncher, NamePlacard, EmployeePhoto,
-            Screwdriver, PrintedVmail, SurveillancePrintout, Note, CitizenPreset;
+            Screwdriver, PrintedVmail, SurveillancePrintout, Note, CitizenPreset, TakeawayCoffee, HospitalBed;
         public static readonly List<InteractablePreset> Interactables = new();
         // AI goals and statuses.
         public static AIGoalPreset WorkGoal, PatrolGoal, EnforcerResponse, AwakenGoal;
@@ -51,6 +51,7 @@ public static partial class City
         Assets.BuildingLobby = Address("BuildingLobby", AddressPreset.AccessType.Public);
         Assets.Diner = Address("Diner", AddressPreset.AccessType.Public);
         Assets.Office = Address("Office", AddressPreset.AccessType.Private);
+        Assets.HospitalWard = Address("HospitalWard", AddressPreset.AccessType.Public);
 
         Assets.Clerk = Job("Clerk");
         Assets.Receptionist = Job("Receptionist");
@@ -75,6 +76,7 @@ public static partial class City
         Assets.DiningRoom = Asset<RoomTypePreset>("DiningRoom");
         Assets.Kitchen = Asset<RoomTypePreset>("Kitchen");
         Assets.StreetRoom = Asset<RoomTypePreset>("Street");
+        Assets.WardRoom = Asset<RoomTypePreset>("Ward");
         Assets.PublicRoom = Asset<RoomConfiguration>("Public");
         Assets.RestrictedRoom = Asset<RoomConfiguration>("Restricted");
         Assets.RestrictedRoom.forbidden = true;
@@ -114,6 +116,9 @@ public static partial class City
         Assets.Note = InteractableAsset("Note", carried);
         Assets.Note.spawnEvidence = Asset<EvidencePreset>("Note");
         Assets.CitizenPreset = InteractableAsset("Citizen", talkable);
+        Assets.TakeawayCoffee = InteractableAsset("TakeawayCoffee", carried);
+        Assets.HospitalBed = InteractableAsset("HospitalBed", usable);
+        Assets.HospitalBed.specialCaseFlag = InteractablePreset.SpecialCase.hospitalBedTool;
 
         Assets.WorkGoal = Goal("WorkGoal", 5f);
         Assets.PatrolGoal = Goal("Patrol", 4f);
@@ -135,7 +140,11 @@ public static partial class City
         screens.SetActive(false);
         Assets.Login = App("Login", ScreenAsset<ComputerLogin>(screens, "LoginApp").gameObject);
         Assets.Login.alwaysInstalled = true;
-        Assets.Desktop = App("Desktop", ScreenAsset<DesktopApp>(screens, "DesktopApp").gameObject);
+        var desktop = ScreenAsset<DesktopApp>(screens, "DesktopApp");
+        desktop.desktopIconPrefab = UiPart(screens.transform, "DesktopIcon");
+        desktop.desktopIconPrefab.AddComponent<ComputerDesktopIcon>();
+        TextPart(desktop.desktopIconPrefab.transform, "Label");
+        Assets.Desktop = App("Desktop", desktop.gameObject);
         Assets.Desktop.alwaysInstalled = true;
         Assets.VMail = App("VMail", VMailScreen(screens));
         Assets.VMail.alwaysInstalled = true;
@@ -259,11 +268,13 @@ public static partial class City
         return button;
     }
 
-    /// <summary>The inbox screen: the list of mails, the mail shown with its pages, and the print button.</summary>
+    /// <summary>The inbox screen: its title and exit, the list of mails, the mail shown with its pages, and the print button.</summary>
     private static GameObject VMailScreen(GameObject parent)
     {
         var root = UiPart(parent.transform, "VMailApp");
         root.AddComponent<VMailApp>();
+        TextPart(root.transform, "AppTitleText").text = "VMail";
+        ButtonPart(root.transform, "Exit", "Exit");
         UiPart(root.transform, "VmaiList").AddComponent<ComputerOSMultiSelect>();
         ButtonPart(root.transform, "ScrollUp", "^");
         ButtonPart(root.transform, "ScrollDown", "v");

@@ -144,6 +144,15 @@ public static partial class City
         // The interiors, one address a step.
         var chunks = InteriorCreator.Instance.GenChunk();
         while (chunks.MoveNext()) Furnish(chunks.Current);
+
+        // The hospital: a ward with the bed a knocked-out player wakes up in.
+        var hospital = MakeBuilding("City Hospital", streets[2], 1, 6);
+        Ward = MakeAddress(hospital, 0, 0, "City Hospital ward", Assets.HospitalWard);
+        var ward = MakeRoom(Ward, "City Hospital ward", Assets.WardRoom, Assets.PublicRoom, 4, 3);
+        var bed = new Interactable { name = "Hospital bed", preset = Assets.HospitalBed, node = ward.nodes[0], wPos = ward.nodes[0].position };
+        bed.UpdateCurrentActions();
+        _data.savableInteractableDictionary[bed.id] = bed;
+        _data.hospitalBed = bed;
     }
 
     // ------------------------------------------------------------------ places
@@ -367,7 +376,7 @@ public static partial class City
         GameplayController.Instance.enforcers.Add(citizen);
     }
 
-    /// <summary>A person with a name, looks, a character, an evidence card, a passcode and a home.</summary>
+    /// <summary>A person with a name, looks, a character, an evidence card, a voice (speech controller), a passcode and a home.</summary>
     private static T MakePerson<T>(int id, NewAddress home) where T : Human
     {
         string first, sur;
@@ -404,6 +413,7 @@ public static partial class City
         person.interactable = new Interactable
         {
             name = first + " " + sur, preset = Assets.CitizenPreset, isActor = person, evidence = person.evidenceEntry,
+            speechController = go.AddComponent<SpeechController>(),
         };
         person.interactable.UpdateCurrentActions();
         person.passcode = new GameplayController.Passcode();
@@ -446,12 +456,8 @@ public static partial class City
             Own(office, desk, FurnitureClass.OwnershipClass.IndividualDesk, who);
             Own(office, drawers, FurnitureClass.OwnershipClass.IndividualStorage, who);
             who.SetWorkFurniture(spot);
-            var placard = InteractableCreator.Instance.CreateFurnitureSpawnedInteractable(Assets.NamePlacard, desk,
+            InteractableCreator.Instance.CreateFurnitureSpawnedInteractable(Assets.NamePlacard, desk,
                 desk.furniture.subObjects[0], who, who, null, null, null, null, "");
-            var card = new EvidenceNamePlacard("Placard" + placard.id, who.GetCitizenName()) { belongsTo = who, interactable = placard };
-            Toolbox.Instance.evidenceDictionary[card.evID] = card;
-            placard.evidence = card;
-            card.Compile();
         }
         var board = new FurnitureLocation { furniture = Assets.PhotoBoard, anchorNode = room.nodes[room.nodes.Count - 1] };
         room.individualFurniture.Add(board);

@@ -22,7 +22,8 @@
 // Enforcer division, preset "EnforcerOffice", company preset "EnforcerBranch": a captain and
 // enforcers, an office room of desks, each desk with its drawers, cruncher and work spot, name
 // placards on the staffed desks, an employee photo board, a phone), two apartment buildings
-// (homes with living room, bedrooms and a phone, a lobby each), a diner and an office firm.
+// (homes with living room, bedrooms and a phone, a lobby each), a diner and an office firm, and a
+// hospital ward with its bed (CityData.hospitalBed).
 // Plain data: nobody walks, nothing happens by itself but the clock.
 using System;
 using System.Collections.Generic;
@@ -47,6 +48,8 @@ public static partial class City
     public static readonly List<Company> Divisions = new();
     /// <summary>Every company of the city.</summary>
     public static readonly List<Company> Companies = new();
+    /// <summary>The hospital ward, where CityData.hospitalBed stands.</summary>
+    public static NewAddress Ward { get; private set; }
     /// <summary>The home kept for the player.</summary>
     public static NewAddress PlayerHome { get; private set; }
 
@@ -84,6 +87,14 @@ public static partial class City
         toolbox.allStatuses.Add(Assets.Focused);
         toolbox.allDialog.Add(Assets.Goodbye);
         toolbox.allDialog.Add(Assets.PayMedicalFees);
+        // A handwritten note's document: one handwritten message.
+        var note = new DDSSaveClasses.DDSTreeSave { id = "Note", name = "Note", treeType = DDSSaveClasses.TreeType.Event };
+        var said = new DDSSaveClasses.DDSMessageSettings { msgID = "NoteMessage", instanceID = "NoteMessage_i", isHandwriting = true };
+        note.messages.Add(said);
+        note.startingMessage = said.instanceID;
+        note.messageRef[said.instanceID] = said;
+        toolbox.allDDSTrees[note.id] = note;
+        Assets.Note.spawnEvidence.ddsDocumentID = note.id;
     }
 
     /// <summary>The main menu comes up; its Start runs with the next frame.</summary>

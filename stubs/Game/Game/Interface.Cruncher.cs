@@ -160,7 +160,8 @@ public class DesktopApp : CruncherAppContent
 
     /// <summary>
     /// Lays out an icon for each app of the computer's preset that may be installed at its
-    /// address (an app limited to some kinds of address shows only there).
+    /// address (an app limited to some kinds of address shows only there), labelled from the
+    /// game's texts.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnSetup()
@@ -184,7 +185,9 @@ public class DesktopApp : CruncherAppContent
             icon.app = app;
             if (icon.rect == null) icon.rect = go.GetComponent<RectTransform>() ?? go.AddComponent<RectTransform>();
             if (icon.iconText == null) icon.iconText = go.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
-            if (icon.iconText != null) icon.iconText.text = app.name;
+            // Labelled with the app's text under "computer" (its name in lower case), else its name.
+            var label = Strings.Get("computer", app.name?.ToLowerInvariant());
+            if (icon.iconText != null) icon.iconText.text = label.Length > 0 ? label : app.name;
             spawnedIcons.Add(icon);
         }
     }

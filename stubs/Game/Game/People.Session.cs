@@ -274,11 +274,18 @@ public class Toolbox : UnityEngine.MonoBehaviour
     }
 }
 
-/// <summary>The game's text: turning what is shown into text, and the links in it.</summary>
+/// <summary>The game's text: its table of texts, turning what is shown into text, and the links in it.</summary>
 public class Strings : UnityEngine.MonoBehaviour
 {
     public Strings() { }
     public Strings(IntPtr ptr) : base(ptr) { }
+
+    /// <summary>The game's texts: dictionary name (e.g. "computer", "dds.blocks"), then key, to text.</summary>
+    public static readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>> textTable = new();
+
+    /// <summary>The text under the key in the dictionary, or "" when there is none.</summary>
+    public static string Get(string dictionary, string key)
+        => key != null && textTable.TryGetValue(dictionary, out var entries) && entries.TryGetValue(key, out var text) ? text : "";
 
     /// <summary>Whether links in a text stay links or are shown as plain text.</summary>
     public enum LinkSetting { automatic, plainText }

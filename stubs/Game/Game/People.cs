@@ -114,10 +114,12 @@ public class Human : Actor
         return null;
     }
 
-    /// <summary>Puts the person in the node's room and location.</summary>
+    /// <summary>Puts the person on the node, and in its room and location.</summary>
     public void Teleport(NewNode teleportLocation, Interactable usagePoint, bool cancelActions, bool cancelMovement, bool updateLocation)
     {
-        if (teleportLocation == null || !updateLocation) return;
+        if (teleportLocation == null) return;
+        if (transform != null) transform.position = teleportLocation.position;
+        if (!updateLocation) return;
         currentRoom = teleportLocation.room;
         currentGameLocation = teleportLocation.gameLocation;
         currentBuilding = teleportLocation.gameLocation?.building;
@@ -178,16 +180,20 @@ public class Player : Human
     public void Start() { }
 
     /// <summary>
-    /// Whether being in the room is trespassing: a forbidden room (its preset says so) of an
-    /// address that is not the player's home nor workplace, and for which the player holds no
-    /// running guest pass. Trespassing gives escalation 1.
+    /// Whether being in the room is trespassing: a forbidden room (its preset says so), or any room
+    /// on a restricted floor without security clearance (the InterfaceSecurityLevel upgrade at 1),
+    /// of an address that is not the player's home nor workplace, and for which the player holds
+    /// no running guest pass. Trespassing gives escalation 1.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsTrespassing(NewRoom room, out int trespassEscalation)
     {
         trespassEscalation = 0;
-        if (room?.preset == null || !room.preset.forbidden) return false;
-        var address = room.gameLocation?.thisAsAddress;
+        var address = room?.gameLocation?.thisAsAddress;
+        bool uncleared = address?.floor != null && address.floor.isEchelons
+            && (UpgradeEffectController.Instance == null
+                || UpgradeEffectController.Instance.GetUpgradeEffect(SyncDiskPreset.Effect.InterfaceSecurityLevel) < 1f);
+        if (!uncleared && (room?.preset == null || !room.preset.forbidden)) return false;
         if (address != null)
         {
             if (home == address || job?.employer?.address == address) return false;
@@ -211,8 +217,13 @@ public class Player : Human
         dirtyDeath = dirty;
     }
 
-    /// <summary>The player leaves the computer.</summary>
-    public void OnReturnFromUseComputer() { computerInteractable = null; }
+    /// <summary>The player leaves the computer: it is no longer under the player's control.</summary>
+    public void OnReturnFromUseComputer()
+    {
+        foreach (var computer in UnityEngine.Object.FindObjectsOfType<ComputerController>())
+            if (computerInteractable != null && computer.ic?.interactable == computerInteractable) computer.playerControlled = false;
+        computerInteractable = null;
+    }
 }
 
 /// <summary>How a person looks, as a witness would put it.</summary>

@@ -391,9 +391,13 @@ public class InteractableCreator : UnityEngine.MonoBehaviour
                 if (p != null) made.pv.Add(p);
         if (preset.spawnEvidence != null)
         {
-            made.evidence = new Evidence("I" + made.id, made.name) { interactable = made, writer = writer };
+            // A name placard's evidence is a name placard of whose it is, compiled as it is made.
+            made.evidence = preset.spawnEvidence.name == "NamePlacard"
+                ? new EvidenceNamePlacard("I" + made.id, made.name) { interactable = made, writer = writer, belongsTo = belongsTo }
+                : new Evidence("I" + made.id, made.name) { interactable = made, writer = writer };
             var evidence = Toolbox.Instance?.evidenceDictionary;
             if (evidence != null) evidence[made.evidence.evID] = made.evidence;
+            (made.evidence as EvidenceNamePlacard)?.Compile();
         }
         made.UpdateCurrentActions();
         CityData.Instance?.savableInteractableDictionary.Add(made.id, made);

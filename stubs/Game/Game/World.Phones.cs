@@ -15,7 +15,9 @@ public class Telephone : Il2CppSystem.Object
 
     /// <summary>
     /// Someone picks the phone up: a call ringing here is answered by them (or, going on already,
-    /// handed to them). With null the one on the line hangs up, which ends the call.
+    /// handed to them). With null the one on the line hangs up, which ends the call. When the
+    /// player is on the call, the talk with the one at the other end is over the phone
+    /// (InteractionController: talkingTo, isRemote, dialogMode) until the call ends.
     /// </summary>
     public void SetTelephoneAnswered(Human answering)
     {
@@ -34,6 +36,15 @@ public class Telephone : Il2CppSystem.Object
         call.state = TelephoneController.CallState.started;
         var player = answering.TryCast<Player>();
         if (player != null) player.activeCall = call;
+        // The player is on the line with whoever is at the other end: the talk is over the phone.
+        var other = call.callerNS != null && call.callerNS.isPlayer ? answering : player != null ? call.callerNS : null;
+        var ic = InteractionController.Instance;
+        if (other != null && !other.isPlayer && ic != null)
+        {
+            ic.talkingTo = other.interactable;
+            ic.isRemote = true;
+            ic.dialogMode = true;
+        }
     }
 }
 
@@ -99,6 +110,14 @@ public class TelephoneController : UnityEngine.MonoBehaviour
         {
             var player = who?.TryCast<Player>();
             if (player != null && player.activeCall != null && player.activeCall.Pointer == call.Pointer) player.activeCall = null;
+            // The player's talk over the phone ends with the call.
+            var ic = InteractionController.Instance;
+            if (player != null && ic != null && ic.isRemote)
+            {
+                ic.talkingTo = null;
+                ic.isRemote = false;
+                ic.dialogMode = false;
+            }
         }
     }
 }

@@ -98,6 +98,8 @@ public class NewFloor : UnityEngine.MonoBehaviour
 
     public int floor;
     public NewBuilding building;
+    /// <summary>A restricted floor (echelons): only for those with security clearance.</summary>
+    public bool isEchelons;
 }
 
 /// <summary>A room of a location: its nodes, entrances and furniture.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for SOD.Common's access to the game's strings table (dictionary name -> key -> text,
-// e.g. "dds.blocks" -> block id -> the block's text).
+// e.g. "dds.blocks" -> block id -> the block's text), the game's own table (Strings.textTable).
 using System.Collections.Generic;
 
 namespace SOD.Common.Lib
@@ -7,7 +7,7 @@ namespace SOD.Common.Lib
     public static class DdsStrings
     {
         /// <summary>The table: dictionary name, then key, to text.</summary>
-        public static readonly Dictionary<string, Dictionary<string, string>> Table = new();
+        public static Dictionary<string, Dictionary<string, string>> Table => global::Strings.textTable;
 
         public static void AddOrUpdate(string dictionary, string key, string value)
         {
