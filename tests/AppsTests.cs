@@ -10,16 +10,12 @@ using Example;
 using LoopsAndWhorls;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace DetectiveRoutine.Tests
 {
     public class AppsTests : HostTest
     {
-        private static NewAddress Office => City.Divisions[0].address;
-        private static Human Captain => City.Divisions[0].director;
-
         private readonly List<string> _got = new();
 
         // ---------------------------------------------------------------- job 39
@@ -45,7 +41,7 @@ namespace DetectiveRoutine.Tests
                                  ("Prints", "Print Search"), ("Roster", "Duty Roster") })
                     {
                         Open(pc, app);
-                        Assert.Contains(title, Screen(pc));
+                        Assert.Contains(title, ScreenTexts(pc));
                     }
                 }
                 finally { Plugin.Cfg.RetroLook.Value = true; }
@@ -54,7 +50,7 @@ namespace DetectiveRoutine.Tests
             // Keys typed into Forensics are kept from the game until the app is left.
             Open(pc, "Prints");
             Type("W3-");
-            Assert.Contains(Screen(pc), t => t.Contains("W3 -"));
+            Assert.Contains(ScreenTexts(pc), t => t.Contains("W3 -"));
             Assert.False(InputController.Instance.enableInput);
             Click(pc, "Exit");
             Frames.Run(2);
@@ -72,18 +68,18 @@ namespace DetectiveRoutine.Tests
             Open(pc, "Prints");
             Type("W3L1A0T2L4W0W1A2T3L5");
             Click(pc, "Submit");
-            Assert.Contains("<b>write it up</b>", Screen(pc));
+            Assert.Contains("<b>write it up</b>", ScreenTexts(pc));
 
             pc.SetLoggedIn(Captain);
             Open(pc, "Prints");
-            Assert.Contains($"Logged in as {Captain.GetInitialledName()}. No print searches on this account.", Screen(pc));
-            Assert.DoesNotContain("<b>write it up</b>", Screen(pc));
+            Assert.Contains($"Logged in as {Captain.GetInitialledName()}. No print searches on this account.", ScreenTexts(pc));
+            Assert.DoesNotContain("<b>write it up</b>", ScreenTexts(pc));
             Open(pc, "Roster");
-            Assert.DoesNotContain("Your shifts", Screen(pc));
+            Assert.DoesNotContain("Your shifts", ScreenTexts(pc));
 
             pc.SetLoggedIn(Player);
             Open(pc, "Roster");
-            Assert.Contains("Your shifts", Screen(pc));
+            Assert.Contains("Your shifts", ScreenTexts(pc));
             Assert.Empty(Host.Errors(true));
         }
 
@@ -111,7 +107,7 @@ namespace DetectiveRoutine.Tests
 
             var pc = SitAt(Player);
             Open(pc, "Roster");
-            var screen = Screen(pc);                             // your calendar leads
+            var screen = ScreenTexts(pc);                        // your calendar leads
             Assert.Contains("Your shifts", screen);
             Assert.Contains("Next: Today, 9:00 am", screen);
             Assert.Contains(screen, t => t.EndsWith(" of 3 on shift"));             // the officers on shift now
@@ -122,15 +118,15 @@ namespace DetectiveRoutine.Tests
             Assert.Contains("<color=#2343A8><b>Arrest team</b></color>", screen);
 
             Click(pc, officers[0].GetCitizenName());
-            Assert.Contains("Hurt: in a fall.", Screen(pc));
+            Assert.Contains("Hurt: in a fall.", ScreenTexts(pc));
             Click(pc, officers[1].GetCitizenName());
-            Assert.Contains(Screen(pc), t => t.StartsWith("On arrest team:"));
-            Assert.Contains($"<color=#2343A8><b>Arrest team</b>, {suspect.GetCitizenName()}, arrested</color>", Screen(pc));
+            Assert.Contains(ScreenTexts(pc), t => t.StartsWith("On arrest team:"));
+            Assert.Contains($"<color=#2343A8><b>Arrest team</b>, {suspect.GetCitizenName()}, arrested</color>", ScreenTexts(pc));
             Click(pc, Captain.GetCitizenName());
-            Assert.Contains(Screen(pc), t => t.StartsWith("Division cases · ") && !t.EndsWith(" 0 open"));
+            Assert.Contains(ScreenTexts(pc), t => t.StartsWith("Division cases · ") && !t.EndsWith(" 0 open"));
 
             Click(pc, "Standings");
-            screen = Screen(pc);
+            screen = ScreenTexts(pc);
             Assert.Contains("Division standings", screen);
             Assert.Contains(screen, t => t.EndsWith(" of 3 so far this week"));
             Assert.Contains(screen, t => t.EndsWith(". You"));
@@ -221,11 +217,11 @@ namespace DetectiveRoutine.Tests
             Assert.Null(Say("dr_phone_hurry_lab", (Citizen)Captain));         // nothing at the lab yet
             SendToLab(pc, "W3------------------");                            // nine fingers unread
             Open(pc, "Prints");
-            Assert.Contains("about 4h left", Screen(pc));
+            Assert.Contains("about 4h left", ScreenTexts(pc));
 
             Assert.Contains(Say("dr_phone_hurry_lab", (Citizen)Captain), s => s.Contains(": I'll ask them, but the lab has its own queue. Don't make a habit of it. Expect it around "));
             Open(pc, "Prints");
-            Assert.Contains("about 2h left", Screen(pc));
+            Assert.Contains("about 2h left", ScreenTexts(pc));
             Assert.Contains(Say("dr_phone_hurry_lab", (Citizen)Captain), s => s.EndsWith(": I already called them about it once. They're going as fast as they can."));
             Host.Run(1.9f, _got.Add);
             Assert.Single(Mails("PRINT SEARCH"));
@@ -244,13 +240,13 @@ namespace DetectiveRoutine.Tests
             Open(pc, "Prints");
             Type("W3L1");
             Click(pc, "Submit");
-            Assert.Contains("> A print is 10 fingers of two marks each (20); you have 4.", Screen(pc));
+            Assert.Contains("> A print is 10 fingers of two marks each (20); you have 4.", ScreenTexts(pc));
             Assert.Empty(Reports.Pending);
 
             Type("A0T2L4W0W1A2T3L5");
             Click(pc, "Submit");
             Click(pc, "Submit");
-            Assert.Contains("> You've already asked the lab about W3L1A0T2L4W0W1A2T3L5.", Screen(pc));
+            Assert.Contains("> You've already asked the lab about W3L1A0T2L4W0W1A2T3L5.", ScreenTexts(pc));
             Assert.Single(Reports.Pending);
             Assert.Empty(Host.Errors(true));
         }
@@ -267,28 +263,12 @@ namespace DetectiveRoutine.Tests
             return pc;
         }
 
-        /// <summary>Opens the app from the computer's list; its look is built in its first frames.</summary>
-        private static void Open(ComputerController pc, string app)
-        {
-            pc.OpenApp(pc.ic.interactable.preset.additionalApps.ToArray().First(a => a.name == app));
-            Frames.Run(2);
-        }
-
-        private static List<string> Screen(ComputerController pc)
+        /// <summary>Every text the app shows now, one an item.</summary>
+        private static List<string> ScreenTexts(ComputerController pc)
             => pc.currentAppContent.GetComponentsInChildren<TextMeshProUGUI>(false).Select(t => t.text).ToList();
 
         private static List<ComputerDesktopIcon> Icons(ComputerController pc)
             => pc.currentAppContent.GetComponent<DesktopApp>().spawnedIcons.ToArray().ToList();
-
-        /// <summary>Clicks the button on screen that reads the label (else one that starts with it), as the player does.</summary>
-        private static void Click(ComputerController pc, string label)
-        {
-            var buttons = pc.currentAppContent.GetComponentsInChildren<Button>(false);
-            bool Reads(Button b, Func<string, bool> fits) => b.GetComponentsInChildren<TextMeshProUGUI>(false).Any(t => fits(t.text));
-            (buttons.FirstOrDefault(b => Reads(b, t => t == label)) ?? buttons.First(b => Reads(b, t => t.StartsWith(label))))
-                .onClick.Invoke();
-            Frames.Run(1);
-        }
 
         /// <summary>Presses the keys one a frame: letters, digits and '-'.</summary>
         private static void Type(string keys)

@@ -6,7 +6,6 @@
 // and chooses lines (Say).
 using System.Collections.Generic;
 using System.Linq;
-using CitizenContact;
 using DetectiveRoutine.Model;
 using Example;
 using SOD.Common.Lib;
@@ -17,10 +16,6 @@ namespace DetectiveRoutine.Tests
 {
     public class CallOutsTests : HostTest
     {
-        private static Company Division => City.Divisions[0];
-        private static NewAddress Office => Division.address;
-        private static Human Captain => Division.director;
-        private static Telephone HomePhone => City.PlayerHome.telephones[0];
         /// <summary>The first officer of the division who isn't its captain.</summary>
         private static Human Officer(Company division) => division.companyRoster.ToArray()
             .Select(j => j.employee).First(h => h != null && h != division.director);
@@ -52,15 +47,6 @@ namespace DetectiveRoutine.Tests
             p.Teleport(p.FindSafeTeleport(at, false, true), null, true, true, true);
             p.OnGameLocationChange();
         }
-
-        private static List<string> Run(float hours)
-        {
-            var got = new List<string>();
-            Host.Run(hours, got.Add);
-            return got;
-        }
-
-        private static List<Vmail.Mail> Mail(string label) => Vmail.Inbox.Where(m => m.Label == label).ToList();
 
         /// <summary>What the one who picked up the player's call opens with.</summary>
         private static string Greeting(TelephoneController.PhoneCall call)

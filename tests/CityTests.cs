@@ -5,23 +5,16 @@
 // opened on a cruncher and worked by its buttons; a new city built (Host.NewGame); saves and loads.
 using System.Collections.Generic;
 using System.Linq;
-using CitizenContact;
 using DetectiveRoutine.Model;
 using Example;
 using SOD.Common.Lib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace DetectiveRoutine.Tests
 {
     public class CityTests : HostTest
     {
-        private static Company Division => City.Divisions[0];
-        private static NewAddress Office => Division.address;
-        private static Human Captain => Division.director;
-
         // ---------------------------------------------------------------- 53 doctor's orders
 
         // Knocked out on Monday morning, the player comes to in the hospital ward: the day's shift
@@ -404,16 +397,7 @@ namespace DetectiveRoutine.Tests
             kind.agreeableness = 0.8f;
             try
             {
-                CreatureDiscomforts.SleepHook.HoursAwake = 40f;
-                Player.energy = 0.1f;
-                var c = new Case("The Main Street murder", Case.CaseType.Murder, Case.CaseStatus.handInCollected);
-                CasePanelController.Instance.activeCases.Add(c);
-                CasePanelController.Instance.SetActiveCase(c);
-                c.Resolve();
-                var cruncher = SitAtCruncher();
-                Open(cruncher, "Reports");
-                Click(cruncher, "Case report: The Main Street murder");
-                Click(cruncher, "Write");
+                WriteTired();
                 var got = new List<string>();
                 while (!got.Any(m => m.EndsWith("You dozed off over the report."))) { Assert.True(got.Count < 1000); Host.Run(0.02f, got.Add); }
                 kind.Teleport(Player.currentRoom.nodes[1], null, true, true, true);
@@ -429,47 +413,10 @@ namespace DetectiveRoutine.Tests
                 Assert.Equal("- " + kind.GetFirstName(), words.Last());
                 Assert.Empty(Host.Errors(true));
             }
-            finally { CreatureDiscomforts.SleepHook.HoursAwake = 0f; }
+            finally { Rested(); }
         }
 
         // ---------------------------------------------------------------- helpers
-
-        /// <summary>The player walks to their desk in the office and sits at its cruncher.</summary>
-        private ComputerController SitAtCruncher()
-        {
-            var cruncher = UnityEngine.Object.FindObjectsOfType<ComputerController>().First(c => c.ic.interactable.furnitureParent?.id == Employment.DeskId);
-            Player.Teleport(cruncher.ic.interactable.node, null, true, true, true);
-            Player.transform.position = cruncher.ic.interactable.wPos;
-            Player.OnGameLocationChange();
-            cruncher.playerControlled = true;
-            Player.computerInteractable = cruncher.ic.interactable;
-            return cruncher;
-        }
-
-        /// <summary>Opens the app from the cruncher's desktop, as the game does, and lets it lay out.</summary>
-        private static void Open(ComputerController cruncher, string app)
-        {
-            cruncher.OpenApp(cruncher.ic.interactable.preset.additionalApps.ToArray().First(a => a.name == app));
-            Frame();
-            Frame();
-        }
-
-        /// <summary>Presses the button (or report sheet) on screen that shows the label.</summary>
-        private static void Click(ComputerController cruncher, string label)
-        {
-            var button = cruncher.currentAppContent.GetComponentsInChildren<Button>(true)
-                .Where(b => b.gameObject.activeInHierarchy)
-                .First(b => b.GetComponentsInChildren<TextMeshProUGUI>(true).Any(t => t.text == label));
-            button.onClick.Invoke();
-            Frame();
-        }
-
-        /// <summary>Every text the app shows now.</summary>
-        private static string Screen(ComputerController cruncher)
-            => string.Join("\n", cruncher.currentAppContent.GetComponentsInChildren<TextMeshProUGUI>(true)
-                .Where(t => t.gameObject.activeInHierarchy && t.gameObject.name != "Measure").Select(t => t.text));
-
-        private static void Frame() => Frames.Run(1, Host.FrameSeconds);
 
         /// <summary>The knocked-out player comes to in the hospital ward, as the game brings them there.</summary>
         private List<string> WakeInTheWard()
@@ -512,14 +459,5 @@ namespace DetectiveRoutine.Tests
             InteractionController.Instance.talkingTo = null;
             return shown.Skip(before).Select(m => m.message).ToList();
         }
-
-        private static List<string> Run(float hours)
-        {
-            var got = new List<string>();
-            Host.Run(hours, got.Add);
-            return got;
-        }
-
-        private static List<Vmail.Mail> Mail(string label) => Vmail.Inbox.Where(m => m.Label == label).ToList();
     }
 }

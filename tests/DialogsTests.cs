@@ -12,8 +12,6 @@ namespace DetectiveRoutine.Tests
 {
     public class DialogsTests : HostTest
     {
-        private static Company Division(int i) => City.Divisions[i];
-
         /// <summary>A division's rank and file (not its captain).</summary>
         private static List<Citizen> Officers(Company division)
             => division.companyRoster.ToArray().Where(j => !j.isOwner && j.employee != null)
@@ -69,14 +67,13 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void Job33_IntroducingYourselfTiesTheNameToTheFace()
         {
-            var office = Division(0).address;
-            Assert.True(Employment.Join(office));
-            var officer = Officers(Division(0))[0];
+            Assert.True(Employment.Join(Office));
+            var officer = Officers(Division)[0];
             Assert.Null(Say("dr_division", officer));   // the name comes first
 
             var answer = Answer(Say("dr_introduce", officer), officer);
 
-            Assert.Equal($"Detective {Player.GetSurName()}, {Division(0).name}. And you are?", MenuText("dr_introduce"));
+            Assert.Equal($"Detective {Player.GetSurName()}, {Division.name}. And you are?", MenuText("dr_introduce"));
             Assert.True(answer.Contains(officer.GetFirstName()) || answer.Contains(officer.GetSurName()), answer);
             Assert.Contains(Evidence.DataKey.name, officer.evidenceEntry.GetTiedKeys(Evidence.DataKey.photo).ToArray());
             Assert.Null(Say("dr_introduce", officer));
@@ -87,26 +84,26 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void Job34_WhichDivisionNamesTheDivisionAndItsFloor()
         {
-            var other = Officers(Division(1))[0];
+            var other = Officers(City.Divisions[1])[0];
 
             var answer = Answer(Say("dr_division", other), other);
 
-            Assert.Equal($"{Division(1).name}, 2nd floor at City Hall.", answer);
+            Assert.Equal($"{City.Divisions[1].name}, 2nd floor at City Hall.", answer);
             Assert.Empty(Host.Errors(true));
         }
 
         [Fact]
         public void Job35_HowsWorkAnswersFromTheDivisionsCases()
         {
-            Assert.True(Employment.Join(Division(0).address));
+            Assert.True(Employment.Join(Office));
             Host.Run(0.25f);   // the division's caseload is seeded
-            var officer = Officers(Division(0))[0];
+            var officer = Officers(Division)[0];
             var mine = DivisionCases.CurrentOf(officer.humanID);
             Assert.NotNull(mine);
-            int open = DivisionCases.Open(Division(0).companyID).Count();
+            int open = DivisionCases.Open(Division.companyID).Count();
 
             var said = Answer(Say("dr_hows_work", officer), officer);
-            var captain = Answer(Say("dr_hows_work", Division(0).director.TryCast<Citizen>()), Division(0).director);
+            var captain = Answer(Say("dr_hows_work", Captain.TryCast<Citizen>()), Captain);
 
             Assert.True(said.Contains(DivisionCases.RefOf(mine), StringComparison.OrdinalIgnoreCase)
                 || said.StartsWith(DivisionCases.KindName(mine.Kind) + " case"), said);
@@ -147,8 +144,8 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void Job38_AColleagueGreetsYouWithWhatYouDidForThem()
         {
-            Assert.True(Employment.Join(Division(0).address));
-            var officer = Officers(Division(0))[0];
+            Assert.True(Employment.Join(Office));
+            var officer = Officers(Division)[0];
             // You finished the case they shared with you (the assignment job): they're glad of it.
             Colleagues.Event(officer.humanID, Colleagues.Kind.TaskDone, 2f);
             Host.Run(0.3f);
@@ -174,7 +171,7 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void DialogUiRework_LinesSitUnderTheirTabsAndTheTabComesBackAfterTalking()
         {
-            Assert.True(Employment.Join(Division(0).address));
+            Assert.True(Employment.Join(Office));
             var waiter = AtWork(Diner)[0];
             // The game offers every line to whoever the player talks to; each line's logic decides
             // whether it shows.
@@ -210,15 +207,15 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void Introduce_OnlyOnTheForceAndToAnEnforcerYouCanTellApart()
         {
-            var officer = Officers(Division(0))[0];
+            var officer = Officers(Division)[0];
             Assert.Null(Say("dr_introduce", officer));   // not on the force yet
-            Assert.True(Employment.Join(Division(0).address));
+            Assert.True(Employment.Join(Office));
             // Off duty, in their own clothes, with nothing tied to the face: just a citizen.
             officer.isOnDuty = false;
             officer.outfitController.currentOutfit = ClothesPreset.OutfitCategory.casual;
             Assert.Null(Say("dr_introduce", officer));
 
-            var captain = Division(0).director.TryCast<Citizen>();
+            var captain = Captain.TryCast<Citizen>();
             var answer = Answer(Say("dr_introduce", captain), captain);
             Assert.Contains(answer, new[]
             {
@@ -232,8 +229,8 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void OwnDivisionTeasesAndOtherDivisionsKeepTheirCasesToThemselves()
         {
-            Assert.True(Employment.Join(Division(0).address));
-            var colleague = Officers(Division(0))[0];
+            Assert.True(Employment.Join(Office));
+            var colleague = Officers(Division)[0];
             Say("dr_introduce", colleague);
             Assert.Contains(Answer(Say("dr_division", colleague), colleague), new[]
             {
@@ -242,7 +239,7 @@ namespace DetectiveRoutine.Tests
                 "Ours, detective. Maybe look up from your case board once in a while.", "The one that signs your paycheck. Ring any bells?",
             });
 
-            var other = Officers(Division(1))[0];
+            var other = Officers(City.Divisions[1])[0];
             Assert.Contains(Answer(Say("dr_hows_work", other), other), new[]
             {
                 "Confidential. Mind your own division.", "None of your business, detective.", "Not your division, not your business.",
@@ -258,7 +255,7 @@ namespace DetectiveRoutine.Tests
             var staff = AtWork(Diner);
             var asked = staff[0];
             // A harmless mistake: asking for someone who works elsewhere.
-            var stranger = AtWork(Division(1))[0];
+            var stranger = AtWork(City.Divisions[1])[0];
             Pin(stranger);
             Assert.Contains(Answer(Say("dr_fetch", asked), asked), new[] { "Never heard of them. They don't work here.", "Sorry, nobody like that works here." });
 
@@ -300,8 +297,8 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void Colleagues_GreetOnlyThoseNearAndOnlyOnceInAWhile()
         {
-            Assert.True(Employment.Join(Division(0).address));
-            var officer = Officers(Division(0))[0];
+            Assert.True(Employment.Join(Office));
+            var officer = Officers(Division)[0];
             var heard = new List<string>();
             Host.Run(0.05f, heard.Add);   // at home: nobody near
             Assert.DoesNotContain(heard, h => h.Contains("DialogMessage"));
@@ -332,8 +329,8 @@ namespace DetectiveRoutine.Tests
 
             // A new game, earlier in the day than that greeting: nothing of it is held over.
             Host.NewGame();
-            Assert.True(Employment.Join(Division(0).address));
-            WalkUpTo(Officers(Division(0))[0]);
+            Assert.True(Employment.Join(Office));
+            WalkUpTo(Officers(Division)[0]);
             heard.Clear();
             Host.Run(0.1f, heard.Add);
             Assert.Single(heard, h => h.Contains("DialogMessage"));

@@ -5,7 +5,6 @@ using System.Linq;
 using DetectiveRoutine.Model;
 using Example;
 using SOD.Common.Lib;
-using UnityEngine;
 using Xunit;
 
 namespace DetectiveRoutine.Tests
@@ -17,15 +16,8 @@ namespace DetectiveRoutine.Tests
         private static Citizen Receptionist() => City.Lobby.company.companyRoster.ToArray()
             .Select(j => j.employee).OfType<Citizen>().First(c => c.job.preset.receptionist);
 
-        private static NewAddress Office(int i = 0) => City.Divisions[i].address;
-
-        private static ComputerController Cruncher(NewAddress office) => Object.FindObjectsOfType<ComputerController>()
-            .First(c => c.ic?.interactable?.node?.gameLocation == office);
-
         private static Citizen Diner(int i = 0) => City.Companies.First(c => c.address.addressPreset == City.Assets.Diner)
             .companyRoster.ToArray().Select(j => j.employee).OfType<Citizen>().ElementAt(i);
-
-        private static string[] Notes() => InterfaceController.Instance.notifications.Select(n => n.message).ToArray();
 
         private static bool Trespassing(NewRoom room) => Player.Instance.IsTrespassing(room, out _);
 
@@ -64,7 +56,7 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void JoinByLoggingInAtADivisionCruncher()
         {
-            var office = Office(1);
+            var office = City.Divisions[1].address;
             Assert.True(Trespassing(office.rooms[0]));
             Plugin.Cfg.HireInGame.Value = false;
             try
@@ -94,7 +86,7 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void ResignAtCityHall()
         {
-            var office = Office();
+            var office = Office;
             Employment.Join(office);
             Host.Run(0.1f);
 
@@ -117,7 +109,7 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void DeskPhotoRosterAndPlacard()
         {
-            var office = Office();
+            var office = Office;
             var owned = office.furnitureBelongsTo[FurnitureClass.OwnershipClass.IndividualDesk];
             var lowest = office.rooms[0].individualFurniture.ToArray()
                 .Where(f => f.furniture.isWorkPosition && !owned.ContainsKey(f)).OrderBy(f => f.id).First();
@@ -166,7 +158,7 @@ namespace DetectiveRoutine.Tests
             diner.floor.isEchelons = true;
             var room = diner.rooms[0];
             Host.Run(9.5f);
-            Employment.Join(Office());
+            Employment.Join(Office);
             Host.Run(0.1f);
             Assert.Null(Shifts.Current(SessionData.Instance.gameTime));
             Assert.True(Trespassing(room));
@@ -186,7 +178,7 @@ namespace DetectiveRoutine.Tests
             var cook = Diner(1);
             var question = new DialogPreset { name = "DoYouKnowThisPerson", presetName = "DoYouKnowThisPerson", cost = 50 };
             var lookAround = new DialogPreset { name = "TakeALookAround", presetName = "TakeALookAround" };
-            Employment.Join(Office());
+            Employment.Join(Office);
             Assert.Equal(50, question.GetCost(cook, cook.interactable));
 
             var said = Say("dr_badge", cook);
@@ -242,7 +234,7 @@ namespace DetectiveRoutine.Tests
         public void ServiceKeyOpensAStreetCctvPadlock()
         {
             var padlock = StreetCctvPadlock();
-            Employment.Join(Office());
+            Employment.Join(Office);
 
             var unlock = Offered(padlock);
             Assert.Equal("DRServiceUnlock", unlock.interactionName);
@@ -264,7 +256,7 @@ namespace DetectiveRoutine.Tests
         public void NoServiceKeyOnProbation()
         {
             var padlock = StreetCctvPadlock();
-            Employment.Join(Office());
+            Employment.Join(Office);
             for (int i = 0; i < 3; i++) Discipline.Strike("Test", "strike.");
             Assert.True(Discipline.OnProbation);
 
@@ -280,7 +272,7 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void PlayerListedInTheCitizenDatabase()
         {
-            var cruncher = Cruncher(Office());
+            var cruncher = Cruncher(Office);
             cruncher.OpenApp(City.Assets.GovDatabase);
             var app = cruncher.currentAppContent.GetComponentInChildren<DatabaseApp>();
             app.searchString = Player.surName;
@@ -294,8 +286,8 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void EmployeeDatabaseListsThePlayerOnlyAtTheirOwnDivision()
         {
-            Employment.Join(Office());
-            foreach (var (office, listed) in new[] { (Office(), true), (Office(1), false) })
+            Employment.Join(Office);
+            foreach (var (office, listed) in new[] { (Office, true), (City.Divisions[1].address, false) })
             {
                 var cruncher = Cruncher(office);
                 cruncher.OpenApp(City.Assets.EmployeeDatabase);
@@ -317,7 +309,7 @@ namespace DetectiveRoutine.Tests
             Assert.Null(Say("dr_desk_apply", desk));
             Assert.Null(Say("dr_desk_apply", Diner()));
 
-            Employment.Join(Office());
+            Employment.Join(Office);
             Plugin.Cfg.HireInGame.Value = false;
             try { Assert.Null(Say("dr_desk_resign", desk)); }
             finally { Plugin.Cfg.HireInGame.Value = true; }

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
-using CitizenContact;
 using DetectiveRoutine.Model;
 using Example;
 using SOD.Common.Lib;
@@ -17,26 +16,7 @@ namespace DetectiveRoutine.Tests
 {
     public class PlumbingTests : HostTest
     {
-        private static NewAddress Office => City.Divisions[0].address;
-        private static Human OwnCaptain => City.Divisions[0].director;
-        private static Telephone HomePhone => City.PlayerHome.telephones[0];
-
         private readonly int _logMark = Host.Log.Count;
-
-        /// <summary>Runs the test with settings changed, restoring them after.</summary>
-        private static void With(Action test, params (ConfigEntryBase Entry, object Value)[] settings)
-        {
-            var before = settings.Select(s => s.Entry.BoxedValue).ToArray();
-            try
-            {
-                foreach (var (entry, value) in settings) entry.BoxedValue = value;
-                test();
-            }
-            finally
-            {
-                for (int i = 0; i < settings.Length; i++) settings[i].Entry.BoxedValue = before[i];
-            }
-        }
 
         /// <summary>The key goes down for one frame of the heartbeat, Shift held with it if asked.</summary>
         private static void Press(KeyCode key, bool shift = false)
@@ -57,25 +37,6 @@ namespace DetectiveRoutine.Tests
         private static void Expected(string start) =>
             Host.Log.RemoveAll(e => e.Level == BepInEx.Logging.LogLevel.Error && (e.Data as string ?? "").StartsWith(start));
 
-        private static List<string> Notes() => InterfaceController.Instance.notifications.Select(n => n.message).ToList();
-
-        private static List<Vmail.Mail> Mails() => Vmail.Inbox.Where(m => m.ToId == Player.Instance.humanID).ToList();
-
-        /// <summary>The player on the force and a murder case on the board, active, with the things given pinned to it.</summary>
-        private static Case Board(params Evidence[] pinned)
-        {
-            Employment.Join(Office);
-            var c = new Case("The case", Case.CaseType.Murder, Case.CaseStatus.handInCollected);
-            c.resolveQuestions.Add(new Case.ResolveQuestion { name = "What is the full name of the killer?", inputType = Case.InputType.NPCName });
-            c.resolveQuestions.Add(new Case.ResolveQuestion { name = "Arrest the killer", inputType = Case.InputType.Arrest });
-            var panel = CasePanelController.Instance;
-            panel.activeCases.Add(c);
-            panel.SetActiveCase(c);
-            foreach (var e in pinned)
-                panel.PinToCasePanel(c, e, new Il2CppSystem.Collections.Generic.List<Evidence.DataKey>(), false, Vector2.zero, false);
-            return c;
-        }
-
         // ------------------------------------------------------------------ job 64
 
         [Fact]
@@ -92,7 +53,7 @@ namespace DetectiveRoutine.Tests
             Assert.Matches($"^Search warrant for {home.name} filed: about \\d+h of review.", Notes().Last());
 
             // With Shift the grant key decides the transfer request instead, and the warrant waits.
-            Assert.NotNull(Say("dr_phone_transfer", (Citizen)OwnCaptain));
+            Assert.NotNull(Say("dr_phone_transfer", (Citizen)Captain));
             Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Transfer), 10f);   // job 15
             var to = Transfer.Current.ToName;
             Press(KeyCode.G, shift: true);
@@ -147,7 +108,7 @@ namespace DetectiveRoutine.Tests
             Assert.Equal(TelephoneController.CallState.ringing, HomePhone.activeCall.state);
             HomePhone.SetTelephoneAnswered(Player.Instance);
             Host.Run(0.02f);
-            Assert.Contains($"{OwnCaptain.GetCitizenName()}: Just checking this line works, detective. Carry on.", Notes());
+            Assert.Contains($"{Captain.GetCitizenName()}: Just checking this line works, detective. Carry on.", Notes());
             TelephoneController.Instance.EndCall(Player.Instance.activeCall);
 
             var victim = CityData.Instance.citizenDirectory.ToArray().First(c => !c.isEnforcer && c.home != null && c.home != City.PlayerHome);
@@ -242,7 +203,7 @@ namespace DetectiveRoutine.Tests
         public void Job68_ASaveKeepsTheCareerInItsOwnFileAndALoadBringsItBack()
         {
             Employment.Join(Office);
-            Assert.Contains(Say("dr_phone_extra_shift", (Citizen)OwnCaptain), s => s.Contains("I can use you on"));
+            Assert.Contains(Say("dr_phone_extra_shift", (Citizen)Captain), s => s.Contains("I can use you on"));
             Host.Run(0.5f);
             var division = Employment.Division.name;
             var shifts = Shifts.All.Select(s => (s.Start, s.End, s.Extra)).ToList();
@@ -323,7 +284,7 @@ namespace DetectiveRoutine.Tests
 
             HomePhone.SetTelephoneAnswered(Player.Instance);
             Host.Run(0.02f);
-            Assert.Contains(Notes(), n => n.StartsWith($"{OwnCaptain.GetCitizenName()}: ") && n.Contains($"We have a body at {victim.home.name}"));
+            Assert.Contains(Notes(), n => n.StartsWith($"{Captain.GetCitizenName()}: ") && n.Contains($"We have a body at {victim.home.name}"));
             Assert.Contains($"[phone] you picked up a call the mod had lost track of: told you about {victim.home.name}", Logged());
             SaveGame.Delete("ringing");
             Assert.Empty(Host.Errors(true));
@@ -440,7 +401,7 @@ namespace DetectiveRoutine.Tests
         public void Job73_GoodbyeComesLastTheLinesAreKeptAndADestroyedLineIsDroppedAndReportedOnce()
         {
             Employment.Join(Office);
-            var captain = (Citizen)OwnCaptain;
+            var captain = (Citizen)Captain;
             var lines = Dialogs.KnownModDialogs.Where(d => d.Name.StartsWith("dr_")).ToList();
             captain.interactable.AddDialogOption(Evidence.DataKey.name, City.Assets.Goodbye);
             foreach (var line in lines) captain.interactable.AddDialogOption(line.Preset.tiedToKey, line.Preset);

@@ -6,17 +6,13 @@ using System.Linq;
 using DetectiveRoutine.Model;
 using Example;
 using SOD.Common.Lib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace DetectiveRoutine.Tests
 {
     public class ReportsTests : HostTest
     {
-        private static NewAddress Office => City.Divisions[0].address;
-
         // ---- job 15 -------------------------------------------------------------------------
 
         [Fact]
@@ -317,14 +313,6 @@ namespace DetectiveRoutine.Tests
             => CityData.Instance.citizenDirectory.ToArray().Select(c => c.home)
                 .Where(h => h != null && h != City.PlayerHome).Distinct().ElementAt(i);
 
-        private static Case OpenCase(string name)
-        {
-            var c = new Case(name, Case.CaseType.Murder, Case.CaseStatus.handInCollected);
-            CasePanelController.Instance.activeCases.Add(c);
-            CasePanelController.Instance.SetActiveCase(c);
-            return c;
-        }
-
         /// <summary>
         /// The address pinned on the active case, and the search warrant application for it
         /// started as Warrant Requests starts it (job 20).
@@ -361,62 +349,11 @@ namespace DetectiveRoutine.Tests
             who.transform.position = node.position;
         }
 
-        /// <summary>The player walks to their desk in the office and sits at its cruncher.</summary>
-        private ComputerController SitAtCruncher()
-        {
-            var cruncher = UnityEngine.Object.FindObjectsOfType<ComputerController>().First(c => c.ic.interactable.furnitureParent?.id == Employment.DeskId);
-            Player.Teleport(cruncher.ic.interactable.node, null, true, true, true);
-            Player.transform.position = cruncher.ic.interactable.wPos;
-            Player.OnGameLocationChange();
-            cruncher.playerControlled = true;
-            Player.computerInteractable = cruncher.ic.interactable;
-            return cruncher;
-        }
-
-        /// <summary>Opens the app from the cruncher's desktop, as the game does, and lets it lay out.</summary>
-        private static void Open(ComputerController cruncher, string app)
-        {
-            cruncher.OpenApp(cruncher.ic.interactable.preset.additionalApps.ToArray().First(a => a.name == app));
-            Frame();
-            Frame();
-        }
-
-        /// <summary>Presses the button (or report sheet) on screen that shows the label.</summary>
-        private static void Click(ComputerController cruncher, string label)
-        {
-            var button = cruncher.currentAppContent.GetComponentsInChildren<Button>(true)
-                .Where(b => b.gameObject.activeInHierarchy)
-                .First(b => b.GetComponentsInChildren<TextMeshProUGUI>(true).Any(t => t.text == label));
-            button.onClick.Invoke();
-            Frame();
-        }
-
-        /// <summary>Every text the app shows now.</summary>
-        private static string Screen(ComputerController cruncher)
-            => string.Join("\n", cruncher.currentAppContent.GetComponentsInChildren<TextMeshProUGUI>(true)
-                .Where(t => t.gameObject.activeInHierarchy && t.gameObject.name != "Measure").Select(t => t.text));
-
         /// <summary>The "Written: N%" the open report shows.</summary>
         private static int Written(ComputerController cruncher)
         {
             var line = Screen(cruncher).Split('\n').First(l => l.Contains("Written: "));
             return int.Parse(new string(line.Substring(line.IndexOf("Written: ") + 9).TakeWhile(char.IsDigit).ToArray()));
-        }
-
-        /// <summary>
-        /// Up for two days and worn out (Creature Discomforts has them falling asleep within
-        /// minutes), the player sits down to write a case report.
-        /// </summary>
-        private ComputerController WriteTired()
-        {
-            CreatureDiscomforts.SleepHook.HoursAwake = 40f;
-            Player.energy = 0.1f;
-            OpenCase("The Main Street murder").Resolve();
-            var cruncher = SitAtCruncher();
-            Open(cruncher, "Reports");
-            Click(cruncher, "Case report: The Main Street murder");
-            Click(cruncher, "Write");
-            return cruncher;
         }
 
         /// <summary>The colleague who woke the player, and what they said as the player came to.</summary>
@@ -432,8 +369,6 @@ namespace DetectiveRoutine.Tests
                 }
             throw new Xunit.Sdk.XunitException("nobody woke you; got:\n" + string.Join("\n", got));
         }
-
-        private static void Rested() => CreatureDiscomforts.SleepHook.HoursAwake = 0f;
 
         private static void RunUntil(Func<bool> done, float hours, List<string> got)
         {
@@ -451,7 +386,5 @@ namespace DetectiveRoutine.Tests
             var args = SaveGame.Save("reports");
             return System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(SaveGame.GetSaveGameDataPath(args, "detectiveroutine.json"))).RootElement;
         }
-
-        private static void Frame() => Frames.Run(1, Host.FrameSeconds);
     }
 }

@@ -15,16 +15,10 @@ namespace DetectiveRoutine.Tests
         /// <summary>Everything that reached the player while the host ran: notifications, vmails, money.</summary>
         private readonly List<string> _got = new();
 
-        private static NewAddress Office => City.Divisions[0].address;
-
-        /// <summary>Runs the game until the clock reads the game time given.</summary>
-        private void RunTo(float time) => Host.Run(time - SessionData.Instance.gameTime, _got.Add);
-
         /// <summary>The player picks their own account on the login screen of a cruncher in the office.</summary>
         private static void SignIn()
         {
-            var computer = UnityEngine.Object.FindObjectsOfType<ComputerController>()
-                .First(c => c.ic?.interactable?.node?.gameLocation == Office);
+            var computer = Cruncher(Office);
             computer.OpenApp(City.Assets.Login);
             computer.currentAppContent.GetComponentInChildren<ComputerLogin>().OnNewUserSelected();
         }
@@ -32,27 +26,18 @@ namespace DetectiveRoutine.Tests
         /// <summary>What reached the player with this text in it.</summary>
         private List<string> Got(string text) => _got.Where(g => g.Contains(text)).ToList();
 
-        /// <summary>Sets a setting for the length of a test.</summary>
-        private static void With<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, Action test)
-        {
-            var was = entry.Value;
-            entry.Value = value;
-            try { test(); }
-            finally { entry.Value = was; }
-        }
-
         // Job 9: the reminder before the shift, signing in at a division cruncher, and an arrival
         // more than an hour late: a strike (the captain's warning) and an explanation report.
         [Fact]
         public void ShiftReminderSignInAndLateArrival()
         {
             Employment.Join(Office);
-            RunTo(8.5f);
+            RunTo(8.5f, _got.Add);
             Assert.Single(Got("notification: Your shift starts at 9:00 am. Sign in at a division cruncher."));
 
-            RunTo(10.5f);
+            RunTo(10.5f, _got.Add);
             SignIn();
-            RunTo(10.6f);
+            RunTo(10.6f, _got.Add);
             Assert.Single(Got("notification: Report due: Late arrival: Monday."));
             var memo = Assert.Single(Got("LATE FOR YOUR SHIFT"));
             Assert.Contains("you signed in at 10:30 am for the shift that started at 9:00 am", memo);
@@ -66,7 +51,7 @@ namespace DetectiveRoutine.Tests
         public void MissedShiftBringsStrikeAndExplanation()
         {
             Employment.Join(Office);
-            RunTo(17.2f);
+            RunTo(17.2f, _got.Add);
             Assert.Single(Got("notification: Report due: Missed shift: Monday."));
             var memo = Assert.Single(Got("MISSED SHIFT"));
             Assert.Contains("you never signed in for your shift on Monday (9:00 am to 5:00 pm)", memo);
@@ -82,7 +67,7 @@ namespace DetectiveRoutine.Tests
             var said = Say("dr_phone_extra_shift", (Citizen)Office.company.director);
             Assert.NotNull(said);
             Assert.Contains(said, s => s.EndsWith(": I can use you on Tuesday, 5:00 pm to 1:00 am. I'll vmail you the details."));
-            RunTo(8.1f);
+            RunTo(8.1f, _got.Add);
             var memo = Assert.Single(Got("EXTRA SHIFT"));
             Assert.Contains("Tuesday, 5:00 pm to 1:00 am", memo);
             var extra = Assert.Single(Shifts.Save(), s => s.Extra);
@@ -109,122 +94,119 @@ namespace DetectiveRoutine.Tests
         // the money and the captain's approval. (With assignments off, the shift asks for its own
         // report.)
         [Fact]
-        public void PaydayWhenTheCaptainGoesOffDuty() => With(Plugin.Cfg.TasksEnabled, false, () =>
+        public void PaydayWhenTheCaptainGoesOffDuty() => With(() =>
         {
             Employment.Join(Office);
             int money = GameplayController.Instance.money;
-            RunTo(8.5f);
+            RunTo(8.5f, _got.Add);
             SignIn();
-            RunTo(16.2f);
+            RunTo(16.2f, _got.Add);
             Assert.Single(Got("notification: Report due: Shift report: Monday."));
             // Writing it is job 15 (Reports Due); here it is simply written.
             Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Shift), 1f);
-            RunTo(16f + 24f);
+            RunTo(16f + 24f, _got.Add);
             var paid = Assert.Single(Got("approved 1 shift report: Cr "));
             int pay = (int)Payroll.PerShift();
             Assert.EndsWith($"{Office.company.director.GetCitizenName()} approved 1 shift report: Cr {pay}.", paid);
             Assert.Equal(money + pay, GameplayController.Instance.money);
             Assert.Empty(Host.Errors(true));
-        });
+        }, (Plugin.Cfg.TasksEnabled, false));
 
         // Job 11: a clean week (every shift on time and reported) earns the weekly bonus at the
         // first payday a week after the pay week began.
         [Fact]
-        public void CleanWeekEarnsTheBonus() => With(Plugin.Cfg.TasksEnabled, false, () =>
+        public void CleanWeekEarnsTheBonus() => With(() =>
         {
             Employment.Join(Office);
             foreach (int day in new[] { 0, 1, 2, 3, 4, 7 })
             {
-                RunTo(24f * day + 8.5f);
+                RunTo(24f * day + 8.5f, _got.Add);
                 SignIn();
-                RunTo(24f * day + 16.2f);
+                RunTo(24f * day + 16.2f, _got.Add);
                 Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Shift), 1f);
             }
             Assert.Empty(Got("Clean week"));
-            RunTo(24f * 7 + 22f);
+            RunTo(24f * 7 + 22f, _got.Add);
             int pay = (int)Payroll.PerShift(), bonus = (int)(Payroll.PerShift() * Plugin.Cfg.BonusShifts.Value);
             Assert.Equal(6, Got("approved 1 shift report").Count);
             Assert.EndsWith($"approved 1 shift report: Cr {pay}. Clean week: a bonus of Cr {bonus}.", Assert.Single(Got("Clean week")));
             Assert.Empty(Host.Errors(true));
-        });
+        }, (Plugin.Cfg.TasksEnabled, false));
 
         // Job 11 and strike 2: the docked pay comes off the next payday; here it takes it all.
         [Fact]
-        public void DockedPayComesOffPayday() => With(Plugin.Cfg.TasksEnabled, false, () =>
-            With(Plugin.Cfg.UrgentReportDays, 0.1f, () => With(Plugin.Cfg.ReportDays, 0.1f, () =>
-            {
-                Employment.Join(Office);
-                int money = GameplayController.Instance.money;
-                RunTo(10.5f);
-                SignIn();
-                RunTo(16.2f);
-                Assert.Single(Got("OVERDUE REPORT"));
-                Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Shift), 1f);
-                RunTo(16f + 24f);
-                Assert.Single(Got($"notification: Your pay went to the deduction (Cr {(int)Payroll.PerShift()})."));
-                Assert.Empty(Got("shift report: Cr"));
-                Assert.Equal(money, GameplayController.Instance.money);
-                Assert.Empty(Host.Errors(true));
-            })));
+        public void DockedPayComesOffPayday() => With(() =>
+        {
+            Employment.Join(Office);
+            int money = GameplayController.Instance.money;
+            RunTo(10.5f, _got.Add);
+            SignIn();
+            RunTo(16.2f, _got.Add);
+            Assert.Single(Got("OVERDUE REPORT"));
+            Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Shift), 1f);
+            RunTo(16f + 24f, _got.Add);
+            Assert.Single(Got($"notification: Your pay went to the deduction (Cr {(int)Payroll.PerShift()})."));
+            Assert.Empty(Got("shift report: Cr"));
+            Assert.Equal(money, GameplayController.Instance.money);
+            Assert.Empty(Host.Errors(true));
+        }, (Plugin.Cfg.TasksEnabled, false), (Plugin.Cfg.UrgentReportDays, 0.1f), (Plugin.Cfg.ReportDays, 0.1f));
 
         // Job 12: after RestAfterHours straight on duty the captain sends the player home: said
         // to the player's face when she is near (she lives close by in this city), else by memo.
         [Fact]
-        public void SentHomeAfterALongStretch() => With(Plugin.Cfg.RestAfterHours, 6f, () =>
+        public void SentHomeAfterALongStretch() => With(() =>
         {
             Employment.Join(Office);
             var captain = Office.company.director.GetCitizenName();
             bool Order(string g) => g.Contains($"DialogMessage: {captain}: ") || g.Contains("\n    REST\n");
-            RunTo(8.5f);
+            RunTo(8.5f, _got.Add);
             SignIn();
-            RunTo(14.3f);
+            RunTo(14.3f, _got.Add);
             Assert.DoesNotContain(_got, Order);
-            RunTo(16f);
+            RunTo(16f, _got.Add);
             Assert.Contains("6 hours", Assert.Single(_got, Order));
             Assert.Empty(Host.Errors(true));
-        });
+        }, (Plugin.Cfg.RestAfterHours, 6f));
 
         // Job 13: strikes one to four in a day: late (a warning), the late report overdue (docked
         // pay), the shift report overdue (probation and a paperwork report), the paperwork overdue
         // (dismissal). Reports are due in 2.4 hours and the shift has no assignment.
         [Fact]
-        public void StrikesEscalateToDismissal() => With(Plugin.Cfg.TasksEnabled, false, () =>
-            With(Plugin.Cfg.UrgentReportDays, 0.1f, () => With(Plugin.Cfg.ReportDays, 0.1f, () =>
-            {
-                Employment.Join(Office);
-                RunTo(10.5f);
-                SignIn();
-                RunTo(13.1f);
-                Assert.Contains("warning", Assert.Single(Got("LATE FOR YOUR SHIFT")));
-                int docked = (int)(Payroll.PerShift() * Plugin.Cfg.DockShifts.Value);
-                Assert.Contains($"Cr {docked}", Assert.Single(Got("OVERDUE REPORT")));
-                RunTo(18.6f);
-                Assert.Contains("probation", Got("OVERDUE REPORT").Last(), StringComparison.OrdinalIgnoreCase);
-                Assert.Single(Got("notification: Report due: Disciplinary paperwork."));
-                Assert.True(Employment.Employed);
-                RunTo(21.1f);
-                Assert.Contains("dismissed", Got("OVERDUE REPORT").Last());
-                Assert.Single(Got("notification: You have been dismissed from " + Office.company.name + "."));
-                Assert.False(Employment.Employed);
-                Assert.Empty(Host.Errors(true));
-            })));
+        public void StrikesEscalateToDismissal() => With(() =>
+        {
+            Employment.Join(Office);
+            RunTo(10.5f, _got.Add);
+            SignIn();
+            RunTo(13.1f, _got.Add);
+            Assert.Contains("warning", Assert.Single(Got("LATE FOR YOUR SHIFT")));
+            int docked = (int)(Payroll.PerShift() * Plugin.Cfg.DockShifts.Value);
+            Assert.Contains($"Cr {docked}", Assert.Single(Got("OVERDUE REPORT")));
+            RunTo(18.6f, _got.Add);
+            Assert.Contains("probation", Got("OVERDUE REPORT").Last(), StringComparison.OrdinalIgnoreCase);
+            Assert.Single(Got("notification: Report due: Disciplinary paperwork."));
+            Assert.True(Employment.Employed);
+            RunTo(21.1f, _got.Add);
+            Assert.Contains("dismissed", Got("OVERDUE REPORT").Last());
+            Assert.Single(Got("notification: You have been dismissed from " + Office.company.name + "."));
+            Assert.False(Employment.Employed);
+            Assert.Empty(Host.Errors(true));
+        }, (Plugin.Cfg.TasksEnabled, false), (Plugin.Cfg.UrgentReportDays, 0.1f), (Plugin.Cfg.ReportDays, 0.1f));
 
         // Job 13: a clean stretch of CoolDays takes a strike back, so the next one is a warning
         // again instead of docked pay.
         [Fact]
-        public void StrikeForgivenAfterCoolDays() => With(Plugin.Cfg.CoolDays, 0.05f, () =>
-            With(Plugin.Cfg.UrgentReportDays, 0.1f, () => With(Plugin.Cfg.ReportDays, 0.1f, () =>
-            {
-                Employment.Join(Office);
-                RunTo(10.5f);
-                SignIn();
-                RunTo(13.1f);
-                Assert.Contains("warning", Assert.Single(Got("LATE FOR YOUR SHIFT")));
-                var overdue = Assert.Single(Got("OVERDUE REPORT"));
-                Assert.Contains("warning", overdue);
-                Assert.DoesNotContain("Cr ", overdue);
-                Assert.Empty(Host.Errors(true));
-            })));
+        public void StrikeForgivenAfterCoolDays() => With(() =>
+        {
+            Employment.Join(Office);
+            RunTo(10.5f, _got.Add);
+            SignIn();
+            RunTo(13.1f, _got.Add);
+            Assert.Contains("warning", Assert.Single(Got("LATE FOR YOUR SHIFT")));
+            var overdue = Assert.Single(Got("OVERDUE REPORT"));
+            Assert.Contains("warning", overdue);
+            Assert.DoesNotContain("Cr ", overdue);
+            Assert.Empty(Host.Errors(true));
+        }, (Plugin.Cfg.CoolDays, 0.05f), (Plugin.Cfg.UrgentReportDays, 0.1f), (Plugin.Cfg.ReportDays, 0.1f));
 
         // Job 14: a killer's second victim found: the captain's "This killer" memo and shorter
         // report deadlines; handing in the murder case resets it.
@@ -242,7 +224,7 @@ namespace DetectiveRoutine.Tests
                 victim.death = new Human.Death { reported = true, discoveredAt = 8f };
                 murders.activeMurders.Add(new MurderController.Murder { victim = victim, murderer = people[0] });
             }
-            RunTo(10.5f);
+            RunTo(10.5f, _got.Add);
             Assert.Matches(@"\b2\b", Assert.Single(Got("THIS KILLER")).Split("\n")[2]);
             SignIn();
             var late = Reports.Pending.Single(r => r.Kind == Reports.Kind.Late);
@@ -252,7 +234,7 @@ namespace DetectiveRoutine.Tests
             handedIn.Resolve();
             var report = Reports.Pending.Single(r => r.Kind == Reports.Kind.Case);
             Assert.Equal(24f * Plugin.Cfg.ReportDays.Value, report.Due - report.Created, 2);
-            RunTo(11f);
+            RunTo(11f, _got.Add);
             Assert.Single(Got("THIS KILLER"));
             Assert.Empty(Host.Errors(true));
         }
@@ -263,11 +245,11 @@ namespace DetectiveRoutine.Tests
         public void AssignmentShiftNeedsNoShiftReport()
         {
             Employment.Join(Office);
-            RunTo(8.5f);
+            RunTo(8.5f, _got.Add);
             SignIn();
-            RunTo(9.5f);
+            RunTo(9.5f, _got.Add);
             Assert.Single(Got("the assignment report stands in for your shift report"));
-            RunTo(17.2f);
+            RunTo(17.2f, _got.Add);
             Assert.Empty(Got("Report due: Shift report"));
             Assert.Empty(Host.Errors(true));
         }
@@ -279,13 +261,13 @@ namespace DetectiveRoutine.Tests
         {
             Employment.Join(Office);
             int money = GameplayController.Instance.money;
-            RunTo(8.5f);
+            RunTo(8.5f, _got.Add);
             SignIn();
-            RunTo(12f);
+            RunTo(12f, _got.Add);
             // The legwork, the report and the captain's reading of it are the assignment's own
             // jobs; here the captain has simply accepted it.
             Tasks.Active.Single().DoneAt = SessionData.Instance.gameTime;
-            RunTo(16f + 24f);
+            RunTo(16f + 24f, _got.Add);
             int pay = (int)Payroll.PerShift();
             Assert.Single(Got($"approved 1 shift report: Cr {pay}."));
             Assert.Equal(money + pay, GameplayController.Instance.money);

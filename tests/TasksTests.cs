@@ -48,15 +48,11 @@ namespace DetectiveRoutine.Tests
         private static Citizen Target(DivisionCases.Case c) => (c.Kind == Kind.Fraud
             ? City.Companies.First(x => x.companyID == c.CompanyId).director : Arrests.HumanById(c.HumanId)).TryCast<Citizen>();
 
-        private static Citizen Captain => Employment.Division.director.TryCast<Citizen>();
-
-        private static void RunTo(float hour) => Host.Run(hour - SessionData.Instance.gameTime);
+        private static Citizen OwnCaptain => Employment.Division.director.TryCast<Citizen>();
 
         /// <summary>The player's vmails with this label, each as its sections joined.</summary>
-        private static List<string> Mail(string label) => Vmail.Inbox.Where(m => m.Label.StartsWith(label))
+        private static List<string> MailTexts(string label) => Vmail.Inbox.Where(m => m.Label.StartsWith(label))
             .Select(m => string.Join("\n", m.Sections)).ToList();
-
-        private static List<string> Shown() => InterfaceController.Instance.notifications.Select(n => n.message).ToList();
 
         /// <summary>Nobody else stands where they stand, so a camera frame shows them alone.</summary>
         private static bool Alone(Human who) => CityData.Instance.citizenDirectory.ToArray().Select(h => (Human)h).Concat(new Human[] { Player.Instance })
@@ -87,7 +83,7 @@ namespace DetectiveRoutine.Tests
                 Host.Run(0.1f);
                 Assert.Equal(DivisionCases.Target(DivisionCases.Officers(division).Count), DivisionCases.Open(division.companyID).Count());
 
-                for (int hour = 0; hour < 40 && Mail("caseload digest").Count == 0; hour++) Host.Run(1f);
+                for (int hour = 0; hour < 40 && MailTexts("caseload digest").Count == 0; hour++) Host.Run(1f);
                 var mail = Vmail.Inbox.Single(m => m.Label == "caseload digest");
                 var memo = string.Join("\n", mail.Sections);
                 var ours = DivisionCases.All.Where(c => c.DivisionId == division.companyID && c.OpenedAt <= mail.Time).ToList();
@@ -111,12 +107,12 @@ namespace DetectiveRoutine.Tests
             Film(Target(c));
             RunTo(9.1f);
 
-            var letter = Mail("assignment letter").Single();
+            var letter = MailTexts("assignment letter").Single();
             Assert.StartsWith("ASSIGNMENT", letter);
             Assert.Contains("The printout is on your desk.", letter);
             Assert.Contains("This is your work for the shift", letter);
             var report = Reports.Pending.Single(r => r.Kind == Reports.Kind.Assignment);
-            Assert.Contains("Report due: " + report.Title + ".", Shown());
+            Assert.Contains("Report due: " + report.Title + ".", Notes());
 
             // The board case waits for the player to pick the printout up from the desk.
             var printouts = new List<Interactable>();
@@ -186,15 +182,15 @@ namespace DetectiveRoutine.Tests
         public void AnythingForMeGivesOneExtraAssignment()
         {
             JoinWith(Summonses.Concat(Canvasses).ToArray());
-            var said = Say("dr_task_ask", Captain);
-            Assert.Contains(said, m => m.StartsWith(Captain.GetCitizenName() + ": ") && m.EndsWith("Details are on your cruncher, and the case is on your board."));
+            var said = Say("dr_task_ask", OwnCaptain);
+            Assert.Contains(said, m => m.StartsWith(OwnCaptain.GetCitizenName() + ": ") && m.EndsWith("Details are on your cruncher, and the case is on your board."));
             Host.Run(0.1f);
-            var letter = Mail("assignment letter").Single();
+            var letter = MailTexts("assignment letter").Single();
             Assert.Contains("Due by ", letter);
             Assert.DoesNotContain("This is your work for the shift", letter);
 
             var extra = Tasks.Extras.Single();
-            var again = Say("dr_task_ask", Captain);
+            var again = Say("dr_task_ask", OwnCaptain);
             Assert.Contains(again, m => m.Contains(Tasks.Spoken(extra), System.StringComparison.OrdinalIgnoreCase));
             Assert.Single(Tasks.Extras);
         }
@@ -210,19 +206,19 @@ namespace DetectiveRoutine.Tests
             var report = Reports.Pending.Single(r => r.Kind == Reports.Kind.Assignment);
             float due = a.DueAt;
 
-            var said = Say("dr_task_more_time", Captain);
+            var said = Say("dr_task_more_time", OwnCaptain);
             Assert.True(a.DueAt > due + 8f);
             Assert.Equal(a.DueAt, report.Due);
             Assert.Contains(said, m => m.Contains(Shifts.Day(a.DueAt) + ", " + Shifts.Clock(a.DueAt)));
-            Assert.Null(Say("dr_task_more_time", Captain));
+            Assert.Null(Say("dr_task_more_time", OwnCaptain));
 
             var colleague = Arrests.HumanById(a.ColleagueId);
-            var back = Say("dr_task_give_up", Captain);
+            var back = Say("dr_task_give_up", OwnCaptain);
             Assert.Contains(back, m => m.Contains(colleague.GetSurName()) && m.EndsWith("You still owe me a shift report."));
             Assert.Empty(Tasks.Active);
             Assert.DoesNotContain(report, Reports.Pending);
             Assert.DoesNotContain(CasePanelController.Instance.activeCases.ToArray(), b => report.Title.EndsWith(b.name));
-            Assert.Null(Say("dr_task_give_up", Captain));
+            Assert.Null(Say("dr_task_give_up", OwnCaptain));
         }
 
         // ---------------------------------------------------------------- 50 the colleague's nudge
@@ -238,7 +234,7 @@ namespace DetectiveRoutine.Tests
             // Two shifts later it is overdue; an hour on, the colleague walks over when the player
             // is in the same building.
             RunTo(24f + 17.1f);
-            Assert.Contains("Overdue: ", Mail("assignment overdue letter").Single());
+            Assert.Contains("Overdue: ", MailTexts("assignment overdue letter").Single());
             Player.Instance.Teleport(colleague.currentGameLocation.thisAsAddress.rooms[0].nodes[0], null, true, false, true);
             Host.Run(1.5f);
             Assert.True(Approach.CameToTalk(colleague));
@@ -249,8 +245,8 @@ namespace DetectiveRoutine.Tests
             Assert.Contains(sorry, m => m.StartsWith(colleague.GetCitizenName() + ": "));
             // Having come, they write no letter; a shift later the assignment is taken away.
             RunTo(48f + 17.1f);
-            Assert.Empty(Mail("colleague nudge"));
-            Assert.Contains("ASSIGNMENT TAKEN AWAY", Mail("memo 'Assignment taken away'").Single());
+            Assert.Empty(MailTexts("colleague nudge"));
+            Assert.Contains("ASSIGNMENT TAKEN AWAY", MailTexts("memo 'Assignment taken away'").Single());
             Assert.DoesNotContain(a, Tasks.Active);
             Assert.Empty(Host.Errors(thisGame: true));
         }
@@ -262,7 +258,7 @@ namespace DetectiveRoutine.Tests
         {
             var c = JoinWith(Summonses);
             var target = Target(c);
-            Say("dr_task_ask", Captain);
+            Say("dr_task_ask", OwnCaptain);
             Host.Run(0.1f);
             Say("dr_task_summons", target);
 
@@ -283,17 +279,17 @@ namespace DetectiveRoutine.Tests
                 var report = Reports.Pending.Single(r => r.Title == "Assignment report: " + board.name);
                 int money = GameplayController.Instance.money;
                 Assert.True(Reports.Write(report, report.Hours));
-                Assert.Contains("Report filed: " + report.Title + ".", Shown());
+                Assert.Contains("Report filed: " + report.Title + ".", Notes());
                 for (int hour = 0; hour < 30 && report.ReadAt < 0; hour++) Host.Run(1f);
                 if (!accepted)
                 {
-                    Assert.Contains("that's not the right person.", Mail("assignment returned letter").Single(), System.StringComparison.OrdinalIgnoreCase);
+                    Assert.Contains("that's not the right person.", MailTexts("assignment returned letter").Single(), System.StringComparison.OrdinalIgnoreCase);
                     continue;
                 }
                 int bonus = Mathf.RoundToInt(Plugin.Cfg.TasksReward.Value * Payroll.PerShift());
                 Assert.True(bonus > 0);
                 Assert.Equal(money + bonus, GameplayController.Instance.money);
-                Assert.Contains($"A bonus of Cr {bonus} has been paid to you for it.", Mail("assignment done letter").Single());
+                Assert.Contains($"A bonus of Cr {bonus} has been paid to you for it.", MailTexts("assignment done letter").Single());
                 Assert.Empty(Tasks.Extras);
             }
             Assert.Empty(Host.Errors(thisGame: true));
@@ -307,7 +303,7 @@ namespace DetectiveRoutine.Tests
             var board = CasePanelController.Instance.activeCase;
             ResolveController.Instance.UpdateResolveFields();
             ResolveController.Instance.SubmitButton();
-            Assert.Contains("Assignments are handed in as a report: file it in Reports at a division cruncher. Route plotted to your division's office.", Shown());
+            Assert.Contains("Assignments are handed in as a report: file it in Reports at a division cruncher. Route plotted to your division's office.", Notes());
             Assert.Equal(Employment.Division.address, MapController.Instance.playerRoute);
             Assert.Contains(board, CasePanelController.Instance.activeCases.ToArray());
         }
@@ -320,7 +316,7 @@ namespace DetectiveRoutine.Tests
             var a = Tasks.Active.Single();
             Assert.Equal(Tasks.Type.Summons, a.Type);
             Assert.Equal(c.HumanId, a.TargetId);
-            Assert.Contains("We still have no statement from the victim of the assault.", Mail("assignment letter").Single());
+            Assert.Contains("We still have no statement from the victim of the assault.", MailTexts("assignment letter").Single());
         }
 
         // ---------------------------------------------------------------- 52 the weekly standings
@@ -334,11 +330,11 @@ namespace DetectiveRoutine.Tests
                 // No shifts, so no missed ones: the player stays on the force all week.
                 Plugin.Cfg.ShiftDays.Value = "";
                 JoinWith(Summonses.Concat(Canvasses).ToArray());
-                Say("dr_task_ask", Captain);
-                Say("dr_task_give_up", Captain);
+                Say("dr_task_ask", OwnCaptain);
+                Say("dr_task_give_up", OwnCaptain);
 
-                for (int hour = 0; hour < 10 * 24 + 2 && Mail("memo 'Division standings'").Count == 0; hour++) Host.Run(1f);
-                var memo = Mail("memo 'Division standings'").Single();
+                for (int hour = 0; hour < 10 * 24 + 2 && MailTexts("memo 'Division standings'").Count == 0; hour++) Host.Run(1f);
+                var memo = MailTexts("memo 'Division standings'").Single();
                 Assert.Contains("The standings, as City Hall has them:", memo);
                 var table = Ratings.Table();
                 for (int i = 0; i < table.Count; i++) Assert.Contains($"{i + 1}. {table[i].Division.name}: {table[i].Score:0.0}", memo);

@@ -17,30 +17,12 @@ namespace DetectiveRoutine.Tests
 {
     public class WarrantsTests : HostTest
     {
-        private static NewAddress Office => City.Divisions[0].address;
-        private static Human OwnCaptain => City.Divisions[0].director;
-
         // ------------------------------------------------------------------ the player's side
-
-        /// <summary>The player on the force and a murder case on the board, active, with the things given pinned to it.</summary>
-        private static Case Board(params Evidence[] pinned)
-        {
-            Employment.Join(Office);
-            var c = new Case("The case", Case.CaseType.Murder, Case.CaseStatus.handInCollected);
-            c.resolveQuestions.Add(new Case.ResolveQuestion { name = "What is the full name of the killer?", inputType = Case.InputType.NPCName });
-            c.resolveQuestions.Add(new Case.ResolveQuestion { name = "Arrest the killer", inputType = Case.InputType.Arrest });
-            var panel = CasePanelController.Instance;
-            panel.activeCases.Add(c);
-            panel.SetActiveCase(c);
-            foreach (var e in pinned)
-                panel.PinToCasePanel(c, e, new Il2CppSystem.Collections.Generic.List<Evidence.DataKey>(), false, Vector2.zero, false);
-            return c;
-        }
 
         /// <summary>The player sits at a cruncher of the office (logged in as whoever left it so) and opens a division app.</summary>
         private static GameObject Open(string app, Human loggedIn = null)
         {
-            var cc = UnityEngine.Object.FindObjectsOfType<ComputerController>().First(c => c.ic?.interactable?.node?.gameLocation == Office);
+            var cc = Cruncher(Office);
             cc.playerControlled = true;
             cc.SetLoggedIn(loggedIn);
             cc.OpenApp(cc.ic.interactable.preset.additionalApps.ToArray().First(a => a.name == app));
@@ -79,10 +61,6 @@ namespace DetectiveRoutine.Tests
             RunUntil(() => Notes().Any(n => n.StartsWith("Report filed: ") && n.Contains(row.Substring(row.IndexOf(' ') + 1))), 2f);
         }
 
-        private static List<string> Notes() => InterfaceController.Instance.notifications.Select(n => n.message).ToList();
-
-        private static List<Vmail.Mail> Mails() => Vmail.Inbox.Where(m => m.ToId == Player.Instance.humanID).ToList();
-
         private static bool Noted(string start) => Notes().Any(n => n.StartsWith(start));
 
         /// <summary>Runs the frames until the condition holds, at most the hours given.</summary>
@@ -106,21 +84,6 @@ namespace DetectiveRoutine.Tests
             MurderController.Instance.inactiveMurders.Add(new MurderController.Murder { murderer = killer, weaponPreset = gun, state = MurderController.MurderState.done });
         }
 
-        /// <summary>Runs the test with settings changed, restoring them after.</summary>
-        private static void With(Action test, params (BepInEx.Configuration.ConfigEntryBase Entry, object Value)[] settings)
-        {
-            var before = settings.Select(s => s.Entry.BoxedValue).ToArray();
-            try
-            {
-                foreach (var (entry, value) in settings) entry.BoxedValue = value;
-                test();
-            }
-            finally
-            {
-                for (int i = 0; i < settings.Length; i++) settings[i].Entry.BoxedValue = before[i];
-            }
-        }
-
         // ------------------------------------------------------------------ job 20
 
         [Fact]
@@ -138,7 +101,7 @@ namespace DetectiveRoutine.Tests
             Assert.Contains($"Search warrant for {home.name} granted. Valid for 24 hours.", Notes());
             Assert.True(GameplayController.Instance.guestPasses[home] > SessionData.Instance.gameTime + 23f);
             Assert.Contains(Mails(), m => m.Sections[0] == "SEARCH WARRANT" && m.Sections[1].Contains("is authorised to enter and search")
-                && m.Sections[1].Contains(OwnCaptain.GetCitizenName()));
+                && m.Sections[1].Contains(Captain.GetCitizenName()));
             Assert.Contains("Granted", Screen(Open("Reports")));
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.NoGroundsChance, 1f));
@@ -153,14 +116,14 @@ namespace DetectiveRoutine.Tests
             Apply(home.name);
             Write("Warrant: " + home.name);
             var filed = Notes().Last(n => n.StartsWith("Search warrant for"));
-            Assert.Matches($"^Search warrant for {home.name} filed: about 1h of review. {OwnCaptain.GetCitizenName()} is off; .+ stands in.$", filed);
+            Assert.Matches($"^Search warrant for {home.name} filed: about 1h of review. {Captain.GetCitizenName()} is off; .+ stands in.$", filed);
 
             // One hour of review at the stand-in's half speed takes two.
             Host.Run(1.5f);
             Assert.False(Noted($"Search warrant for {home.name} granted"));
             RunUntil(() => Noted($"Search warrant for {home.name} granted"), 1f);
             var letter = Mails().Last(m => m.Label == "warrant letter for " + home.name);
-            var standIn = City.Divisions.Select(d => d.director).Single(c => c != OwnCaptain && filed.Contains(c.GetCitizenName()));
+            var standIn = City.Divisions.Select(d => d.director).Single(c => c != Captain && filed.Contains(c.GetCitizenName()));
             Assert.Contains($"approved by Captain <link=drc{standIn.humanID}>{standIn.GetCitizenName()}</link>", letter.Sections[1]);
         }, (Plugin.Cfg.NoGroundsChance, 1f), (Plugin.Cfg.ReviewHours, 1f), (Plugin.Cfg.MinReviewHours, 1f));
 
@@ -234,7 +197,7 @@ namespace DetectiveRoutine.Tests
 
             RunUntil(() => Mails().Any(m => m.Sections[0] == "ACCOUNTS"), 24f);
             var asked = Vmail.Inbox.Single(m => m.ToId == colleague.humanID && m.Sections[0] == "ARREST WARRANT");
-            Assert.Contains(Vmail.Inbox, m => m.FromId == colleague.humanID && m.ToId == OwnCaptain.humanID && m.Sections[0] == "RE: ARREST WARRANT");
+            Assert.Contains(Vmail.Inbox, m => m.FromId == colleague.humanID && m.ToId == Captain.humanID && m.Sections[0] == "RE: ARREST WARRANT");
             Assert.Contains(colleague.GetCitizenName(), Mails().Single(m => m.Sections[0] == "ACCOUNTS").Sections[1]);
             Assert.Contains("Refused", Screen(Open("Reports")));
             Assert.False(Noted("Arrest warrant for "));
@@ -247,12 +210,12 @@ namespace DetectiveRoutine.Tests
             var home = City.Divisions[1].director.home;
             Board(suspect.evidenceEntry, home.evidenceEntry).resolveQuestions[0].input = suspect.GetCitizenName();
 
-            Apply(home.name, OwnCaptain);
+            Apply(home.name, Captain);
             Write("Warrant: " + home.name);
-            Apply(suspect.GetCitizenName(), OwnCaptain);
+            Apply(suspect.GetCitizenName(), Captain);
             Write("Arrest: " + suspect.GetCitizenName());
-            RunUntil(() => Mails().Any(m => m.Sections[0] == "MY ACCOUNT") && Noted($"{OwnCaptain.GetSurName()}'s search warrant"), 24f);
-            Assert.Contains($"{OwnCaptain.GetSurName()}'s search warrant for {home.name} granted. Valid for 24 hours.", Notes());
+            RunUntil(() => Mails().Any(m => m.Sections[0] == "MY ACCOUNT") && Noted($"{Captain.GetSurName()}'s search warrant"), 24f);
+            Assert.Contains($"{Captain.GetSurName()}'s search warrant for {home.name} granted. Valid for 24 hours.", Notes());
             Assert.Contains(suspect.GetCitizenName(), Mails().Single(m => m.Sections[0] == "MY ACCOUNT").Sections[1]);
             Assert.DoesNotContain(Vmail.Inbox, m => m.Sections[0] == "ARREST WARRANT");
         }, (Plugin.Cfg.NoGroundsChance, 1f));
@@ -275,7 +238,7 @@ namespace DetectiveRoutine.Tests
             Write("Arrest: " + suspect.GetCitizenName());
 
             RunUntil(() => Noted($"Arrest warrant for {suspect.GetCitizenName()} granted"), 24f);
-            Assert.Matches($"^Arrest warrant for {suspect.GetCitizenName()} granted. Team dispatched: Captain {OwnCaptain.GetCitizenName()} leading .+", Notes().Last(n => n.StartsWith("Arrest warrant for")));
+            Assert.Matches($"^Arrest warrant for {suspect.GetCitizenName()} granted. Team dispatched: Captain {Captain.GetCitizenName()} leading .+", Notes().Last(n => n.StartsWith("Arrest warrant for")));
             // The suspect goes home; the team follows.
             var home = suspect.home;
             suspect.currentGameLocation = home;

@@ -405,6 +405,7 @@ public static partial class Employment
         DivisionAddressId = -1;
         ApplicationAt = -1f;
         DeskId = -1;
+        _granted = null;
     }
 
     // ---- for the player ----
