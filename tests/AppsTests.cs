@@ -29,8 +29,9 @@ namespace DetectiveRoutine.Tests
             var icons = pc.currentAppContent.GetComponent<DesktopApp>().spawnedIcons.ToArray();
             Assert.Equal(new[] { "GovDatabase", "Warrant Requests", "Reports Due", "Forensics", "Duty Roster", "EmployeeDatabase" },
                 icons.Select(i => i.iconText.text));
-            // An icon of its own for each, the two databases restyled too (RestyleVanillaIcons).
-            Assert.Equal(6, icons.Select(i => i.app.desktopIcon).Where(s => s != null).Distinct().Count());
+            // Each the icon set for it, the two databases restyled too (RestyleVanillaIcons).
+            Assert.Equal(new[] { "GovDatabase", "Warrants", "Reports", "Prints", "Roster", "Employee" }.Select(a => "DetectiveRoutine_icon_" + a),
+                icons.Select(i => i.app.desktopIcon?.name));
 
             foreach (bool retro in new[] { true, false })
             {
@@ -207,6 +208,23 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
+        // A print pinned on the case board shows as a chip in Forensics, with its code as Loops &
+        // Whorls reads it, and goes out from there.
+        [Fact]
+        public void APinnedPrintGoesOutFromItsChipUnderLoopsAndWhorls()
+        {
+            var suspect = CityData.Instance.citizenDirectory.ToArray().Where(c => !c.isPlayer && c.home != null).ElementAt(2);
+            PrintsApi.Book(suspect.humanID);
+            var found = new EvidenceFingerprint("FP-pinned", "Fingerprint") { writer = suspect };
+            Toolbox.Instance.evidenceDictionary[found.evID] = found;
+            Board(found);
+
+            SendToLab(SitAt(Player), PrintsApi.PrintCode(found.evID), pinned: true);
+            Host.Run(4f, _got.Add);
+            Assert.Contains(suspect.GetCitizenName() + "</link>: ", Assert.Single(Mails("PRINT SEARCH")));
+            Assert.Empty(Host.Errors(true));
+        }
+
         // ---------------------------------------------------------------- job 43
 
         [Fact]
@@ -281,17 +299,18 @@ namespace DetectiveRoutine.Tests
         }
 
         /// <summary>
-        /// The print typed into Forensics and submitted, then written up in Reports Due until filed,
+        /// The print typed (or its pinned chip picked) in Forensics and submitted, then written up in Reports Due until filed,
         /// wide awake (dozing off over a report is job 19's, and a debug doze may be pending).
         /// </summary>
-        private void SendToLab(ComputerController pc, string print)
+        private void SendToLab(ComputerController pc, string print, bool pinned = false)
         {
             bool dozeOff = Plugin.Cfg.DozeOff.Value;
             Plugin.Cfg.DozeOff.Value = false;
             try
             {
                 Open(pc, "Prints");
-                Type(print);
+                if (pinned) Click(pc, Fingerprints.Format(print, true));       // its chip
+                else Type(print);
                 Click(pc, "Submit");
                 Open(pc, "Reports");
                 Click(pc, "Print search");

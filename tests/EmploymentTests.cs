@@ -199,6 +199,22 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
+        // Job 6: presses end with the game: in the next game the same citizen pays for questions
+        // again and is offered the badge line.
+        [Fact]
+        public void BadgePressesEndWithTheGame()
+        {
+            var question = new DialogPreset { name = "DoYouKnowThisPerson", presetName = "DoYouKnowThisPerson", cost = 50 };
+            Employment.Join(Office);
+            Assert.NotNull(Say("dr_badge", Diner(1)));
+
+            Host.NewGame();
+            Employment.Join(Office);
+            Assert.Equal(50, question.GetCost(Diner(1), Diner(1).interactable));
+            Assert.NotNull(Say("dr_badge", Diner(1)));
+            Assert.Empty(Host.Errors(true));
+        }
+
         /// <summary>A padlock with the game's lockpick action on a CCTV box standing on a street.</summary>
         private static Interactable StreetCctvPadlock()
         {

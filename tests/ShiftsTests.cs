@@ -168,6 +168,32 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.RestAfterHours, 6f));
 
+        // Job 12: a shift that rest moved stays moved while the planner runs, and signing in at its
+        // new start is on time. Here a 9-to-7 Monday and an extra shift until 5 am move Tuesday's
+        // 9:00 start to 1:00 pm.
+        [Fact]
+        public void RestMovedShiftStaysMovedAndSigningInThenIsOnTime() => With(() =>
+        {
+            Employment.Join(Office);
+            Shifts.AddExtra(SessionData.Instance.gameTime);
+            RunTo(8.5f, _got.Add);
+            SignIn();
+            RunTo(19.1f, _got.Add);
+            SignIn();
+            RunTo(21f, _got.Add);
+            var moved = Assert.Single(Shifts.All, s => s.Moved);
+            Assert.Equal(24f + 13f, moved.Start, 3);
+            RunTo(24f + 12.95f, _got.Add);
+            Assert.Equal(24f + 13f, moved.Start, 3);
+            RunTo(24f + 13.05f, _got.Add);
+            SignIn();
+            RunTo(24f + 13.2f, _got.Add);
+            Assert.Equal(Shifts.State.OnTime, moved.State);
+            Assert.Empty(Got("Late arrival"));
+            Assert.Equal(0, Discipline.Strikes);
+            Assert.Empty(Host.Errors(true));
+        }, (Plugin.Cfg.ShiftEnd, 19f), (Plugin.Cfg.ExtraShiftMinLeadHours, 0f), (Plugin.Cfg.RestAfterHours, 12f));
+
         // Job 13: strikes one to four in a day: late (a warning), the late report overdue (docked
         // pay), the shift report overdue (probation and a paperwork report), the paperwork overdue
         // (dismissal). Reports are due in 2.4 hours and the shift has no assignment.

@@ -34,10 +34,13 @@ public class BadgeLogic : IDialogLogic
     };
 
     /// <summary>
-    /// Maps humanID to the game time the badge stops working on that citizen. Entries are never
-    /// removed; an expired one just fails IsPressed until a new press overwrites it.
+    /// Maps humanID to the game time the badge stops working on that citizen. An expired entry
+    /// just fails IsPressed until a new press overwrites it; all are cleared with the rest of the
+    /// per-game state (Warrants.Reset). Presses are not saved.
     /// </summary>
     static readonly Dictionary<int, float> Pressed = new();
+
+    public static void Reset() => Pressed.Clear();
 
     /// <summary>
     /// The last title written, so the dialog string is only rewritten when the title changes.

@@ -97,14 +97,14 @@ public static class CaseBoard
         suspect.Evidence == null ? new List<Ground>() : GroundsFor(suspect.Evidence, PinnedIds());
 
     /// <summary>
-    /// Every fingerprint pinned on the case whose owner is known, once per partial.
+    /// Every fingerprint pinned on the case whose owner is known, once per print code.
     /// </summary>
     public static List<Print> Prints()
     {
         var prints = new List<Print>();
         var entries = CasePanelController.Instance?.activeCase?.caseElements;
-        // Without the partial-print bridge no codes can be read, so nothing is returned.
-        if (entries == null || !PartialPrintsBridge.Ready) return prints;
+        // Without a print database no codes can be read, so nothing is returned.
+        if (entries == null || !Fingerprints.Ready) return prints;
 
         var shown = new HashSet<string>();
         Evidence evidence = null;
@@ -119,9 +119,9 @@ public static class CaseBoard
             var writer = evidence.writer;
             if (writer == null) continue;
 
-            var code = PartialPrintsBridge.Partial(writer, evidence.evID);
-            // Deduplication is by partial code, so the first pinned print of each partial is kept
-            // in board order.
+            var code = Fingerprints.PrintCode(evidence);
+            // Deduplication is by print code, so the first pinned print of each code is kept in
+            // board order.
             if (string.IsNullOrEmpty(code) || !shown.Add(code)) continue;
 
             prints.Add(new Print(evidence, writer, code));

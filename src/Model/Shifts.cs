@@ -168,6 +168,7 @@ public static class Shifts
         // Only a still-scheduled future shift moves, and only to a start that is also in the
         // future.
         if (keep.State != State.Scheduled) return;
+        if (keep.Moved) return;        // rest moved it; it stays where rest put it
         if (keep.Start <= now) return; // never pull a shift you are probably already working
         if (s <= now) return;          // nor one the new settings would start in the past
         // Below 0.01h the difference is treated as float noise, so nothing is logged or changed.

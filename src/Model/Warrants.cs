@@ -511,6 +511,7 @@ public static class Warrants
         Remarks.Reset();
         Cruncher.Coffee.Reset(); Cruncher.Note.Reset(); Cruncher.Doze.Reset();
         Colleagues.Reset();
+        Dialog.BadgeLogic.Reset();
     }
 
     private static string PathFor(SaveGameArgs args) => SaveGame.GetSaveGameDataPath(args, FileName);
