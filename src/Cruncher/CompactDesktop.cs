@@ -51,7 +51,7 @@ public static class CompactDesktop
             var avail = container.rect.width - pad.left - pad.right;
             // Never enlarges: with 5 cells of 100 and 4 gaps of 10 in 450 units, s = 450 / 540 ≈
             // 0.83.
-            float s = Mathf.Min(1f, avail / (5f * grid.cellSize.x + 4f * grid.spacing.x));
+            float s = Mathf.Min(1f, avail / (5f * cellSize.x + 4f * grid.spacing.x));
             if (diag)
                 Plugin.Log.LogInfo($"[cruncher] desktop layout: GridLayoutGroup, cell {grid.cellSize}, spacing {grid.spacing}, " +
                                    $"constraint {grid.constraint}/{grid.constraintCount}, parent {container.rect.size}, {icons.Count} icons");
