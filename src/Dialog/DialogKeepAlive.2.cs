@@ -13,7 +13,7 @@ namespace DetectiveRoutine.Dialog;
 public static class DialogKeepAlive
 {
     /// <summary>
-    /// Flags every live mod dialog preset HideFlags.DontUnload.
+    /// Flags every live mod dialog preset HideFlags.DontUnloadUnusedAsset.
     /// </summary>
     public static void Protect()
     {
@@ -26,10 +26,10 @@ public static class DialogKeepAlive
                 if (preset == null) continue;
                 // Presets already flagged are skipped so the count covers only newly protected
                 // ones.
-                if ((preset.hideFlags & HideFlags.DontUnload) != 0) continue;   // already safe
+                if ((preset.hideFlags & HideFlags.DontUnloadUnusedAsset) != 0) continue;   // already safe
 
                 // OR keeps whatever hide flags the preset already has.
-                preset.hideFlags |= HideFlags.DontUnload;
+                preset.hideFlags |= HideFlags.DontUnloadUnusedAsset;
                 protect++;
             }
 
