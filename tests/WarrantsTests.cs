@@ -286,6 +286,7 @@ namespace DetectiveRoutine.Tests
         [Fact]
         public void OfficersHurtInAnArrestGoOnSickLeaveAndComeBack() => With(() =>
         {
+            int logged = Host.Log.Count;
             var suspect = Suspect();
             ArmedKiller(suspect);
             Board(suspect.evidenceEntry).resolveQuestions[0].input = suspect.GetCitizenName();
@@ -296,6 +297,7 @@ namespace DetectiveRoutine.Tests
             var memo = Mails().Single(m => m.Sections[0] == "INJURED OFFICERS").Sections[1];
             var hurt = GameplayController.Instance.enforcers.ToArray().Single(e => memo.Contains(e.GetCitizenName() + "</link> got shot"));
             Assert.Equal(0, hurt.job.workDaysList.Count);
+            Assert.DoesNotContain(Host.Log.Skip(logged), e => e.Data is string line && line.Contains(": hurt arresting"));   // no points for it
             Host.Run(0.1f);
             Assert.Matches($"{hurt.GetCitizenName()}.*Sick", Screen(Open("Roster")));
 
@@ -303,7 +305,7 @@ namespace DetectiveRoutine.Tests
             Assert.Contains($"{hurt.GetCitizenName()} is back from sick leave.", Notes());
             Assert.True(hurt.job.workDaysList.Count > 0);
         }, (Plugin.Cfg.NoGroundsChance, 1f), (Plugin.Cfg.ArrestInjuryChance, 1f), (Plugin.Cfg.ArrestSecondInjuryChance, 0f),
-           (Plugin.Cfg.ArrestFailChance, 0f), (Plugin.Cfg.ArrestLeaveDays, 0.1f));
+           (Plugin.Cfg.ArrestFailChance, 0f), (Plugin.Cfg.ArrestLeaveDays, 0.1f), (Plugin.Cfg.DebugLogging, true));
 
         // ------------------------------------------------------------------ a harmless mistake
 

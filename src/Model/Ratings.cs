@@ -193,7 +193,7 @@ public static class Ratings
         if (!Enabled) return;
         foreach (var m in injured)
         {
-            Add(m.HumanId, MaxDaysBetween, $"hurt arresting {op.TargetName}");
+            Add(m.HumanId, 0f, $"hurt arresting {op.TargetName}");
             Me(-10, $"{m.Name} hurt: the team wasn't warned {op.TargetName} was armed");
         }
     }
