@@ -168,6 +168,27 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.RestAfterHours, 6f));
 
+        // Job 12: with the officers gone home, the captain calls once at the cruncher and then
+        // goes home too: the order still comes, by memo.
+        [Fact]
+        public void CaptainWhoCalledAndLeftStillSendsTheOrder() => With(() =>
+        {
+            Employment.Join(Office);
+            RunTo(8.5f, _got.Add);
+            SignIn();
+            var cruncher = SitAtCruncher();
+            foreach (var officer in DivisionCases.Officers(Division)) officer.Teleport(officer.home.nodes[0], null, true, true, true);
+            Captain.Teleport(cruncher.ic.interactable.node, null, true, true, true);
+            RunTo(17f, g =>
+            {
+                _got.Add(g);
+                if (g.Contains($"notification: {Captain.GetCitizenName()}: ")) Captain.Teleport(Captain.home.nodes[0], null, true, true, true);
+            });
+            Assert.Single(Got($"notification: {Captain.GetCitizenName()}: "));
+            Assert.Contains("6 hours", Assert.Single(Got("\n    REST\n")));
+            Assert.Empty(Host.Errors(true));
+        }, (Plugin.Cfg.RestAfterHours, 6f));
+
         // Job 12: a shift that rest moved stays moved while the planner runs, and signing in at its
         // new start is on time. Here a 9-to-7 Monday and an extra shift until 5 am move Tuesday's
         // 9:00 start to 1:00 pm.

@@ -414,8 +414,8 @@ public static class Rest
             return;
         }
         // Once she has started calling at the cruncher, the timed memo is held back and the calls
-        // run their course instead.
-        if (now >= _speakUntil && _calls == 0)
+        // run their course instead, as long as she is still near.
+        if (now >= _speakUntil && (_calls == 0 || !Near(boss)))
         {
             SendMemo(null, false);
         }
