@@ -363,6 +363,7 @@ namespace DetectiveRoutine.Model
         private static void Reset()
         {
             Current = null;
+            _lastTick = float.NaN;
             _filed = new List<float>();
             _granted = new Dictionary<int, float>();
             LastStationId = -1;
