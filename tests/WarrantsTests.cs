@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CitizenContact;
 using DetectiveRoutine.Model;
+using SOD.Common.Lib;
 using Example;
 using TMPro;
 using UnityEngine;
@@ -126,6 +127,32 @@ namespace DetectiveRoutine.Tests
             var standIn = City.Divisions.Select(d => d.director).Single(c => c != Captain && filed.Contains(c.GetCitizenName()));
             Assert.Contains($"approved by Captain <link=drc{standIn.humanID}>{standIn.GetCitizenName()}</link>", letter.Sections[1]);
         }, (Plugin.Cfg.NoGroundsChance, 1f), (Plugin.Cfg.ReviewHours, 1f), (Plugin.Cfg.MinReviewHours, 1f));
+
+        // Loading an earlier save and then a later one counts none of the hours between as review.
+        [Fact]
+        public void ALoadCountsNoReviewForTheHoursBeforeIt() => With(() =>
+        {
+            var home = City.Divisions[1].director.home;
+            Board(home.evidenceEntry);
+            float before = SessionData.Instance.gameTime;
+            SaveGame.Save("before");
+            Apply(home.name);
+            Write("Warrant: " + home.name);
+            RunTo(16f);
+            SaveGame.Save("later");
+
+            SessionData.Instance.gameTime = before;
+            SaveGame.Load("before");
+            Frame();
+            SessionData.Instance.gameTime = 16f;
+            SaveGame.Load("later");
+            Frame();
+            Assert.False(Noted($"Search warrant for {home.name} granted"));
+            RunUntil(() => Noted($"Search warrant for {home.name} granted"), 2f);
+            Assert.True(Noted($"Search warrant for {home.name} granted"));
+            foreach (var save in new[] { "before", "later" }) SaveGame.Delete(save);
+            Assert.Empty(Host.Errors(true));
+        }, (Plugin.Cfg.NoGroundsChance, 1f));
 
         // ------------------------------------------------------------------ job 21
 

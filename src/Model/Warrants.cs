@@ -484,6 +484,7 @@ public static class Warrants
         // Resets this add-on's whole career state, not only warrants. Load calls this first, so
         // anything the save lacks stays at its default.
         _pending = new List<Pending>();
+        _lastTick = float.NaN;
         ColleagueArrests.Reset();
         _filed = new List<float>();
         _granted = new Dictionary<int, float>();
