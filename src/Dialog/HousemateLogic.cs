@@ -1,4 +1,4 @@
-// 2026-07-23 21:30 +2 - Dialog logic for the housemate that answers when you're at their door (06a of the build plan)
+// 2026-07-23 21:30 +2 - Dialog logic for the housemate that answers when you're at their door
 using DetectiveRoutine.Model;
 using SOD.Common;
 using SOD.Common.Helpers;
@@ -9,7 +9,7 @@ using UnityEngine;
 namespace DetectiveRoutine.Dialog;
 
 /// <summary>
-/// Asked at a door (06a of the build plan): the housemate who answered goes
+/// Asked at a door: the housemate who answered goes
 /// to fetch the person asked for, or says why they can't. The line names
 /// that person, or asks for anyone else home when a task needs it.
 /// </summary>

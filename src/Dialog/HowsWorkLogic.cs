@@ -1,4 +1,4 @@
-// 2026-07-23 21:30 +2 - Dialog logic for "how's the work?" at the division, answered from the model (06b of the build plan)
+// 2026-07-23 21:30 +2 - Dialog logic for "how's the work?" at the division, answered from the model
 using System.Linq;
 using DetectiveRoutine.Model;
 using SOD.Common.Helpers;
@@ -7,7 +7,7 @@ using SOD.Common.Helpers.DialogObjects;
 namespace DetectiveRoutine.Dialog;
 
 /// <summary>
-/// Asked at your own division (06b of the build plan): your colleagues and the
+/// Asked at your own division: your colleagues and the
 /// captain answer out of the shared state:
 /// open cases and the week's closures for the captain ("quiet, for once"),
 /// then per colleague stalled / nearly there / early days, overlaid with
