@@ -158,16 +158,16 @@ public static partial class Tasks
             var current = panel.activeCase;
             // When true, the open story, murder or retirement case stays active. Picking up the
             // printout (byPlayer) always makes the board case active.
-            var takeActive = !byPlayer && current != null && (
+            var keepCurrent = !byPlayer && current != null && (
                 current.caseType == Case.CaseType.Murder ||
                 current.caseType == Case.CaseType.mainStory ||
                 current.caseType == Case.CaseType.retirement);
-            if (!takeActive) panel.SetActiveCase(board);
+            if (!keepCurrent) panel.SetActiveCase(board);
 
             var pinned = PinClue(panel, board, a);
             Log(
                 $"[tasks] #{a.Id}: board case \"{board.name}\" (id {board.id}, {board.resolveQuestions.Count} fields)" +
-                $"{(takeActive ? ", not made active: a murder case is open" : ", made active")}, pinned {pinned}");
+                $"{(keepCurrent ? ", not made active: a murder case is open" : ", made active")}, pinned {pinned}");
         }
         catch (Exception e)
         {
@@ -1066,9 +1066,9 @@ public static partial class Tasks
     public static int GiveUp(Assignment a)
     {
         var now = SessionData.Instance.gameTime;
-        var owner = DivisionCases.ById(a.CaseId);
+        var c = DivisionCases.ById(a.CaseId);
         _active.Remove(a);
-        if (owner != null) owner.Claimed = false;
+        if (c != null) c.Claimed = false;
         CloseBoardCase(a, "handed back");
         WithdrawReport(a);
 
@@ -1139,8 +1139,7 @@ public static partial class Tasks
         // The legwork helps the case along.
         DivisionCases.Help(c, 2, true, now, TypeName(a).ToLowerInvariant() + " done");
 
-        var judgeScore = 2f;
-        Ratings.Me(judgeScore, $"assignment #{a.Id} done");
+        Ratings.Me(2f, $"assignment #{a.Id} done");
         Colleagues.Event(a.ColleagueId, Colleagues.Kind.TaskDone, 2f);
 
         var reward = PayReward(a);
@@ -1351,8 +1350,8 @@ public static partial class Tasks
                 message = "No summons case whose target is on camera in the last day.";
             else
             {
-                var letter = Issue(pick.Case, pick.Assignment, division, now, true);
-                message = $"Assignment given: {Label(letter)}. The letter and the frame come with the next tick.";
+                var assignment = Issue(pick.Case, pick.Assignment, division, now, true);
+                message = $"Assignment given: {Label(assignment)}. The letter and the frame come with the next tick.";
             }
         }
 
@@ -1566,14 +1565,14 @@ public static partial class Tasks
         // is always inside those bounds, even when nobody else lives on it.
         var lowest = byFloor.Count == 0 ? start : Math.Min(start, byFloor.Keys.Min());
         var highest = byFloor.Count == 0 ? start : Math.Max(start, byFloor.Keys.Max());
-        // First pass: add the floor one step above, then the one below, until at least MaxCanvass
-        // / 2 = 4 residents are in or the floors with residents run out. Example: the site is on
+        // First pass: add the floor one step above, then the one below, until at least MinCanvass
+        // = 4 residents are in or the floors with residents run out. Example: the site is on
         // floor 3, with 1 other resident on 3, 2 on floor 4 and 2 on floor 2. Step 1 adds floor 4
         // (3 people), then floor 2 (5 people), and the loop stops.
-        for (var step = 1; people.Count < MaxCanvass / 2 && (start + step <= highest || start - step >= lowest); step++)
+        for (var step = 1; people.Count < MinCanvass && (start + step <= highest || start - step >= lowest); step++)
         {
             if (start + step <= highest) Add(start + step);
-            if (people.Count < MaxCanvass / 2 && start - step >= lowest) Add(start - step);
+            if (people.Count < MinCanvass && start - step >= lowest) Add(start - step);
         }
 
         // Then widen the pool to about twice the count asked.
@@ -2038,19 +2037,19 @@ public static partial class Tasks
         var voice = CaptainVoice.Of(chief);
         var sender = chief ?? WarrantMail.Sender();
         if (sender == null) return;
-        var summons = a.Type == Type.Summons ? "the summons" : "the canvass";
+        var errand = a.Type == Type.Summons ? "the summons" : "the canvass";
         var thanks = CaptainVoice.Pick(voice, // formal
-            ["Good work on " + summons + ".", "Thanks for handling " + summons + "."],
+            ["Good work on " + errand + ".", "Thanks for handling " + errand + "."],
             // basic
-            [CaseMail.Cap(summons) + ". Done. Good.", "Done right. Noted."],
+            [CaseMail.Cap(errand) + ". Done. Good.", "Done right. Noted."],
             // progressive
-            ["Thank you for " + summons + ", really. That made a difference.", "You came through. Thank you."],
+            ["Thank you for " + errand + ", really. That made a difference.", "You came through. Thank you."],
             // anxious
-            ["Oh, thank goodness. One less thing.", CaseMail.Cap(summons) + " is done? What a relief."],
+            ["Oh, thank goodness. One less thing.", CaseMail.Cap(errand) + " is done? What a relief."],
             // formal report
-            ["Assignment complete: " + summons + ". Noted on the case file.", "Assignment completed within the deadline. Noted."],
+            ["Assignment complete: " + errand + ". Noted on the case file.", "Assignment completed within the deadline. Noted."],
             // comic
-            [CaseMail.Cap(summons) + ", done. I may have to start trusting you.", "Done already? Don't let it go to your head."]);
+            [CaseMail.Cap(errand) + ", done. I may have to start trusting you.", "Done already? Don't let it go to your head."]);
         var officer = Colleague(a);
         var what = SafeLinked(c);
         var lines = new List<string>();
@@ -2145,7 +2144,7 @@ public static partial class Tasks
         var when = Shifts.Day(due) + ", " + Shifts.Clock(due);
         if (sender != null)
         {
-            var kept = CaptainVoice.Pick(voice, // formal
+            var body = CaptainVoice.Pick(voice, // formal
                     [
                         $"Your part of {what} is overdue. {officer} is waiting on you. " +
                         "Until it's done, you get nothing new from me."
@@ -2173,7 +2172,6 @@ public static partial class Tasks
                         "desk. Nothing new for you until it's done."
                     ]
                 );
-            var body = kept;
             var notes = new List<string>();
 
             notes.Add("Last chance: by " + when + ". After that I take it back, and it goes on your record.");
@@ -2721,13 +2719,13 @@ public static partial class Tasks
                 // The case is valid when every required field is.
                 var all = true;
                 Case.ResolveQuestion first = null;
-                Case at = null;
-                var open = new List<string>();
+                Case formCase = null;
+                var fieldStates = new List<string>();
                 foreach (var f in widgets)
                 {
                     var q = f?.question;
                     if (q == null) continue;
-                    at ??= f.belongsToCase;
+                    formCase ??= f.belongsToCase;
 
                     var valid = FieldValidNow(q);
                     q.isValid = valid;
@@ -2745,11 +2743,11 @@ public static partial class Tasks
                         first ??= q;
                     }
 
-                    open.Add(q.name + "=\"" + q.input + "\" valid " + valid);
+                    fieldStates.Add(q.name + "=\"" + q.input + "\" valid " + valid);
                 }
 
                 __instance.isValid = all;
-                if (at != null) at.handInValid = all;
+                if (formCase != null) formCase.handInValid = all;
 
                 var reply = __instance.invalidText;
                 if (reply != null)
@@ -2760,7 +2758,7 @@ public static partial class Tasks
                     {
                         reply.gameObject.SetActive(true);
                         // first is set whenever all becomes false, so it isn't null here.
-                        reply.text = "Please resolve: " + first.GetText(at, false, false);
+                        reply.text = "Please resolve: " + first.GetText(formCase, false, false);
                     }
                 }
 
@@ -2769,13 +2767,13 @@ public static partial class Tasks
                         "Fill in the answers, then file an assignment report at a division cruncher.";
 
                 // The answers go in through the report, not through this button.
-                var withdrawn = __instance.submitButton;
+                var submit = __instance.submitButton;
                 // Hidden on every pass.
-                if (withdrawn != null && withdrawn.gameObject.activeSelf) withdrawn.gameObject.SetActive(false);
+                if (submit != null && submit.gameObject.activeSelf) submit.gameObject.SetActive(false);
 
-                var dump = $"[tasks] form check: case {at?.id.ToString() ?? "?"} " +
+                var dump = $"[tasks] form check: case {formCase?.id.ToString() ?? "?"} " +
                            $"(active {CasePanelController.Instance?.activeCase?.id.ToString() ?? "none"}, " +
-                           $"ours by id {(ForBoardCase(at) != null ? "yes" : "no")}): {string.Join("; ", open)}, all valid {all}";
+                           $"ours by id {(ForBoardCase(formCase) != null ? "yes" : "no")}): {string.Join("; ", fieldStates)}, all valid {all}";
 
                 // This runs on every field refresh and validation update, so the line is logged
                 // only when it changes.
