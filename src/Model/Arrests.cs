@@ -338,7 +338,7 @@ public static partial class Arrests
     {
         // Checked every two real seconds.
         if (Time.unscaledTime < _nextFormCheck) return;
-        _nextFormCheck = Time.unscaledTime + 2f;
+        _nextFormCheck = Time.unscaledTime + FormCheckSeconds;
         if (!Plugin.Cfg.ArrestWarrants.Value) return;
         try
         {
@@ -1356,7 +1356,7 @@ public static partial class Arrests
             copy.presetName = GoalName;
             copy.basePriority = GoalPriority;
             // Min and max are pinned, so the goal's priority stays at GoalPriority.
-            copy.minMaxPriority = new Vector2(11f, 11f);
+            copy.minMaxPriority = new Vector2(GoalPriority, GoalPriority);
             copy.disableSave = true;
             copy.forcePriorityUpdateOnCreation = true;
             // Keeps the instantiated copy from being unloaded as an unused asset.

@@ -215,14 +215,14 @@ public static class CallOuts
             var wait = Math.Max(
                 0f,
                 Math.Max(Plugin.Cfg.HoursToTimeOfDeath.Value, Plugin.Cfg.HoursToWeapon.Value));
-            var sick = location.thisAsAddress;
+            var sceneAddress = location.thisAsAddress;
             // A sick-leave entry has Deadline equal to CalledAt and SickLeave set, so Attend and
             // Open never pick it up. Example: HoursToTimeOfDeath 3 and HoursToWeapon 6 put BriefAt
             // 6 h from now. Negative settings clamp to 0, and the letter goes on the next Tick.
             _calls.Add(new CallOut
             {
                 MurderId = murder.murderID, Scene = key,
-                Place = sick != null ? sick.name : location.name,
+                Place = sceneAddress != null ? sceneAddress.name : location.name,
                 CalledAt = now, Deadline = now, SickLeave = true, BriefAt = now + wait,
                 ColleagueId = FallenColleague.Victim(murder)?.humanID ?? -1,
             });
@@ -421,16 +421,16 @@ public static class CallOuts
 
             var place = MailLinks.PlaceLink(Reports.SceneOf(call.Scene), call.Place);
             var guard = Guard(call);
-            var calledOut = Shifts.Clock(call.Deadline);
+            var deadLabel = Shifts.Clock(call.Deadline);
             var why = call.OnShift ? " That counts as signing in."
                       : IsEarly(call) ? " That counts as signing in." : "";
             Captain.Memo("Call-out", CaptainVoice.Pick(
-                new[] { $"As discussed on the phone: {place}, by {calledOut}. Check in with {guard}.{why}" },
-                new[] { $"As discussed. {place}, by {calledOut}. {Cap(guard)}.{why}" },
-                new[] { $"As we said on the phone: {place}, by {calledOut}. Check in with {guard}.{why} Take care out there." },
-                new[] { $"Just so it's written down, as we said on the phone: {place}, by {calledOut}. Check in with {guard}.{why}" },
-                new[] { $"Confirming our telephone conversation: attend {place} by {calledOut} and report to {guard}.{why}" },
-                new[] { $"In case the line was bad: {place}, by {calledOut}. Check in with {guard}.{why} Bring coffee." }), false);
+                new[] { $"As discussed on the phone: {place}, by {deadLabel}. Check in with {guard}.{why}" },
+                new[] { $"As discussed. {place}, by {deadLabel}. {Cap(guard)}.{why}" },
+                new[] { $"As we said on the phone: {place}, by {deadLabel}. Check in with {guard}.{why} Take care out there." },
+                new[] { $"Just so it's written down, as we said on the phone: {place}, by {deadLabel}. Check in with {guard}.{why}" },
+                new[] { $"Confirming our telephone conversation: attend {place} by {deadLabel} and report to {guard}.{why}" },
+                new[] { $"In case the line was bad: {place}, by {deadLabel}. Check in with {guard}.{why} Bring coffee." }), false);
             if (Plugin.Cfg.DebugLogging.Value) Plugin.Log.LogInfo($"[callout] phone reminder for {call.Place}");
         }
         catch (Exception e)
@@ -555,7 +555,7 @@ public static class CallOuts
     /// <summary>Scene visits that count as work time (everything except calls during a shift).</summary>
     public static IEnumerable<(float From, float To)> WorkSpans(float now) =>
         _calls.Where(c => Attended(c) && !c.OnShift && !c.SickLeave)
-              .Select(c => (c.CalledAt, (float)Math.Min(now, Math.Max(c.Deadline, c.AttendedAt + 2f))));
+              .Select(c => (c.CalledAt, Math.Min(now, Math.Max(c.Deadline, c.AttendedAt + 2f))));
 
     /// <summary>A call-out the detective attended that covers this shift.</summary>
     public static bool CoversShift(Shifts.Shift s) =>

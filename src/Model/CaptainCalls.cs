@@ -384,7 +384,7 @@ public static partial class CaptainCalls
         float left = Mathf.Max(0f, c.Deadline - SessionData.Instance.gameTime);
         // On shift is checked before early start, and early start before end of shift. Only the
         // first match is used.
-        string where = c.OnShift
+        string instructions = c.OnShift
             ? "You're on shift, so drop what you're doing and get there by " + Shifts.Clock(c.Deadline) + "."
             : CallOuts.IsEarly(c)
                 ? "Sorry for the lousy start to your day. Don't come to the station, go straight there by " + Shifts.Clock(c.Deadline) +
@@ -399,23 +399,23 @@ public static partial class CaptainCalls
 
         // A call-out about a fallen colleague uses its own lead line and replaces the impatience
         // versions.
-        var asleep = FallenColleague.ById(c.ColleagueId);
-        if (asleep != null)
-            return $"{dear}, captain here. {FallenColleague.PhoneLead(asleep, c.Place)} {where} Check in with {CallOuts.Guard(c)}. " +
+        var fallen = FallenColleague.ById(c.ColleagueId);
+        if (fallen != null)
+            return $"{dear}, captain here. {FallenColleague.PhoneLead(fallen, c.Place)} {instructions} Check in with {CallOuts.Guard(c)}. " +
                    $"I want whoever did this found.";
 
         var other = FallenColleague.OtherOfficer(CallOuts.FindMurder(c.MurderId));
         // The other officer is put in front of the deadline sentence, so it reaches every
         // impatience version below.
-        if (other != null) where = $"It's {other.Value.Item1.GetCitizenName()}, an officer with {other.Value.Item2.name}. " + where;
+        if (other != null) instructions = $"It's {other.Value.Item1.GetCitizenName()}, an officer with {other.Value.Item2.name}. " + instructions;
 
         return Impatience.Level() switch
         {
-            2 => $"{dear}, it's the captain. Another one, at {c.Place}. {where} Get there and find me something, " +
+            2 => $"{dear}, it's the captain. Another one, at {c.Place}. {instructions} Get there and find me something, " +
                  $"before the papers find it first.",
-            1 => $"{dear}, captain here. We have another body, at {c.Place}. {where} Check in with {CallOuts.Guard(c)}. " +
+            1 => $"{dear}, captain here. We have another body, at {c.Place}. {instructions} Check in with {CallOuts.Guard(c)}. " +
                  $"This killer isn't waiting for us.",
-            _ => $"{dear}, captain here. We have a body at {c.Place}. {where} Check in with {CallOuts.Guard(c)}, " +
+            _ => $"{dear}, captain here. We have a body at {c.Place}. {instructions} Check in with {CallOuts.Guard(c)}, " +
                  $"and get the scene report to me fast.",
         };
     }
@@ -467,9 +467,9 @@ public static partial class CaptainCalls
         // A dead captain can be neither fetched nor put through.
         if (captain.isDead) return FetchKind.None;                       // nobody to get
 
-        var cheres = captain.currentGameLocation;
+        var captainAt = captain.currentGameLocation;
         FetchKind kind;
-        if (cheres != null && cheres.Pointer == phone.location.Pointer) kind = FetchKind.Fetch;
+        if (captainAt != null && captainAt.Pointer == phone.location.Pointer) kind = FetchKind.Fetch;
         else if (InCityHall(captain, phone)) kind = FetchKind.PutThrough;
         else return FetchKind.None;
 
