@@ -1,4 +1,4 @@
-// Issue 12: the division apps and forensics (jobs 39-43). An app is opened as the game opens it
+// The division apps and forensics. An app is opened as the game opens it
 // (the computer's OpenApp, which runs the app content's Setup) and used by pressing its keys and
 // buttons; what it shows is read off its texts.
 using System;
@@ -18,7 +18,7 @@ namespace DetectiveRoutine.Tests
     {
         private readonly List<string> _got = new();
 
-        // ---------------------------------------------------------------- job 39
+        // ---------------------------------------------------------------- the division apps
 
         [Fact]
         public void TheDivisionAppsAreOnOfficeCrunchersLabelledWithIconsInBothLooksAndKeepTheirTyping()
@@ -60,7 +60,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 39: only the player's own login sees the player's lab queue and shifts.
+        // Only the player's own login sees the player's lab queue and shifts.
         [Fact]
         public void AnotherLoginSeesNeitherYourLabQueueNorYourShifts()
         {
@@ -84,7 +84,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 40
+        // ---------------------------------------------------------------- the duty roster
 
         [Fact]
         public void TheDutyRosterShowsTheOfficersYourCalendarAndTheStandings()
@@ -94,8 +94,8 @@ namespace DetectiveRoutine.Tests
             var officers = City.Divisions[0].companyRoster.ToArray().Select(j => j.employee)
                 .Where(h => h != null && !h.isPlayer && h != Captain).OrderBy(h => h.GetCitizenName()).ToList();
             var suspect = CityData.Instance.citizenDirectory.ToArray().First(c => c.home != null && c.job?.employer == null);
-            SickLeave.Start(officers[0], "hurt in a fall");                     // job 25
-            Arrests.Load(new Arrests.SavedState                                  // job 24: a team brought someone in
+            SickLeave.Start(officers[0], "hurt in a fall");
+            Arrests.Load(new Arrests.SavedState                                  // a team brought someone in
             {
                 Operations = new List<Arrests.Operation> { new()
                 {
@@ -134,7 +134,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 41
+        // ---------------------------------------------------------------- a crowded desktop
 
         [Fact]
         public void MoreThanEightAppsShareACompactDesktopOfFiveColumns()
@@ -163,7 +163,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 42
+        // ---------------------------------------------------------------- print search
 
         [Fact]
         public void APrintSearchThroughLoopsAndWhorlsComesBackByVmailWithTheMatch()
@@ -225,7 +225,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 43
+        // ---------------------------------------------------------------- hurrying the lab
 
         [Fact]
         public void TheCaptainHurriesTheLabOnYourPrintSearch()
@@ -300,7 +300,7 @@ namespace DetectiveRoutine.Tests
 
         /// <summary>
         /// The print typed (or its pinned chip picked) in Forensics and submitted, then written up in Reports Due until filed,
-        /// wide awake (dozing off over a report is job 19's, and a debug doze may be pending).
+        /// wide awake (dozing off over a report is tested with the reports, and a debug doze may be pending).
         /// </summary>
         private void SendToLab(ComputerController pc, string print, bool pinned = false)
         {

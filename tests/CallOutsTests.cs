@@ -1,4 +1,4 @@
-// Issue 10: call-outs and the phone (jobs 26-32). A murder is the game's input: the victim dead at
+// Call-outs and the phone. A murder is the game's input: the victim dead at
 // home, the murder on MurderController's list, then GameplayController.NewMurderCaseNotify as the
 // game calls it; a scene guard is the game's enforcer call at that place. The player answers the
 // phone (Telephone.SetTelephoneAnswered), dials (TelephoneController.CreateNewCall), walks in
@@ -58,7 +58,7 @@ namespace DetectiveRoutine.Tests
         private static TelephoneController.PhoneCall Dial(Telephone to) =>
             TelephoneController.Instance.CreateNewCall(HomePhone, to, Player.Instance, new TelephoneController.CallSource());
 
-        // ---------------------------------------------------------------- job 26
+        // ---------------------------------------------------------------- the call-out
 
         [Fact]
         public void CalledOutByPhoneAndOnTheSceneInTimeIsAPaidEmergencyShift()
@@ -78,7 +78,7 @@ namespace DetectiveRoutine.Tests
 
             Enter(victim.home);
             Assert.Contains(Run(0.05f), t => t.EndsWith("Call-out: you're on the scene. This counts as an emergency shift."));
-            Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.CrimeScene), 10f);   // job 15
+            Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.CrimeScene), 10f);
 
             int pay = (int)Mathf.Round(Payroll.PerShift() * Plugin.Cfg.CallOutPayMultiplier.Value);
             var paid = Run(24f);
@@ -98,7 +98,7 @@ namespace DetectiveRoutine.Tests
 
             Enter(victim.home);
             Assert.Contains(Run(0.05f), t => t.EndsWith("Signed in for your shift until 5:00 pm."));
-            Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.CrimeScene), 10f);   // job 15
+            Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.CrimeScene), 10f);
 
             float perShift = Payroll.PerShift();
             var paid = Run(12f);                             // the captain's day ends
@@ -129,7 +129,7 @@ namespace DetectiveRoutine.Tests
         public void OnSickLeaveNoCallOutButTheCaptainWritesWithTheCoronersFindings()
         {
             Employment.Join(Office);
-            Player.TriggerPlayerKO(false);                   // job 53: to hospital, a day off
+            Player.TriggerPlayerKO(false);                   // to hospital, a day off
             DialogController.Instance.PayMedicalFees(null, null, null, Player, true, null, null);
             var victim = Resident();
             Murder(victim, "Knife");
@@ -146,7 +146,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 27
+        // ---------------------------------------------------------------- a fallen colleague
 
         [Fact]
         public void AFallenColleagueIsCalledOutAndTheCaptainWritesToAllStaff()
@@ -169,7 +169,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 28
+        // ---------------------------------------------------------------- the guard's briefing
 
         [Fact]
         public void WhatHaveWeGotBriefsLetsYouInAndCountsAsTheCallOut()
@@ -201,7 +201,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 29
+        // ---------------------------------------------------------------- a guard at the tape
 
         [Fact]
         public void AGuardLeftOnAlertAndBusyWithTheTapeCanBeTalkedTo()
@@ -222,7 +222,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 30
+        // ---------------------------------------------------------------- dialling the division
 
         [Fact]
         public void DiallingTheDivisionAColleagueOnShiftPicksUp()
@@ -267,7 +267,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 31
+        // ---------------------------------------------------------------- putting the captain on
 
         [Fact]
         public void PutMeThroughFetchesTheCaptainToThePhone()
@@ -301,7 +301,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- job 32
+        // ---------------------------------------------------------------- the numbers
 
         [Fact]
         public void AColleagueGivesTheDivisionAndTheCaptainsNumbers()

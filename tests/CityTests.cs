@@ -1,4 +1,4 @@
-// Issue 14: the hospital, a transfer, the divisions and the printouts (jobs 53-63). The game's
+// The hospital, a transfer, the divisions and the printouts. The game's
 // input: a knock-out (Player.TriggerPlayerKO) and waking in the hospital ward (Teleport, then
 // Player.OnGameLocationChange); the choice at the hospital bed (InteractionController.talkingTo,
 // then DialogController.ExecuteDialog of the bed's option); the captain asked (Say); Reports Due
@@ -15,7 +15,7 @@ namespace DetectiveRoutine.Tests
 {
     public class CityTests : HostTest
     {
-        // ---------------------------------------------------------------- 53 doctor's orders
+        // ---------------------------------------------------------------- doctor's orders
 
         // Knocked out on Monday morning, the player comes to in the hospital ward: the day's shift
         // is called off, and the captain writes.
@@ -32,7 +32,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- 54 the division pays
+        // ---------------------------------------------------------------- the division pays
 
         // At the bed the player bills the division, named on the line: the game's recovery runs
         // as if paid, at no cost, with a notification; the second bill in a fortnight brings the
@@ -59,7 +59,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- 55 transfer
+        // ---------------------------------------------------------------- transfer
 
         // Asked of the captain, written up in Reports Due for the second division on offer (Eta),
         // then decided two days after filing: the old captain's goodbye, the new captain's welcome,
@@ -143,7 +143,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- 56 staffing a new city
+        // ---------------------------------------------------------------- staffing a new city
 
         // Each division's roster is raised to twelve enforcer positions as it is set up, then cut
         // to two for the small city's residents; every division leaves the player free desks.
@@ -183,7 +183,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- 57 unique names
+        // ---------------------------------------------------------------- unique names
 
         // The city drew "Alpha" twice; the second division came out as Eta, its office and office
         // room named after it, and that is the name the player is told on joining.
@@ -214,7 +214,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- 58 realistic shifts
+        // ---------------------------------------------------------------- realistic shifts
 
         // Shortly after the new game every officer has a rota of five days on, in the day, evening
         // or night slot, every night of the week is covered, and each officer's routine is rebuilt
@@ -246,7 +246,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- 59 the captain's week
+        // ---------------------------------------------------------------- the captain's week
 
         // Without realistic shifts, a captain the city gave three days a week is put on Monday to
         // Friday by the payroll's first check.
@@ -269,8 +269,8 @@ namespace DetectiveRoutine.Tests
         }
 
         // Your captain is off at 7:30 pm; the Eta captain, on his evening hours, stands in: he is
-        // named when a search warrant is filed (the filing is job 20's), signs the warrant and is
-        // credited for it.
+        // named when a search warrant is filed (the filing is tested with the warrants), signs the
+        // warrant and is credited for it.
         [Fact]
         public void AnotherDivisionsCaptainStandsInWhileYoursIsOff()
         {
@@ -299,7 +299,7 @@ namespace DetectiveRoutine.Tests
             finally { cfg.ReviewHours.Value = hours; cfg.MinReviewHours.Value = min; cfg.NoGroundsChance.Value = chance; }
         }
 
-        // ---------------------------------------------------------------- 60 printouts
+        // ---------------------------------------------------------------- printouts
 
         // Once the player is in the game, a printout offers "Put away" and goes into the pocket;
         // the screwdriver it borrowed the action from still says "Take".
@@ -320,7 +320,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- 61 the name placard
+        // ---------------------------------------------------------------- the name placard
 
         // The game rebuilds the player's door placard while it has taken the player's job away;
         // the placard waits, and the heartbeat compiles it once the Detective job is back.
@@ -342,7 +342,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- 62 letters with links
+        // ---------------------------------------------------------------- letters with links
 
         // The welcome letter names the division and the captain; shown by the game, each name is
         // a link to their evidence, or plain text where links are off.
@@ -382,7 +382,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---------------------------------------------------------------- 63 coffee and a note
+        // ---------------------------------------------------------------- coffee and a note
 
         // Asleep over a report at the cruncher: a kind colleague who comes in lets you sleep, puts
         // a coffee on your desk and leaves a note signed with their name.

@@ -1,4 +1,4 @@
-// Issue 11: dialogs with colleagues and citizens (jobs 33-38), and the DialogUIRework tabs. Each
+// Dialogs with colleagues and citizens, and the DialogUIRework tabs. Each
 // line is chosen as the player chooses it (Say), and the heartbeat runs through Host.Run.
 using System;
 using System.Collections.Generic;
@@ -65,7 +65,7 @@ namespace DetectiveRoutine.Tests
         // ------------------------------------------------------------------ the jobs
 
         [Fact]
-        public void Job33_IntroducingYourselfTiesTheNameToTheFace()
+        public void IntroducingYourselfTiesTheNameToTheFace()
         {
             Assert.True(Employment.Join(Office));
             var officer = Officers(Division)[0];
@@ -82,7 +82,7 @@ namespace DetectiveRoutine.Tests
         }
 
         [Fact]
-        public void Job34_WhichDivisionNamesTheDivisionAndItsFloor()
+        public void WhichDivisionNamesTheDivisionAndItsFloor()
         {
             var other = Officers(City.Divisions[1])[0];
 
@@ -93,7 +93,7 @@ namespace DetectiveRoutine.Tests
         }
 
         [Fact]
-        public void Job35_HowsWorkAnswersFromTheDivisionsCases()
+        public void HowsWorkAnswersFromTheDivisionsCases()
         {
             Assert.True(Employment.Join(Office));
             Host.Run(0.25f);   // the division's caseload is seeded
@@ -112,7 +112,7 @@ namespace DetectiveRoutine.Tests
         }
 
         [Fact]
-        public void Job36_FetchSendsForSomeoneAtTheirWork()
+        public void FetchSendsForSomeoneAtTheirWork()
         {
             var staff = AtWork(Diner);
             var (asked, wanted) = (staff[0], staff[1]);
@@ -127,7 +127,7 @@ namespace DetectiveRoutine.Tests
         }
 
         [Fact]
-        public void Job37_AnyoneElseHomeFetchesAHousemateToTheDoor()
+        public void AnyoneElseHomeFetchesAHousemateToTheDoor()
         {
             var (asked, wanted) = Housemates();
             AnswerTheDoor(asked);
@@ -142,7 +142,7 @@ namespace DetectiveRoutine.Tests
         }
 
         [Fact]
-        public void Job38_AColleagueGreetsYouWithWhatYouDidForThem()
+        public void AColleagueGreetsYouWithWhatYouDidForThem()
         {
             Assert.True(Employment.Join(Office));
             var officer = Officers(Division)[0];

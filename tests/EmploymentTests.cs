@@ -1,4 +1,4 @@
-// Issue 6: employment and career from the start (jobs 1–8 of jobs.md): applying and being hired,
+// Employment and career from the start: applying and being hired,
 // joining at a cruncher, resigning, the desk, photo, roster and placard, restricted floors, the
 // badge, the CCTV service key and the citizen database.
 using System.Linq;
@@ -21,7 +21,7 @@ namespace DetectiveRoutine.Tests
 
         private static bool Trespassing(NewRoom room) => Player.Instance.IsTrespassing(room, out _);
 
-        // Job 1: apply at the City Hall desk; after ApplicationHours the player is hired into a
+        // Apply at the City Hall desk; after ApplicationHours the player is hired into a
         // division, gets the welcome vmail and the numbers in the notebook.
         [Fact]
         public void ApplyAtCityHallAndGetHired()
@@ -51,7 +51,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 2: with HireInGame off, picking your own account at a division cruncher joins that
+        // With HireInGame off, picking your own account at a division cruncher joins that
         // division; the premises are no trespass for the newcomer before that.
         [Fact]
         public void JoinByLoggingInAtADivisionCruncher()
@@ -81,7 +81,7 @@ namespace DetectiveRoutine.Tests
             finally { Plugin.Cfg.HireInGame.Value = true; }
         }
 
-        // Job 3: resigning at the City Hall desk ends the job: the roster position, the desk and
+        // Resigning at the City Hall desk ends the job: the roster position, the desk and
         // the access to the premises go.
         [Fact]
         public void ResignAtCityHall()
@@ -103,7 +103,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 4: the lowest free desk and its drawers are the player's, with the name placard on it
+        // The lowest free desk and its drawers are the player's, with the name placard on it
         // and the photo on the board; the player is on the division's roster; after a load, the
         // placards the game compiled while the player had no job yet are compiled once the job is back.
         [Fact]
@@ -150,7 +150,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 5: a restricted floor opens when the shift's window opens, and not before.
+        // A restricted floor opens when the shift's window opens, and not before.
         [Fact]
         public void RestrictedFloorsOpenOnShift()
         {
@@ -170,7 +170,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 6: the badge makes questions free for BadgeHours; getting into a home without a
+        // The badge makes questions free for BadgeHours; getting into a home without a
         // warrant under it is a complaint strike.
         [Fact]
         public void BadgeMakesQuestionsFreeAndOverreachDrawsAComplaint()
@@ -199,7 +199,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 6: presses end with the game: in the next game the same citizen pays for questions
+        // Presses end with the game: in the next game the same citizen pays for questions
         // again and is offered the badge line.
         [Fact]
         public void BadgePressesEndWithTheGame()
@@ -244,7 +244,7 @@ namespace DetectiveRoutine.Tests
             return what.currentActions[InteractablePreset.InteractionKey.primary].currentAction;
         }
 
-        // Job 7: at a street CCTV padlock a detective is offered the service key: a legal, free
+        // At a street CCTV padlock a detective is offered the service key: a legal, free
         // Unlock that opens it, then Lock that closes it again.
         [Fact]
         public void ServiceKeyOpensAStreetCctvPadlock()
@@ -267,7 +267,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 7's rule: no key on probation; the game's own lockpick is offered and runs.
+        // The rule: no key on probation; the game's own lockpick is offered and runs.
         [Fact]
         public void NoServiceKeyOnProbation()
         {
@@ -284,7 +284,7 @@ namespace DetectiveRoutine.Tests
             Assert.False(padlock.locked);
         }
 
-        // Job 8: the citizen database lists the player when the search matches their name.
+        // The citizen database lists the player when the search matches their name.
         [Fact]
         public void PlayerListedInTheCitizenDatabase()
         {
@@ -298,7 +298,7 @@ namespace DetectiveRoutine.Tests
             Assert.Equal(Player.GetCitizenName(), app.list.options[0].elementText.text);
         }
 
-        // Job 8's rule: the employee database lists the player only at their own division.
+        // The rule: the employee database lists the player only at their own division.
         [Fact]
         public void EmployeeDatabaseListsThePlayerOnlyAtTheirOwnDivision()
         {

@@ -1,5 +1,5 @@
-// Issue 15: the debug keys, the quick-menu hook, debug logging and the surveys, saving and
-// loading, the settings, the heartbeat and the dialog plumbing (jobs 64-69, 71-73). Keys are
+// The debug keys, the quick-menu hook, debug logging and the surveys, saving and
+// loading, the settings, the heartbeat and the dialog plumbing. Keys are
 // pressed through the Input stand-in and read by the heartbeat's next frame; saves go through
 // SOD.Common's save-game events as the game raises them.
 using System;
@@ -37,10 +37,10 @@ namespace DetectiveRoutine.Tests
         private static void Expected(string start) =>
             Host.Log.RemoveAll(e => e.Level == BepInEx.Logging.LogLevel.Error && (e.Data as string ?? "").StartsWith(start));
 
-        // ------------------------------------------------------------------ job 64
+        // ------------------------------------------------------------------ the debug keys
 
         [Fact]
-        public void Job64_KeysSurveyTheBoardFileAndGrantAWarrantAddAReportAndSurveyTheBuilding() => With(() =>
+        public void KeysSurveyTheBoardFileAndGrantAWarrantAddAReportAndSurveyTheBuilding() => With(() =>
         {
             var home = City.Divisions[1].director.home;
             Board(home.evidenceEntry);
@@ -54,7 +54,7 @@ namespace DetectiveRoutine.Tests
 
             // With Shift the grant key decides the transfer request instead, and the warrant waits.
             Assert.NotNull(Say("dr_phone_transfer", (Citizen)Captain));
-            Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Transfer), 10f);   // job 15
+            Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Transfer), 10f);
             var to = Transfer.Current.ToName;
             Press(KeyCode.G, shift: true);
             Assert.Equal(to, Employment.Division.name);
@@ -73,15 +73,15 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.DebugKeys, true), (Plugin.Cfg.GrantKey, KeyCode.G), (Plugin.Cfg.ReportKey, KeyCode.R));
 
-        // Job 64: the arrest grant key, and ArrestTestArmed (with DebugKeys).
+        // The arrest grant key, and ArrestTestArmed (with DebugKeys).
         [Fact]
-        public void Job64_TheArrestGrantKeySendsTheTeamNowAndArrestTestArmedArmsTheSuspect() => With(() =>
+        public void TheArrestGrantKeySendsTheTeamNowAndArrestTestArmedArmsTheSuspect() => With(() =>
         {
             var suspect = CityData.Instance.citizenDirectory.ToArray().First(c => !c.isEnforcer && c.job?.employer != null && c.home != null);
             var name = suspect.GetCitizenName();
             Board(suspect.evidenceEntry).resolveQuestions[0].input = name;
-            Reports.ExpectArrest(CaseBoard.SuspectFor(suspect), 1, Office);                        // job 24
-            Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Arrest), 10f);        // job 15
+            Reports.ExpectArrest(CaseBoard.SuspectFor(suspect), 1, Office);
+            Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Arrest), 10f);
             Assert.Contains(Notes(), n => n.StartsWith($"Arrest warrant for {name} filed: about "));
 
             Press(KeyCode.A);
@@ -98,10 +98,10 @@ namespace DetectiveRoutine.Tests
         }, (Plugin.Cfg.DebugKeys, true), (Plugin.Cfg.ArrestGrantKey, KeyCode.A), (Plugin.Cfg.ArrestTestArmed, true),
            (Plugin.Cfg.ArrestInjuryChance, 1f), (Plugin.Cfg.ArrestSecondInjuryChance, 0f), (Plugin.Cfg.ArrestFailChance, 1f));
 
-        // Jobs 64 and 65: Shift with the phone test key, the call-out key, the killer's name and
+        // Shift with the phone test key, the call-out key, the killer's name and
         // the division cases.
         [Fact]
-        public void Job64_65_KeysRingTheCaptainCallOutNameTheKillerAndRollTheCases() => With(() =>
+        public void KeysRingTheCaptainCallOutNameTheKillerAndRollTheCases() => With(() =>
         {
             Employment.Join(Office);
             Press(KeyCode.P, shift: true);                  // no murder yet: a line check
@@ -130,10 +130,10 @@ namespace DetectiveRoutine.Tests
         }, (Plugin.Cfg.DebugKeys, true), (Plugin.Cfg.PhoneTestKey, KeyCode.P), (Plugin.Cfg.CallOutKey, KeyCode.C),
            (Plugin.Cfg.KillerNameKey, KeyCode.K), (Plugin.Cfg.CasesKey, KeyCode.X));
 
-        // Job 64, a harmless mistake: F6 with no place pinned says what to do; and without
+        // A harmless mistake: F6 with no place pinned says what to do; and without
         // DebugKeys no key does anything.
         [Fact]
-        public void Job64_KeysAreDeadWithoutDebugKeysAndF6AsksForAPinnedPlace() => With(() =>
+        public void KeysAreDeadWithoutDebugKeysAndF6AsksForAPinnedPlace() => With(() =>
         {
             Employment.Join(Office);
             foreach (var key in new[] { KeyCode.F5, KeyCode.F6, KeyCode.F3, KeyCode.R }) Press(key);
@@ -146,12 +146,12 @@ namespace DetectiveRoutine.Tests
             Assert.Null(Warrants.Current);
         }, (Plugin.Cfg.DebugKeys, false), (Plugin.Cfg.ReportKey, KeyCode.R));
 
-        // ------------------------------------------------------------------ job 66
+        // ------------------------------------------------------------------ the quick menu
 
         // Nothing consumes the quick-menu entries (no menu is added for them); the test stands in
         // for one: every entry has its own id, shows its label only with DebugKeys, and runs.
         [Fact]
-        public void Job66_TheQuickMenuEntriesNameActionsThatRun() => With(() =>
+        public void TheQuickMenuEntriesNameActionsThatRun() => With(() =>
         {
             Employment.Join(Office);
             var hook = typeof(Plugin).Assembly.GetType("DetectiveRoutine.QuickMenuHook", true);
@@ -169,12 +169,12 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.DebugKeys, false));
 
-        // ------------------------------------------------------------------ job 67
+        // ------------------------------------------------------------------ debug logging
 
         // With DebugLogging on: the cruncher survey when the main menu comes up, the division
         // survey when a new city is ready, and each kind of premises the player walks into.
         [Fact]
-        public void Job67_DebugLoggingSurveysTheCrunchersTheDivisionsAndThePremisesEntered() => With(() =>
+        public void DebugLoggingSurveysTheCrunchersTheDivisionsAndThePremisesEntered() => With(() =>
         {
             static bool Presets(string l) => System.Text.RegularExpressions.Regex.IsMatch(l, "^\\[cruncher\\] \\d+ app presets$");
             Assert.DoesNotContain(Host.Log, e => Presets(e.Data as string ?? ""));   // off at the first menu
@@ -195,12 +195,12 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.DebugLogging, true));
 
-        // ------------------------------------------------------------------ job 68
+        // ------------------------------------------------------------------ saving and loading
 
         private static string SaveFile(string save) => System.IO.Path.Combine(SaveGame.SaveFolder, save, "detectiveroutine.json");
 
         [Fact]
-        public void Job68_ASaveKeepsTheCareerInItsOwnFileAndALoadBringsItBack()
+        public void ASaveKeepsTheCareerInItsOwnFileAndALoadBringsItBack()
         {
             Employment.Join(Office);
             Assert.Contains(Say("dr_phone_extra_shift", (Citizen)Captain), s => s.Contains("I can use you on"));
@@ -231,7 +231,7 @@ namespace DetectiveRoutine.Tests
         // A save the plug-in has no file for (made before it was installed), or whose file cannot
         // be read, loads with the career at its start.
         [Fact]
-        public void Job68_ASaveWithoutOurFileOrWithAnUnreadableOneLoadsClean()
+        public void ASaveWithoutOurFileOrWithAnUnreadableOneLoadsClean()
         {
             Employment.Join(Office);
             SaveGame.Save("broken");
@@ -248,14 +248,14 @@ namespace DetectiveRoutine.Tests
             SaveGame.Delete("broken");
         }
 
-        // ------------------------------------------------------------------ job 69
+        // ------------------------------------------------------------------ after a load
 
         // After a load: a call-out that was still ringing comes as the captain's memo, desks held
         // by someone no longer on a division's staff are cleared, and the player keeps their desk.
         // The ringing phone, now unknown to the plug-in, still gets the captain's call-out when
-        // picked up (CaptainCalls.Register's lost-call answer, job 73).
+        // picked up (CaptainCalls.Register's lost-call answer).
         [Fact]
-        public void Job69_AfterALoadTheRingingCallOutIsAMemoStaleDesksAreClearedAndYourDeskIsKept()
+        public void AfterALoadTheRingingCallOutIsAMemoStaleDesksAreClearedAndYourDeskIsKept()
         {
             Host.Run(12f);                                   // Monday 8 pm: no shift for hours
             Employment.Join(Office);
@@ -290,7 +290,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ------------------------------------------------------------------ job 71
+        // ------------------------------------------------------------------ the settings
 
         /// <summary>Every setting the plug-in bound.</summary>
         private static List<ConfigEntryBase> Entries(Settings settings) =>
@@ -311,7 +311,7 @@ namespace DetectiveRoutine.Tests
         }
 
         [Fact]
-        public void Job71_TheCfgHasEveryKeyAndDefaultFromTheFirstStartKeepsStoredValuesAndClampsRanges()
+        public void TheCfgHasEveryKeyAndDefaultFromTheFirstStartKeepsStoredValuesAndClampsRanges()
         {
             // The plug-in's own file, written when it first started: every key with its default.
             var path = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "melvaro.detectiveroutine.cfg");
@@ -349,7 +349,7 @@ namespace DetectiveRoutine.Tests
             System.IO.File.Delete(next);
         }
 
-        // ------------------------------------------------------------------ job 72
+        // ------------------------------------------------------------------ the heartbeat
 
         private static bool Fails() => throw new InvalidOperationException("the tick failed");
 
@@ -358,10 +358,10 @@ namespace DetectiveRoutine.Tests
         // ticks before it still running (the shift reminder), and everything runs again once it
         // stops failing.
         [Fact]
-        public void Job72_AFailingTickIsLoggedAndTheHeartbeatGoesOn()
+        public void AFailingTickIsLoggedAndTheHeartbeatGoesOn()
         {
             Employment.Join(Office);
-            var harmony = new HarmonyLib.Harmony("jobs15.faults");
+            var harmony = new HarmonyLib.Harmony("tests.faults");
             var fails = new HarmonyLib.HarmonyMethod(typeof(PlumbingTests).GetMethod(nameof(Fails), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static));
             try
             {
@@ -370,7 +370,7 @@ namespace DetectiveRoutine.Tests
                 Host.Run(0.4f);
                 Assert.Equal(Time.frameCount - frame, Logged().Count(l => l.StartsWith("[heartbeat] System.InvalidOperationException: the tick failed")));
                 Assert.Contains("Your shift starts at 9:00 am. Sign in at a division cruncher.", Notes());
-                harmony.UnpatchAll("jobs15.faults");
+                harmony.UnpatchAll("tests.faults");
 
                 harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Effects.TapeTalk), nameof(Effects.TapeTalk.Tick)), prefix: fails);
                 int failed = Logged().Count(l => l.StartsWith("[heartbeat]"));
@@ -381,7 +381,7 @@ namespace DetectiveRoutine.Tests
             }
             finally
             {
-                harmony.UnpatchAll("jobs15.faults");
+                harmony.UnpatchAll("tests.faults");
                 Expected("[heartbeat] System.InvalidOperationException: the tick failed");
             }
             int logged = Host.Log.Count;
@@ -390,15 +390,16 @@ namespace DetectiveRoutine.Tests
             Assert.DoesNotContain(Frames.Errors, e => e.Message == "the tick failed");   // none got past the heartbeat
         }
 
-        // ------------------------------------------------------------------ job 73
+        // ------------------------------------------------------------------ the dialog plumbing
 
         // Goodbye is listed after every line (GoodbyeLast), the lines are kept from asset
         // unloading (DialogKeepAlive), a line destroyed before the game's dialog controller starts
         // is dropped while the rest work on, and the game asking about a destroyed line is
         // reported once (DeadPresetProbe). The captain's phone greeting line (CaptainCalls.Register)
-        // is never offered; its greeting and lost-call answer are heard in jobs 64 and 69 above.
+        // is never offered; its greeting and lost-call answer are heard in the debug-key and
+        // after-a-load tests above.
         [Fact]
-        public void Job73_GoodbyeComesLastTheLinesAreKeptAndADestroyedLineIsDroppedAndReportedOnce()
+        public void GoodbyeComesLastTheLinesAreKeptAndADestroyedLineIsDroppedAndReportedOnce()
         {
             Employment.Join(Office);
             var captain = (Citizen)Captain;
@@ -413,7 +414,7 @@ namespace DetectiveRoutine.Tests
             Assert.All(lines, l => Assert.True((l.Preset.hideFlags & HideFlags.DontUnloadUnusedAsset) != 0, l.Name));
             Assert.Null(Say("dr_phone_line_greeting", captain));
 
-            var gone = Dialogs.Builder("jobs15_gone").SetText("Gone.").CreateAndRegister();
+            var gone = Dialogs.Builder("tests_gone").SetText("Gone.").CreateAndRegister();
             var pointer = gone.Preset.Pointer;
             UnityEngine.Object.Destroy(gone.Preset);
             for (int i = 0; i < 2; i++) DialogController.Instance.TestSpecialCaseAvailability(gone.Preset, captain, null);

@@ -1,4 +1,4 @@
-// Issue 8: reports (jobs 15-19). Reports Due is opened as the game opens a cruncher app (the
+// Reports. Reports Due is opened as the game opens a cruncher app (the
 // computer's OpenApp, which runs the app content's Setup) and worked by pressing what it shows.
 using System;
 using System.Collections.Generic;
@@ -13,7 +13,7 @@ namespace DetectiveRoutine.Tests
 {
     public class ReportsTests : HostTest
     {
-        // ---- job 15 -------------------------------------------------------------------------
+        // ---- writing a report ---------------------------------------------------------------
 
         [Fact]
         public void WritingInReportsDueRunsAtX3AndFilesTheRequestWhenDone()
@@ -65,7 +65,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---- job 16 -------------------------------------------------------------------------
+        // ---- the captain reads it -----------------------------------------------------------
 
         [Fact]
         public void TheCaptainReadsInHisHoursSaysSoAndOverdueReportsBringStrikes()
@@ -105,7 +105,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---- job 17 -------------------------------------------------------------------------
+        // ---- the crime scene write-up -------------------------------------------------------
 
         [Fact]
         public void EnteringACrimeSceneExpectsAnUrgentWriteUpOnce()
@@ -120,7 +120,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---- job 18 -------------------------------------------------------------------------
+        // ---- closing a case -----------------------------------------------------------------
 
         [Fact]
         public void ClosingACaseQueuesItsReportAndWithdrawsItsApplications()
@@ -170,7 +170,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // ---- job 19 -------------------------------------------------------------------------
+        // ---- dozing off ---------------------------------------------------------------------
 
         [Fact]
         public void DozingOffHoldsTheWritingUntilAColleagueWakesYou()
@@ -282,7 +282,7 @@ namespace DetectiveRoutine.Tests
             finally { Plugin.Cfg.DozeOff.Value = dozeOff; Rested(); }
         }
 
-        // gaps.md (c): who woke you, and a colleague's tale to the captain, stayed from one game to the next.
+        // Who woke you, and a colleague's tale to the captain, do not carry over from one game to the next.
         [Fact]
         public void ANewGameForgetsWhoWokeYouAtTheCruncher()
         {
@@ -315,7 +315,7 @@ namespace DetectiveRoutine.Tests
 
         /// <summary>
         /// The address pinned on the active case, and the search warrant application for it
-        /// started as Warrant Requests starts it (job 20).
+        /// started as Warrant Requests starts it.
         /// </summary>
         private static Case PinnedPlace(NewAddress address)
         {

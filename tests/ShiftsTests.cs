@@ -1,4 +1,4 @@
-// Issue 7: shifts, pay and discipline (jobs 9-14). The game starts on Monday at 8:00 am (game time
+// Shifts, pay and discipline. The game starts on Monday at 8:00 am (game time
 // 8); the shifts are Monday to Friday, 9 to 5, and each division's captain works 11 to 7 or so
 // once the heartbeat has set the rotas.
 using System;
@@ -26,7 +26,7 @@ namespace DetectiveRoutine.Tests
         /// <summary>What reached the player with this text in it.</summary>
         private List<string> Got(string text) => _got.Where(g => g.Contains(text)).ToList();
 
-        // Job 9: the reminder before the shift, signing in at a division cruncher, and an arrival
+        // The reminder before the shift, signing in at a division cruncher, and an arrival
         // more than an hour late: a strike (the captain's warning) and an explanation report.
         [Fact]
         public void ShiftReminderSignInAndLateArrival()
@@ -46,7 +46,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 9: a shift that ends with no sign-in is missed: a strike and an explanation report.
+        // A shift that ends with no sign-in is missed: a strike and an explanation report.
         [Fact]
         public void MissedShiftBringsStrikeAndExplanation()
         {
@@ -58,7 +58,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 10: "Any extra shifts going?" to the captain: the answer, the memo and the shift on
+        // "Any extra shifts going?" to the captain: the answer, the memo and the shift on
         // the calendar, right after the regular shift of the first work day at least a day ahead.
         [Fact]
         public void ExtraShiftFromTheCaptain()
@@ -75,7 +75,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 10, a harmless mistake: asking again and again. One extra shift a day, none more
+        // A harmless mistake: asking again and again. One extra shift a day, none more
         // than a week out; then the captain says the roster is full.
         [Fact]
         public void ExtraShiftRosterFull()
@@ -90,7 +90,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 11: a shift worked and its report filed; payday comes when the captain goes off duty:
+        // A shift worked and its report filed; payday comes when the captain goes off duty:
         // the money and the captain's approval. (With assignments off, the shift asks for its own
         // report.)
         [Fact]
@@ -102,7 +102,7 @@ namespace DetectiveRoutine.Tests
             SignIn();
             RunTo(16.2f, _got.Add);
             Assert.Single(Got("notification: Report due: Shift report: Monday."));
-            // Writing it is job 15 (Reports Due); here it is simply written.
+            // Writing it in Reports Due is tested with the reports; here it is simply written.
             Reports.Write(Reports.Pending.Single(r => r.Kind == Reports.Kind.Shift), 1f);
             RunTo(16f + 24f, _got.Add);
             var paid = Assert.Single(Got("approved 1 shift report: Cr "));
@@ -112,7 +112,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.TasksEnabled, false));
 
-        // Job 11: a clean week (every shift on time and reported) earns the weekly bonus at the
+        // A clean week (every shift on time and reported) earns the weekly bonus at the
         // first payday a week after the pay week began.
         [Fact]
         public void CleanWeekEarnsTheBonus() => With(() =>
@@ -133,7 +133,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.TasksEnabled, false));
 
-        // Job 11 and strike 2: the docked pay comes off the next payday; here it takes it all.
+        // Strike 2: the docked pay comes off the next payday; here it takes it all.
         [Fact]
         public void DockedPayComesOffPayday() => With(() =>
         {
@@ -151,7 +151,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.TasksEnabled, false), (Plugin.Cfg.UrgentReportDays, 0.1f), (Plugin.Cfg.ReportDays, 0.1f));
 
-        // Job 12: after RestAfterHours straight on duty the captain sends the player home: said
+        // After RestAfterHours straight on duty the captain sends the player home: said
         // to the player's face when she is near (she lives close by in this city), else by memo.
         [Fact]
         public void SentHomeAfterALongStretch() => With(() =>
@@ -168,7 +168,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.RestAfterHours, 6f));
 
-        // Job 12: with the officers gone home, the captain calls once at the cruncher and then
+        // With the officers gone home, the captain calls once at the cruncher and then
         // goes home too: the order still comes, by memo.
         [Fact]
         public void CaptainWhoCalledAndLeftStillSendsTheOrder() => With(() =>
@@ -189,7 +189,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.RestAfterHours, 6f));
 
-        // Job 12: a shift that rest moved stays moved while the planner runs, and signing in at its
+        // A shift that rest moved stays moved while the planner runs, and signing in at its
         // new start is on time. Here a 9-to-7 Monday and an extra shift until 5 am move Tuesday's
         // 9:00 start to 1:00 pm.
         [Fact]
@@ -215,7 +215,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.ShiftEnd, 19f), (Plugin.Cfg.ExtraShiftMinLeadHours, 0f), (Plugin.Cfg.RestAfterHours, 12f));
 
-        // Job 13: strikes one to four in a day: late (a warning), the late report overdue (docked
+        // Strikes one to four in a day: late (a warning), the late report overdue (docked
         // pay), the shift report overdue (probation and a paperwork report), the paperwork overdue
         // (dismissal). Reports are due in 2.4 hours and the shift has no assignment.
         [Fact]
@@ -239,7 +239,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.TasksEnabled, false), (Plugin.Cfg.UrgentReportDays, 0.1f), (Plugin.Cfg.ReportDays, 0.1f));
 
-        // Job 13: a clean stretch of CoolDays takes a strike back, so the next one is a warning
+        // A clean stretch of CoolDays takes a strike back, so the next one is a warning
         // again instead of docked pay.
         [Fact]
         public void StrikeForgivenAfterCoolDays() => With(() =>
@@ -255,7 +255,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.CoolDays, 0.05f), (Plugin.Cfg.UrgentReportDays, 0.1f), (Plugin.Cfg.ReportDays, 0.1f));
 
-        // Job 14: a killer's second victim found: the captain's "This killer" memo and shorter
+        // A killer's second victim found: the captain's "This killer" memo and shorter
         // report deadlines; handing in the murder case resets it.
         [Fact]
         public void CaptainImpatienceAndResetOnCaseClosed()
@@ -301,8 +301,8 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }
 
-        // Job 11 with an assignment: the accepted assignment report stands in for the shift
-        // report, so payday pays the shift.
+        // With an assignment, the accepted assignment report stands in for the shift report, so
+        // payday pays the shift.
         [Fact]
         public void AcceptedAssignmentPaysItsShift()
         {

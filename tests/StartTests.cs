@@ -1,4 +1,4 @@
-// Issue 5: the start. The plug-in loads through Plugin.Load with every Harmony patch applied and
+// The start. The plug-in loads through Plugin.Load with every Harmony patch applied and
 // every dialog line registered, and the heartbeat ticks.
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Issue 13: the divisions' caseloads, the captain's assignments and the weekly ratings (jobs 44-52),
+// The divisions' caseloads, the captain's assignments and the weekly ratings,
 // from the plug-in's start: the heartbeat's frames, the registered lines said to the captain, the
 // person summoned, the residents and the colleague, the game's resolve form and printout, to the
 // vmails, notifications, money and board cases the player gets.
@@ -69,7 +69,7 @@ namespace DetectiveRoutine.Tests
             camera.ExecuteCapture();
         }
 
-        // ---------------------------------------------------------------- 44 the caseload
+        // ---------------------------------------------------------------- the caseload
 
         [Fact]
         public void CaseloadMemoTellsWhatClosedAndStalled()
@@ -98,7 +98,7 @@ namespace DetectiveRoutine.Tests
             finally { Plugin.Cfg.CasesDigestDays.Value = days; }
         }
 
-        // ---------------------------------------------------------------- 45 the shift's assignment
+        // ---------------------------------------------------------------- the shift's assignment
 
         [Fact]
         public void ShiftAssignmentComesAsLetterPrintoutBoardCaseAndReport()
@@ -127,7 +127,7 @@ namespace DetectiveRoutine.Tests
             Assert.Contains(board.caseElements.ToArray(), e => e.id == printout.evidence.evID);
         }
 
-        // ---------------------------------------------------------------- 46 the summons served
+        // ---------------------------------------------------------------- the summons served
 
         [Fact]
         public void ServedSummonsBringsThePersonToTheOffice()
@@ -154,7 +154,7 @@ namespace DetectiveRoutine.Tests
             Assert.DoesNotContain(target.ai.goals.ToArray(), g => g.preset.name == "DetectiveRoutineSummonsVisit");
         }
 
-        // ---------------------------------------------------------------- 47 the canvass
+        // ---------------------------------------------------------------- the canvass
 
         [Fact]
         public void CanvassCountsEachResidentOnce()
@@ -176,7 +176,7 @@ namespace DetectiveRoutine.Tests
             Assert.Null(Say("dr_task_canvass", residents[0]));
         }
 
-        // ---------------------------------------------------------------- 48 "Anything for me?"
+        // ---------------------------------------------------------------- "Anything for me?"
 
         [Fact]
         public void AnythingForMeGivesOneExtraAssignment()
@@ -195,7 +195,7 @@ namespace DetectiveRoutine.Tests
             Assert.Single(Tasks.Extras);
         }
 
-        // ---------------------------------------------------------------- 49 more time, or give it back
+        // ---------------------------------------------------------------- more time, or give it back
 
         [Fact]
         public void MoreTimeOnceThenHandItBack()
@@ -221,7 +221,7 @@ namespace DetectiveRoutine.Tests
             Assert.Null(Say("dr_task_give_up", OwnCaptain));
         }
 
-        // ---------------------------------------------------------------- 50 the colleague's nudge
+        // ---------------------------------------------------------------- the colleague's nudge
 
         [Fact]
         public void ColleagueComesToAskAboutTheOverdueAssignment()
@@ -251,7 +251,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(thisGame: true));
         }
 
-        // ---------------------------------------------------------------- 51 handing it in
+        // ---------------------------------------------------------------- handing it in
 
         [Fact]
         public void HandedInAssignmentIsReadAndTheBonusPaid()
@@ -319,7 +319,7 @@ namespace DetectiveRoutine.Tests
             Assert.Contains("We still have no statement from the victim of the assault.", MailTexts("assignment letter").Single());
         }
 
-        // ---------------------------------------------------------------- 52 the weekly standings
+        // ---------------------------------------------------------------- the weekly standings
 
         [Fact]
         public void WeeklyStandingsMemoRanksTheDivisions()

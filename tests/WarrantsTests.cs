@@ -1,4 +1,4 @@
-// Issue 9: warrants and arrests (jobs 20-25). The player's side goes through the division apps
+// Warrants and arrests. The player's side goes through the division apps
 // opened on an office cruncher as the game opens them (Warrant Requests, Reports Due, Duty
 // Roster), the heartbeat's frames and the game methods the plug-in patches; what comes back is
 // read where the player gets it (notifications, vmails, guest passes, fines, the apps' screens).
@@ -85,7 +85,7 @@ namespace DetectiveRoutine.Tests
             MurderController.Instance.inactiveMurders.Add(new MurderController.Murder { murderer = killer, weaponPreset = gun, state = MurderController.MurderState.done });
         }
 
-        // ------------------------------------------------------------------ job 20
+        // ------------------------------------------------------------------ search warrants
 
         [Fact]
         public void SearchWarrantIsAskedForWrittenUpReviewedAndGranted() => With(() =>
@@ -154,7 +154,7 @@ namespace DetectiveRoutine.Tests
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.NoGroundsChance, 1f));
 
-        // ------------------------------------------------------------------ job 21
+        // ------------------------------------------------------------------ withdrawn and discarded
 
         [Fact]
         public void RequestsAreWithdrawnDiscardedAndDroppedWithTheCase()
@@ -191,7 +191,7 @@ namespace DetectiveRoutine.Tests
             Assert.Contains("Withdrawn", Screen(Open("Reports")));
         }
 
-        // ------------------------------------------------------------------ job 22
+        // ------------------------------------------------------------------ entering under a warrant
 
         [Fact]
         public void EnteringUnderAWarrantDrawsNoFine() => With(() =>
@@ -209,7 +209,7 @@ namespace DetectiveRoutine.Tests
             Assert.Equal(new[] { other }, fines.ToArray().Select(f => f.address));
         }, (Plugin.Cfg.DebugKeys, true), (Plugin.Cfg.GrantKey, KeyCode.F9));
 
-        // ------------------------------------------------------------------ job 23
+        // ------------------------------------------------------------------ someone else's login
 
         [Fact]
         public void AnArrestFiledFromAColleaguesLoginIsQueriedAndCalledOut() => With(() =>
@@ -247,7 +247,7 @@ namespace DetectiveRoutine.Tests
             Assert.DoesNotContain(Vmail.Inbox, m => m.Sections[0] == "ARREST WARRANT");
         }, (Plugin.Cfg.NoGroundsChance, 1f));
 
-        // ------------------------------------------------------------------ job 24
+        // ------------------------------------------------------------------ the arrest team
 
         [Fact]
         public void AnArrestWarrantSendsATeamThatBringsTheSuspectIn() => With(() =>
@@ -308,7 +308,7 @@ namespace DetectiveRoutine.Tests
             Assert.True(suspect.ai.restrained);
         }, (Plugin.Cfg.NoGroundsChance, 1f), (Plugin.Cfg.ArrestInjuryChance, 1f), (Plugin.Cfg.ArrestSecondInjuryChance, 0f), (Plugin.Cfg.ArrestFailChance, 1f));
 
-        // ------------------------------------------------------------------ job 25
+        // ------------------------------------------------------------------ sick leave
 
         [Fact]
         public void OfficersHurtInAnArrestGoOnSickLeaveAndComeBack() => With(() =>
