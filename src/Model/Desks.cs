@@ -196,7 +196,7 @@ namespace DetectiveRoutine.Model
 
                 Interactable template = null;
                 // Spots already holding something are remembered so they are skipped.
-                var free = new HashSet<nint>();
+                var occupied = new HashSet<nint>();
                 if (furniture.spawnedInteractables != null)
                 {
                     foreach (var v in furniture.spawnedInteractables)
@@ -204,7 +204,7 @@ namespace DetectiveRoutine.Model
                         if (v?.preset == null) continue;
                         // Every spot holding any interactable is collected here, photo or not, so
                         // a spot with something else on it is never chosen.
-                        if (v.subObject != null) free.Add(v.subObject.Pointer);
+                        if (v.subObject != null) occupied.Add(v.subObject.Pointer);
                         if (v.preset.presetName != PhotoPreset) continue;
                         // Returns from the whole method, not just this board, when a photo already
                         // belonging to you hangs on it, so you never get a second copy.
@@ -224,7 +224,7 @@ namespace DetectiveRoutine.Model
                         foreach (var s in spots)
                         {
                             if (s == null) continue;
-                            if (free.Contains(s.Pointer)) continue;
+                            if (occupied.Contains(s.Pointer)) continue;
                             // Only a spot whose preset is the same object as the template's spot
                             // preset qualifies, so the copy lands where a photo fits.
                             if (s.preset != null && template.subObject.preset != null
@@ -380,13 +380,13 @@ namespace DetectiveRoutine.Model
         // leaving the player's alone. Returns how many claims were dropped.
         public static int DropStrangers(NewAddress office)
         {
-            var wants = new HashSet<nint>();
+            var onRoster = new HashSet<nint>();
             var roster = office.company?.companyRoster;
             if (roster != null)
             {
                 foreach (var occ in roster)
                 {
-                    if (occ?.employee != null) wants.Add(occ.employee.Pointer);
+                    if (occ?.employee != null) onRoster.Add(occ.employee.Pointer);
                 }
             }
 
@@ -405,7 +405,7 @@ namespace DetectiveRoutine.Model
                     {
                         var who = pair.Value[i];
                         // Null entries, the player and anyone on the roster are left in place.
-                        if (who == null || who.isPlayer || wants.Contains(who.Pointer)) continue;
+                        if (who == null || who.isPlayer || onRoster.Contains(who.Pointer)) continue;
                         pair.Value.RemoveAt(i);
                         dropped.Add((pair.Key, who));
                     }
@@ -451,9 +451,9 @@ namespace DetectiveRoutine.Model
         // Clears the person as owner of the furniture's built-in interactables.
         private static void ClearIntegrated(FurnitureLocation f, Human who)
         {
-            var cleared = f.integratedInteractables;
-            if (cleared == null) return;
-            foreach (var g in cleared)
+            var integrated = f.integratedInteractables;
+            if (integrated == null) return;
+            foreach (var g in integrated)
             {
                 if (g?.belongsTo != null && g.belongsTo.Pointer == who.Pointer) g.belongsTo = null;
             }

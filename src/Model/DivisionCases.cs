@@ -192,9 +192,9 @@ namespace DetectiveRoutine.Model
         {
             if (c.Kind != Kind.MissingPerson) return false;
             if (c.Closed) return false;
-            var tasks = Tasks.ForCase(c.Id);
+            var task = Tasks.ForCase(c.Id);
             // Without a task, the name is shown.
-            return tasks != null && tasks.Type == Tasks.Type.Summons;
+            return task != null && task.Type == Tasks.Type.Summons;
         }
         /// <summary>The street the missing person lives on, or null.</summary>
         internal static string HiddenStreet(Case c) { return Anchors.StreetOf(Arrests.HumanById(c.HumanId)?.home); }
@@ -676,8 +676,8 @@ namespace DetectiveRoutine.Model
             var voice = CaptainVoice.Of(captain);
             // With no director the letter comes from WarrantMail.Sender(). If both are null,
             // nothing is sent.
-            var player = captain ?? WarrantMail.Sender();
-            if (player == null) return;
+            var sender = captain ?? WarrantMail.Sender();
+            if (sender == null) return;
 
             var lines = new List<string>();
             // Only the first closed line is built with the leading flag.
@@ -686,7 +686,7 @@ namespace DetectiveRoutine.Model
             int open = ours.Count(c => !c.Closed);
             lines.Add(CaseMail.OpenLine(open, voice));
 
-            WarrantMail.Letter(player, CaseMail.Opening(voice), "CASELOAD", MailLinks.CaptainSignature(captain, division), "caseload digest", lines, null);
+            WarrantMail.Letter(sender, CaseMail.Opening(voice), "CASELOAD", MailLinks.CaptainSignature(captain, division), "caseload digest", lines, null);
             Log($"[cases] digest sent: {closed.Count} closed, {stalled.Count} stalled, {open} open");
         }
 

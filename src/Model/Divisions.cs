@@ -154,7 +154,7 @@ namespace DetectiveRoutine.Model
                 var enforcers = EnforcerJobs(c);
                 int before = enforcers.Count;
                 // Where the generation will have to fit them: the office floor's nodes.
-                var (floor, nodes, expect) = PredictCubicles(c.address);
+                var (room, nodes, expect) = PredictCubicles(c.address);
                 // Leave two cubicles of the expected ones for the rest of the staff;
                 // with nothing recognisable, go by the population alone.
                 int atLevel = expect > 0 ? Math.Max(1, expect - 2) : perDivision;
@@ -176,7 +176,7 @@ namespace DetectiveRoutine.Model
                 // Spell out the shifts next to the count, so each line shows who is on duty when.
                 string shifts = string.Join(", ", enforcers.GroupBy(o => o.shift?.name ?? "?")
                                                            .Select(g => $"{g.Key} {g.Count()}"));
-                string where = expect > 0 ? $"{floor} {nodes} nodes, expecting {expect} cubicles" : $"office size unknown ({floor}, {nodes} nodes)";
+                string where = expect > 0 ? $"{room} {nodes} nodes, expecting {expect} cubicles" : $"office size unknown ({room}, {nodes} nodes)";
                 Plugin.Log.LogInfo($"[staff]   {Label(c)}: {before} -> {enforcers.Count} enforcer positions ({where}; shifts: {shifts})");
             }
         }
@@ -186,7 +186,7 @@ namespace DetectiveRoutine.Model
         /// type is preferred, then the room with the most nodes; a room of
         /// BigOfficeNodes or more is expected to hold 8 cubicles, a smaller one 4.
         /// </summary>
-        private static (string office, int nodes, int expect) PredictCubicles(NewAddress office)
+        private static (string room, int nodes, int expect) PredictCubicles(NewAddress office)
         {
             if (office?.rooms == null) return ("no rooms", 0, 0);
 
@@ -231,7 +231,7 @@ namespace DetectiveRoutine.Model
                 var enforcers = EnforcerJobs(c);
                 int before = enforcers.Count;
                 int vacantBefore = enforcers.Count(o => o.employee == null);
-                string cast = null;
+                string released = null;
                 // This free-desk count is taken before the vacant positions are dropped, since
                 // only furniture decides it.
                 if (office != null && Desks.Free(office).Count == 0)
@@ -242,7 +242,7 @@ namespace DetectiveRoutine.Model
                                            .OrderByDescending(o => o.id).ToList();
                     // Only when at least one filler keeps his desk, otherwise the
                     // division would come out with neither a staff nor a player desk.
-                    if (workers.Count > 1) cast = Release(office, workers[0]);
+                    if (workers.Count > 1) released = Release(office, workers[0]);
                 }
                 // Vacant positions are dropped only after any release, so a position emptied by
                 // Release is dropped in this same pass.
@@ -253,7 +253,7 @@ namespace DetectiveRoutine.Model
                 // A division with no office also counts as stranded here.
                 if (free == 0) stranded++;
                 Plugin.Log.LogInfo($"[staff]   {Label(c)}: {before} -> {after} enforcer positions " +
-                                   $"({vacantBefore} left without a desk by the game" + (cast != null ? $", released {cast} to free a desk" : "") + $"); " +
+                                   $"({vacantBefore} left without a desk by the game" + (released != null ? $", released {released} to free a desk" : "") + $"); " +
                                    $"work positions: {Cubicles(office)}; {free} free for you");
             }
             if (stranded > 0)
@@ -510,8 +510,8 @@ namespace DetectiveRoutine.Model
                             ? $"desk {desk.furniture?.name} #{desk.id} in {desk.anchorNode?.room?.name}" +
                               (owners.TryGetValue(desk.Pointer, out var who) && who.Contains(emp.Pointer) ? "" : " (not owned)")
                             : "NO DESK";
-                        string who2 = emp.isPlayer ? "you" : emp.GetCitizenName();
-                        Plugin.Log.LogInfo($"[staff]   {occ} #{job.id}: {who2} - {place}");
+                        string employeeName = emp.isPlayer ? "you" : emp.GetCitizenName();
+                        Plugin.Log.LogInfo($"[staff]   {occ} #{job.id}: {employeeName} - {place}");
                     }
                 }
 

@@ -273,9 +273,8 @@ public static partial class Employment
         // The old office stays open to the player for two hours to finish up.
         if (oldOffice != null)
         {
-            // The two hours matches the goodbye memo's wording; OldOfficeGuestHours holds the same
-            // value.
-            try { GameplayController.Instance.AddGuestPass(oldOffice, 2f); }
+            // The two hours of OldOfficeGuestHours match the goodbye memo's wording.
+            try { GameplayController.Instance.AddGuestPass(oldOffice, OldOfficeGuestHours); }
             catch (System.Exception e) { Plugin.Log.LogWarning($"[transfer] guest pass for the old office failed: {e.Message}"); }
         }
 
@@ -343,7 +342,7 @@ public static partial class Employment
         // to apply again.
         ApplicationAt = -1f;
         var offices = new List<NewAddress>();
-        var staffed = new List<(NewAddress address, int free)>();
+        var withFreeDesk = new List<(NewAddress address, int free)>();
         var addresses = CityData.Instance?.addressDictionary;
         if (addresses != null)
         {
@@ -359,7 +358,7 @@ public static partial class Employment
                 int free = Desks.Free(pair.Value).Count;
                 if (free > 0)
                 {
-                    staffed.Add((pair.Value, free));
+                    withFreeDesk.Add((pair.Value, free));
                 }
                 if (Plugin.Cfg.DebugLogging.Value)
                 {
@@ -374,11 +373,11 @@ public static partial class Employment
             return;
         }
         // Prefer offices with a free work position; fall back to any office.
-        var pool = staffed.Count > 0
-            ? staffed.FindAll((d) => d.free == staffed.Min((e) => e.free)).ConvertAll((d) => d.address)
+        var pool = withFreeDesk.Count > 0
+            ? withFreeDesk.FindAll((d) => d.free == withFreeDesk.Min((e) => e.free)).ConvertAll((d) => d.address)
             : offices;
-        // The pool is never empty here: offices is not empty, and staffed holds at least one entry
-        // whenever it is used.
+        // The pool is never empty here: offices is not empty, and withFreeDesk holds at least one
+        // entry whenever it is used.
         Join(pool[Dice.Next(pool.Count)]);
     }
 

@@ -224,12 +224,12 @@ namespace DetectiveRoutine.Model
         private static int BestNightOff(HashSet<int> covered, uint seed)
         {
             int off = 0;
-            int fewest = -1;
+            int mostGaps = -1;
             for (int i = 0; i < 7; i++)
             {
                 // Candidates start at seed % 7 and wrap, so different officers try different
                 // weekdays first.
-                int day = (int)(((uint)(int)seed + (uint)i) % 7u);
+                int day = (int)((seed + (uint)i) % 7u);
                 int gaps = 0;
                 for (int j = 0; j < 7; j++)
                 {
@@ -241,10 +241,10 @@ namespace DetectiveRoutine.Model
                 // Keeps the candidate whose five worked nights include the most still-uncovered
                 // ones. Strict > keeps the first one found from the seed on a tie, and starting at
                 // -1 means some day is always picked.
-                if (gaps > fewest)
+                if (gaps > mostGaps)
                 {
                     off = day;
-                    fewest = gaps;
+                    mostGaps = gaps;
                 }
             }
             return off;
@@ -288,16 +288,16 @@ namespace DetectiveRoutine.Model
             // staggered then.
             int own = Employment.Employed ? Employment.Division?.companyID ?? -1 : -1;
             List<Staff> captained = staffs.Where(st => st.Captain != null && st.Company.companyID != own).ToList();
-            for (int captains = 0; captains < captained.Count; captains++)
+            for (int i = 0; i < captained.Count; i++)
             {
-                (float start, float end) hrs = CaptainHours[captains % CaptainHours.Length];
+                (float start, float end) hrs = CaptainHours[i % CaptainHours.Length];
                 float start = hrs.start, end = hrs.end;
-                Plan p = captained[captains].Captain;
+                Plan p = captained[i].Captain;
                 p.Start = start;
                 p.End = end;
                 // Spreads captains' days off across the week. With 3 captains, 0*7/3, 1*7/3 and
                 // 2*7/3 give days 0, 2 and 4 off. Hours cycle through the three pairs.
-                p.Days = WorkDaysOff(captains * 7 / Math.Max(1, captained.Count));
+                p.Days = WorkDaysOff(i * 7 / Math.Max(1, captained.Count));
                 p.Slot = "captain (staggered)";
             }
         }

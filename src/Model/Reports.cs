@@ -474,7 +474,7 @@ public static class Reports
             }
 
         // The captain reads faster at his own desk; elsewhere only in his duty hours
-        float atDesk = float.IsNaN(_lastTick) ? 0 : CaptainAtDesk() ? (now - _lastTick) * AtDeskSpeed : Captain.DutyHours(_lastTick, now);
+        float readThisTick = float.IsNaN(_lastTick) ? 0 : CaptainAtDesk() ? (now - _lastTick) * AtDeskSpeed : Captain.DutyHours(_lastTick, now);
         // Set before the reading loop, so the next Tick measures from now.
         _lastTick = now;
         var read = new List<(Report Report, bool? Accepted)>();
@@ -485,7 +485,7 @@ public static class Reports
                 // A report with no read time yet gets the full ReadHours. This tick's reading is
                 // subtracted at once.
                 if (r.ReadLeft < 0) r.ReadLeft = ReadHours(); // a save from before the read tracking began
-                r.ReadLeft -= atDesk;
+                r.ReadLeft -= readThisTick;
                 if (r.ReadLeft > 0) continue;
                 // Clamped so a finished report never shows negative time left. ReadAt >= 0 keeps
                 // it out of this loop from then on.

@@ -198,7 +198,7 @@ public static class Rest
         // The merge below relies on this order.
         spans.Sort((a, b) => a.Start.CompareTo(b.Start));
         // Merge stints less than 2 hours apart; a longer break starts a new one.
-        float bestStart = -1, bestEnd = -1;
+        float runStart = -1, runEnd = -1;
         foreach (var (a, z) in spans)
         {
             // Empty or inverted spans, such as a check-in after now, are skipped.
@@ -209,24 +209,24 @@ public static class Rest
             // Spans are sorted by start, so this keeps the latest merged run rather than the
             // longest. Example: a shift 9–17 and a call-out 18–21 merge into 9–21 (12 h), while a
             // call-out at 20–22 is 3 h after the shift and starts a new run.
-            if (bestStart < 0 || a > bestEnd + 2f)
+            if (runStart < 0 || a > runEnd + 2f)
             {
-                bestStart = a;
-                bestEnd = z;
+                runStart = a;
+                runEnd = z;
             }
             else
             {
                 // Max, because a span may lie wholly inside the run.
-                bestEnd = Math.Max(bestEnd, z);
+                runEnd = Math.Max(runEnd, z);
             }
         }
         // A run that ended more than a quarter hour ago is over, so there is no current stretch.
         // Example: stints merged into 9–21 with now at 21.3 give (-1, 0).
-        if (bestStart < 0 || bestEnd < now - 0.25f)
+        if (runStart < 0 || runEnd < now - 0.25f)
         {
             return (-1f, 0f);
         }
-        return (bestStart, bestEnd - bestStart);
+        return (runStart, runEnd - runStart);
     }
 
     /// <summary>Does the captain's scheduling and decides what she says.</summary>
@@ -242,7 +242,7 @@ public static class Rest
         // A new rest allows a new scolding.
         Scolded = false;
         _since = start;
-        string langue = null;
+        string scheduleChange = null;
         // Only the earliest pending shift that starts inside the rest is touched; later ones stand
         // as they are.
         var next = Shifts.All.Where(s => s.State == Shifts.State.Scheduled && s.Start > now && s.Start < restUntil)
@@ -259,7 +259,7 @@ public static class Rest
                 next.Reported = true;
                 // Drops reports filed under this shift's start time.
                 Reports.DropForShift(next.Start);
-                langue = CaptainVoice.Pick(
+                scheduleChange = CaptainVoice.Pick(
                     new[] { $"Your {Shifts.Day(next.Start)} shift is off. It's paid, before you ask." },
                     new[] { $"Your {Shifts.Day(next.Start)} shift is cancelled. Paid. Don't argue." },
                     new[] { $"I've taken you off your {Shifts.Day(next.Start)} shift. You'll be paid for it, don't worry." },
@@ -277,7 +277,7 @@ public static class Rest
                 next.Moved = true;
                 // The reminders should fire at the new time.
                 next.Reminded = false;
-                langue = CaptainVoice.Pick(
+                scheduleChange = CaptainVoice.Pick(
                     new[] { $"Your {Shifts.Day(next.Start)} shift starts at {Shifts.Clock(next.Start)} instead of {Shifts.Clock(oldStart)}. Same finish, same pay." },
                     new[] { $"You start {Shifts.Day(next.Start)} at {Shifts.Clock(next.Start)}, not {Shifts.Clock(oldStart)}. Not a minute earlier." },
                     new[] { $"I've pushed your {Shifts.Day(next.Start)} start to {Shifts.Clock(next.Start)}. Same pay. Sleep in." },
@@ -298,7 +298,7 @@ public static class Rest
         _calls = 0;
         // Set to now, so the first call fires on the next attempt.
         _nextCall = now;
-        _schedule = langue;
+        _schedule = scheduleChange;
         // If you are already somewhere she can catch, it isn't "in the memo": it's told to your face right away.
         TrySpeak(now);
     }
@@ -321,20 +321,20 @@ public static class Rest
             return;
         }
         Scolded = true;
-        string untill = $"{Shifts.Day(RestUntil)} {Shifts.Clock(RestUntil)}";
+        string restEnds = $"{Shifts.Day(RestUntil)} {Shifts.Clock(RestUntil)}";
         Captain.Memo("Go home", CaptainVoice.Pick(
-            new[] { $"|receiver.casualname|, for crying out loud. You're supposed to be asleep. Go home. I'll see you {untill}." },
-            new[] { $"|receiver.casualname|. What part of \"go home\" was unclear? Out. {untill}." },
-            new[] { $"|receiver.casualname|, I can see you on the camera. Please go home. The work will still be here {untill}." },
-            new[] { $"|receiver.casualname|, why are you here?! You need sleep. Please, please go home. {untill}, not before." },
-            new[] { $"|receiver.casualname|, you are on mandatory rest until {untill}. Your presence in the office is not authorised. Leave." },
-            new[] { $"|receiver.casualname|, oh for the love of... Detective. Bed. Now. The office will survive until {untill}, I promise." }));
-        Plugin.Log.LogInfo($"[rest] you came to the office during your rest (until {untill}); the captain noticed");
+            new[] { $"|receiver.casualname|, for crying out loud. You're supposed to be asleep. Go home. I'll see you {restEnds}." },
+            new[] { $"|receiver.casualname|. What part of \"go home\" was unclear? Out. {restEnds}." },
+            new[] { $"|receiver.casualname|, I can see you on the camera. Please go home. The work will still be here {restEnds}." },
+            new[] { $"|receiver.casualname|, why are you here?! You need sleep. Please, please go home. {restEnds}, not before." },
+            new[] { $"|receiver.casualname|, you are on mandatory rest until {restEnds}. Your presence in the office is not authorised. Leave." },
+            new[] { $"|receiver.casualname|, oh for the love of... Detective. Bed. Now. The office will survive until {restEnds}, I promise." }));
+        Plugin.Log.LogInfo($"[rest] you came to the office during your rest (until {restEnds}); the captain noticed");
     }
 
     private static string Speech(int h)
     {
-        string who = ((Human)Player.Instance)?.GetSurName();
+        string who = Player.Instance?.GetSurName();
         string name = string.IsNullOrEmpty(who) ? "detective" : who;
         return CaptainVoice.Pick(
             new[] { $"{name}, you've been at it {h} hours. Go home and sleep. That's an order." },
@@ -367,8 +367,8 @@ public static class Rest
                 {
                     return;
                 }
-                string id = Player.Instance.GetSurName();
-                string name = string.IsNullOrEmpty(id) ? "Detective" : id;
+                string surname = Player.Instance.GetSurName();
+                string name = string.IsNullOrEmpty(surname) ? "Detective" : surname;
                 // Three calls, each 1/6 game hour (10 minutes) apart, then the terminal goes off.
                 if (_calls < Calls)
                 {
@@ -476,9 +476,9 @@ public static class Rest
     /// </summary>
     private static void SendMemo(Human witness, bool spoken)
     {
-        string langue = _schedule;
+        string scheduleChange = _schedule;
         // With no speech, the memo text still builds.
-        string boss = _speech ?? "";
+        string speech = _speech ?? "";
         // The rest's start is moved up to when she actually told you, so the hour of grace before
         // a scolding counts from the telling.
         RestFrom = Math.Max(RestFrom, SessionData.Instance.gameTime);
@@ -488,13 +488,13 @@ public static class Rest
         string memo;
         if (spoken)
         {
-            if (langue == null)
+            if (scheduleChange == null)
             {
                 // If she told you in person and nothing on the schedule changed, no memo is sent
                 // at all.
                 return;
             }
-            memo = $"|receiver.casualname|, as I said: go home. {langue}";
+            memo = $"|receiver.casualname|, as I said: go home. {scheduleChange}";
         }
         else if (witness != null)
         {
@@ -506,7 +506,7 @@ public static class Rest
                 new[] { $"{who} just told me you've been working {_hours} hours and look awful. I had no idea." },
                 new[] { $"{who} has reported that you have been on duty for {_hours} hours." },
                 new[] { $"{who} tells me you've been here {_hours} hours and look like something the cat dragged in. The cat agrees." })
-                + $" {boss}" + (langue == null ? "" : $" {langue}");
+                + $" {speech}" + (scheduleChange == null ? "" : $" {scheduleChange}");
         }
         else
         {
@@ -528,7 +528,7 @@ public static class Rest
                     new[] { $"I saw in the duty log that you've been on since {logged}." },
                     new[] { $"I just saw the duty log. You've been on since {logged}!" },
                     new[] { $"The duty log shows you on duty since {logged}." },
-                    new[] { $"The duty log says you've been on since {logged}. I had to read it twice." })) + $" {boss}" + (langue == null ? "" : $" {langue}");
+                    new[] { $"The duty log says you've been on since {logged}. I had to read it twice." })) + $" {speech}" + (scheduleChange == null ? "" : $" {scheduleChange}");
         }
         Captain.Memo("Rest", memo);
     }

@@ -80,8 +80,8 @@ public static class Shifts
     /// Start.
     /// </summary>
     public static Shift Current(float now) =>
-        _shifts.FirstOrDefault(s => now >= s.Start - 1f && now < s.End && s.State == State.Scheduled) ??
-        _shifts.FirstOrDefault(s => now >= s.Start - 1f && now < s.End);
+        _shifts.FirstOrDefault(s => now >= s.Start - EarlyHours && now < s.End && s.State == State.Scheduled) ??
+        _shifts.FirstOrDefault(s => now >= s.Start - EarlyHours && now < s.End);
 
     public static Shift Next(float now) => _shifts.Where(s => s.Start > now).OrderBy(s => s.Start).FirstOrDefault();
 
@@ -238,7 +238,7 @@ public static class Shifts
             var e = s + length;
             if (s < leadFrom) continue;
             // Starts only grow with day, so once one is past a week out, none later can fit.
-            if (s > now + (24f * 7)) break;
+            if (s > now + 24f * ExtraSearchDays) break;
 
             // The small epsilon keeps a start that lands exactly on midnight from being floored
             // into the day before through float error.
