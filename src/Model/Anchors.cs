@@ -61,17 +61,17 @@ internal static class Anchors
                     if (inhabitants.Count > 0) homes.Add((a, inhabitants[Dice.Next(inhabitants.Count)]));
                 }
                 if (homes.Count == 0) return null;
-                var (home, f) = homes[Dice.Next(homes.Count)];
+                var (home, resident) = homes[Dice.Next(homes.Count)];
                 string addr = MailLinks.AddressName(home);
                 // Falls back from the street name to the building name, then to the full address
                 // name.
                 string street = StreetOf(home) ?? home.building?.name ?? addr;
-                var c = new DivisionCases.Case { Kind = kind, AddressId = home.id, HumanId = f.humanID };
+                var c = new DivisionCases.Case { Kind = kind, AddressId = home.id, HumanId = resident.humanID };
                 if (kind == DivisionCases.Kind.Burglary)
                 {
                     c.Title = "Burglary at " + addr;
                     c.Short = "Burglary, " + street;
-                    c.Ref = "the " + Surname(f) + " burglary";
+                    c.Ref = "the " + Surname(resident) + " burglary";
                 }
                 else
                 {

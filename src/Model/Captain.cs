@@ -162,7 +162,7 @@ public static class Captain
       var part = Math.Min(1, to - t);
       var at = t + (part * 0.5f);
       if (In(at)) hours += part;
-      else if (Acting(at) != null) hours += part * 0.5f;
+      else if (Acting(at) != null) hours += part * ActingSpeed;
     }
 
     return hours;
@@ -193,12 +193,12 @@ public static class Captain
     var now = SessionData.Instance.gameTime;
     // The empty string tells callers to add no caveat.
     if (In(now)) return "";
-    var held = Acting(now);
-    if (held == null) return $"{Name()} is off; it waits for a captain.";
+    var standIn = Acting(now);
+    if (standIn == null) return $"{Name()} is off; it waits for a captain.";
 
     // retro's short form, so the sheet reads the way the lounge calls it.
-    var division = held.job?.employer?.name;
-    return $"{Name()} is off; {held.GetCitizenName()} ({RetroShort(division)}) stands in.";
+    var division = standIn.job?.employer?.name;
+    return $"{Name()} is off; {standIn.GetCitizenName()} ({RetroShort(division)}) stands in.";
   }
 
   /// <summary>Retro's short name for a division, or a generic one when it has none.</summary>
@@ -323,11 +323,11 @@ public static class Captain
     var sender = boss ?? WarrantMail.Sender();
     if (sender == null) return;
 
-    var mood0 = mood ? Impatience.MoodLine(CaptainVoice.Of(boss)) : null;
+    var moodLine = mood ? Impatience.MoodLine(CaptainVoice.Of(boss)) : null;
 
     // Null lines count as none, and the mood line, when present, always comes last.
     var all = (lines ?? Enumerable.Empty<string>())
-      .Concat(mood0 != null ? new[] { mood0 } : Enumerable.Empty<string>()).ToList();
+      .Concat(moodLine != null ? new[] { moodLine } : Enumerable.Empty<string>()).ToList();
     WarrantMail.Letter(sender, text, subject.ToUpperInvariant(),
       MailLinks.CaptainSignature(boss, division), $"memo '{subject}'", all);
   }

@@ -36,7 +36,7 @@ public static class CaptainVoice
         var agree = Clamp(captain.agreeableness);
         var humility = Clamp(captain.humility);
         var emotion = Clamp(captain.emotionality);
-        var scrupule = Clamp(captain.conscientiousness);
+        var conscientiousness = Clamp(captain.conscientiousness);
         var extraversion = Clamp(captain.extraversion);
         var creativity = Clamp(captain.creativity);
 
@@ -45,7 +45,7 @@ public static class CaptainVoice
         var stern = (1f - agree) * .7f + (1f - humility) * .3f;
 
         // The wryest writer: outgoing, inventive and not too strict with himself.
-        var wry = .5f * extraversion + .3f * creativity + .2f * (1f - scrupule);
+        var wry = .5f * extraversion + .3f * creativity + .2f * (1f - conscientiousness);
 
         // Neutral stays the answer unless some axis reaches its threshold.
         var voice = Voice.Neutral;
@@ -68,7 +68,7 @@ public static class CaptainVoice
         // Raw emotionality alone.
         Try(Voice.Anxious, emotion - 0.7f);
         // Anxious and ByTheBook need 0.7, a higher bar than the 0.65 of Stern and Warm.
-        Try(Voice.ByTheBook, scrupule - 0.7f);
+        Try(Voice.ByTheBook, conscientiousness - 0.7f);
 
         // Wit needs at least some agreeableness behind it.
         if (agree >= 0.35f) Try(Voice.Wry, wry - .55f);
@@ -78,7 +78,7 @@ public static class CaptainVoice
         if (Plugin.Cfg.DebugLogging.Value && Logged.Add(captain.humanID))
             Plugin.Log.LogInfo($"[captain] {captain.GetCitizenName()} writes in a {voice} voice " +
                 $"(agreeableness {agree:0.00}, humility {humility:0.00}, harshness {stern:0.00}, emotionality {emotion:0.00}, " +
-                $"conscientiousness {scrupule:0.00}, extraversion {extraversion:0.00}, creativity {creativity:0.00}, wit {wry:0.00})");
+                $"conscientiousness {conscientiousness:0.00}, extraversion {extraversion:0.00}, creativity {creativity:0.00}, wit {wry:0.00})");
         return voice;
     }
 

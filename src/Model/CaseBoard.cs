@@ -58,11 +58,11 @@ public static class CaseBoard
                 !Toolbox.Instance.TryGetEvidence(element.id, out evidence) || evidence == null)
                 continue;
             // Outdoor locations are left out.
-            var address = (evidence.TryCast<EvidenceLocation>()?.locationController);
+            var location = (evidence.TryCast<EvidenceLocation>()?.locationController);
             // A location that is outside, or whose controller is missing, is never added.
-            if (address == null || address.isOutside) continue;
-            var location = address.thisAsAddress;
-            if (location != null) places.Add(new Place(evidence, location));
+            if (location == null || location.isOutside) continue;
+            var address = location.thisAsAddress;
+            if (address != null) places.Add(new Place(evidence, address));
         }
         return places;
     }
@@ -174,20 +174,20 @@ public static class CaseBoard
         // Ids are gathered into one set, so a piece linked to both the scene and the victim counts
         // once.
         var pinned = PinnedIds();
-        var names = new HashSet<string>();
+        var ids = new HashSet<string>();
         if (scene.evidenceEntry != null)
-            foreach (var ground in GroundsFor(scene.evidenceEntry, pinned)) names.Add(ground.Id);
+            foreach (var ground in GroundsFor(scene.evidenceEntry, pinned)) ids.Add(ground.Id);
         // When no murder is found at the scene, only the scene's own links count.
         var murder = CrimeScenes.MurderAt(scene);
         var victimEvidence = murder?.victim?.evidenceEntry;
         if (victimEvidence != null)
-            foreach (var ground in GroundsFor(victimEvidence, pinned)) names.Add(ground.Id);
+            foreach (var ground in GroundsFor(victimEvidence, pinned)) ids.Add(ground.Id);
 
         // The scene and the victim are not links to themselves.
-        if (scene.evidenceEntry != null) names.Remove(scene.evidenceEntry.evID);
+        if (scene.evidenceEntry != null) ids.Remove(scene.evidenceEntry.evID);
         // These removals cover a pinned scene or victim that appears as the other end of a link.
-        if (victimEvidence != null) names.Remove(victimEvidence.evID);
-        return names.Count;
+        if (victimEvidence != null) ids.Remove(victimEvidence.evID);
+        return ids.Count;
     }
 
     // The name the game gives a link that was never titled.

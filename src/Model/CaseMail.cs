@@ -75,11 +75,10 @@ internal static class CaseMail
         try
         {
             var data = CityData.Instance;
-            NewAddress?_addr = null;
+            NewAddress? addr = null;
             // A negative id skips the lookup, and a miss leaves the address null. Both end in the
             // plain Ref.
-            if (c.AddressId >= 0) data?.addressDictionary?.TryGetValue(c.AddressId, out _addr);
-            var addr = _addr;
+            if (c.AddressId >= 0) data?.addressDictionary?.TryGetValue(c.AddressId, out addr);
             switch (c.Kind)
             {
                 case DivisionCases.Kind.Burglary:
@@ -93,8 +92,8 @@ internal static class CaseMail
                     // person.
                     if (DivisionCases.NameHidden(c))
                     {
-                        var home = Arrests.HumanById(c.HumanId)?.home?.building?.street;
-                        return home != null ? "the missing person case on " + MailLinks.Street(home, home.name) : DivisionCases.RefOf(c);
+                        var homeStreet = Arrests.HumanById(c.HumanId)?.home?.building?.street;
+                        return homeStreet != null ? "the missing person case on " + MailLinks.Street(homeStreet, homeStreet.name) : DivisionCases.RefOf(c);
                     }
                     var wanted = Arrests.HumanById(c.HumanId);
                     if (wanted != null) return "the disappearance of " + MailLinks.Name(wanted, "");

@@ -162,18 +162,18 @@ public static class CctvClue
     /// <summary>A printout of a snapshot at `pos`. Null if there's nothing to print it with.</summary>
     public static Interactable Print(Shot shot, Vector3 pos, Vector3 euler)
     {
-        Interactable prn = shot.Recorder.interactable;
+        Interactable camera = shot.Recorder.interactable;
         InteractablePreset preset = InteriorControls.Instance?.surveillancePrintout;
         Player player = Player.Instance;
-        if (prn == null || preset == null || player == null)
+        if (camera == null || preset == null || player == null)
             return null;
         // A recorder without a saved list cannot hold the frame, so nothing is printed.
-        if (prn.sCap == null)
+        if (camera.sCap == null)
             return null;
 
         // The printout looks its frame up among the recorder's saved captures, so keep it there.
         bool saved = false;
-        foreach (SceneRecorder.SceneCapture have in prn.sCap)
+        foreach (SceneRecorder.SceneCapture have in camera.sCap)
         {
             if (have != null && have.id == shot.Capture.id)
             {
@@ -182,7 +182,7 @@ public static class CctvClue
             }
         }
         if (!saved)
-            prn.sCap.Add(shot.Capture);
+            camera.sCap.Add(shot.Capture);
         shot.Capture.k = true;
 
         var passed = new Il2CppSystem.Collections.Generic.List<Interactable.Passed>();
@@ -273,8 +273,8 @@ public static class CctvClue
                 bool street = loc != null && loc.thisAsStreet != null;
                 if (street)
                     inStreet++;
-                int frames1 = interactable.cap?.Count ?? 0, kept = interactable.sCap?.Count ?? 0;
-                frames += frames1;
+                int cameraFrames = interactable.cap?.Count ?? 0, kept = interactable.sCap?.Count ?? 0;
+                frames += cameraFrames;
                 captured += kept;
                 if (interactable.cap != null)
                     foreach (SceneRecorder.SceneCapture f in interactable.cap)
@@ -286,7 +286,7 @@ public static class CctvClue
                 // Only the first 12 cameras get a line of their own. The totals still cover all of
                 // them.
                 if (logged++ < 12)
-                    Plugin.Log.LogInfo($"[cctv] camera {interactable.preset?.name} at {loc?.name ?? "?"} ({(street ? "street" : "address")}): {frames1} frames, {kept} saved");
+                    Plugin.Log.LogInfo($"[cctv] camera {interactable.preset?.name} at {loc?.name ?? "?"} ({(street ? "street" : "address")}): {cameraFrames} frames, {kept} saved");
             }
             Plugin.Log.LogInfo($"[cctv] {all.Count} cameras ({inStreet} on streets), {frames} frames, {captured} saved; " +
                                (frames > 0 ? $"oldest {now - oldest:0.#}h ago, newest {now - newest:0.##}h ago" : "no frames"));
@@ -370,9 +370,9 @@ public static class CctvClue
                     var (aim, distance) = Aim(shot.Capture, a);
                     var (h, v) = Frame(shot.Capture, a);
                     bool? canSee = Covered(shot.Recorder, a);
-                    Human h2 = Arrests.HumanById(a.id);
-                    string movedOn = h2 == null ? "" : $", now {Vector3.Distance(h2.transform.position, a.pos):0.0}m from it";
-                    return $"{h2?.GetCitizenName() ?? $"#{a.id}"} (pos {a.pos}{movedOn}; {aim:0}°: h {h:0}° v {v:0}°, {distance:0.0}m, {(canSee == null ? "no node" : canSee.Value ? "covered" : "not covered")}{(InView(shot.Capture, a, (aim, distance)) ? ", target-sized" : Noticeable(shot.Capture, a) ? ", noticeable" : ", out of frame")})";
+                    Human person = Arrests.HumanById(a.id);
+                    string movedOn = person == null ? "" : $", now {Vector3.Distance(person.transform.position, a.pos):0.0}m from it";
+                    return $"{person?.GetCitizenName() ?? $"#{a.id}"} (pos {a.pos}{movedOn}; {aim:0}°: h {h:0}° v {v:0}°, {distance:0.0}m, {(canSee == null ? "no node" : canSee.Value ? "covered" : "not covered")}{(InView(shot.Capture, a, (aim, distance)) ? ", target-sized" : Noticeable(shot.Capture, a) ? ", noticeable" : ", out of frame")})";
                 });
                 NewGameLocation loc = shot.Capture.GetCaptureGamelocation();
                 NewAddress watched = loc?.thisAsAddress;
@@ -386,14 +386,14 @@ public static class CctvClue
                 // prints stay in order.
                 Vector3 at = player.transform.position + player.transform.forward * 0.6f
                                  + player.transform.right * (0.35f * (i - 1.5f)) + Vector3.up * 0.9f;
-                Interactable printed1 = Print(shot, at, player.transform.eulerAngles);
-                if (printed1 != null)
+                Interactable printout = Print(shot, at, player.transform.eulerAngles);
+                if (printout != null)
                     printed++;
-                // printed1 may be null here. The log line below then shows "none" and "-".
-                Evidence printed2 = printed1?.evidence;
+                // printout may be null here. The log line below then shows "none" and "-".
+                Evidence printoutEvidence = printout?.evidence;
                 Plugin.Log.LogInfo($"[cctv] {Name}: printed frame {shot.Capture.id} at {Shifts.Day(shot.Capture.t)} {Shifts.Clock(shot.Capture.t)}, " +
                                    $"people: {string.Join(", ", act)}; " +
-                                   $"printout {printed1?.preset?.name ?? "none"} (id {printed1?.id}): {(printed2 == null ? "-" : printed2.GetNameForDataKey(Evidence.DataKey.name))}");
+                                   $"printout {printout?.preset?.name ?? "none"} (id {printout?.id}): {(printoutEvidence == null ? "-" : printoutEvidence.GetNameForDataKey(Evidence.DataKey.name))}");
             }
             text = printed > 0
                 ? $"Printed {printed} CCTV frame(s), left to right: best, fresh, mid, far (see the log)."

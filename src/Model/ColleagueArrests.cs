@@ -116,7 +116,7 @@ public static class ColleagueArrests
         // If the colleague, the division or its director can't be found, the chain ends and the
         // report is refused.
         if (colleague == null || division == null || captain == null) { Finish(p); return; }
-        var vx = CaptainVoice.Of(captain);
+        var voice = CaptainVoice.Of(captain);
         string name = colleague.GetCitizenName();
         string them = CaseMail.Surname(colleague);
 
@@ -130,7 +130,7 @@ public static class ColleagueArrests
                 if (colleague == captain)
                 {
                     string when = !Working(captain) || now - p.FiledAt > 1f ? "while I was out" : "while I stepped away from my desk";
-                    string said = CaptainVoice.Pick(vx,
+                    string said = CaptainVoice.Pick(voice,
                         new[] { $"To all staff. I found an arrest warrant for {p.SuspectName} in my review queue, filed under my own login {when}. I didn't file it. Rejected. Whoever was at my terminal: don't do it again." },
                         new[] { $"To all staff. Somebody used my login {when} to file an arrest warrant for {p.SuspectName}. Rejected. If it happens again, I will find out who." },
                         new[] { $"Everyone: someone filed an arrest warrant for {p.SuspectName} from my account {when}. I'm not even angry, I'm a little impressed. I'm also changing my password. Please don't." },
@@ -146,7 +146,7 @@ public static class ColleagueArrests
                 // notice goes out at once and the chain ends.
                 string off = Working(colleague)
                     ? null
-                    : CaptainVoice.Pick(vx,
+                    : CaptainVoice.Pick(voice,
                         new[] { $"Somebody filed an arrest warrant for {p.SuspectName} on {name}'s account while {them} was off duty. Whoever thinks this is funny: it isn't. And {them}: log off your damn computer when you go home." },
                         new[] { $"An arrest warrant for {p.SuspectName}, filed on {name}'s account. {them} was off duty. Not funny. It stops now." },
                         new[] { $"Someone filed an arrest warrant for {p.SuspectName} on {name}'s account while {them} was at home. I'd rather not know who. Please don't do it again." },
@@ -161,14 +161,14 @@ public static class ColleagueArrests
                     return;
                 }
 
-                string said2 = CaptainVoice.Pick(vx,
+                string query = CaptainVoice.Pick(voice,
                     new[] { $"{them}, an arrest warrant for {p.SuspectName}? Since when do you file arrest warrants? That's not your job. Come and see me." },
                     new[] { $"{them}. An arrest warrant for {p.SuspectName}, from you. You don't file those. Explain." },
                     new[] { $"{them}, I've got an arrest warrant for {p.SuspectName} from you. You know you can't file those. What's going on?" },
                     new[] { $"{them}, an arrest warrant for {p.SuspectName}?! You can't file those! If upstairs sees this... What happened?" },
                     new[] { $"{them}: you submitted an arrest warrant application for {p.SuspectName}. Arrest warrants are filed by detectives, not by enforcers. Explain in writing." },
                     new[] { $"{them}, an arrest warrant for {p.SuspectName}. Bold. Last I checked, you don't get to file those. Promoted yourself overnight?" });
-                WarrantMail.Letter(captain, said2, "ARREST WARRANT", MailLinks.CaptainSignature(captain, division), "colleague arrest query",
+                WarrantMail.Letter(captain, query, "ARREST WARRANT", MailLinks.CaptainSignature(captain, division), "colleague arrest query",
                     null, to: colleague);
                 p.Stage = Stage.Asked;
                 // The reply comes at least 1.5 of game time after the query. This stage waits only
@@ -189,14 +189,14 @@ public static class ColleagueArrests
 
             case Stage.Replied:
                 if (now < p.NextAt || !CaptainIn(now)) return;
-                string said3 = CaptainVoice.Pick(vx,
+                string notice = CaptainVoice.Pick(voice,
                     new[] { $"Someone's been using {name}'s login: the arrest warrant for {p.SuspectName} wasn't {them}'s. {them}, log off your damn computer when you leave. Everyone else: keep your accounts to yourselves." },
                     new[] { $"Someone used {name}'s login to file an arrest warrant for {p.SuspectName}. {them}, shut that damn machine off when you walk away. All of you, log out when you leave your desk." },
                     new[] { $"Turns out {them} never filed that arrest warrant for {p.SuspectName}; someone used the login. {them}, please log off before you leave your desk. Look after your accounts, everyone." },
                     new[] { $"Someone's been using {name}'s login to file arrest warrants. For {p.SuspectName}! {them}, you left it logged in, didn't you? Please, everyone, log out properly." },
                     new[] { $"The arrest warrant application for {p.SuspectName} was filed by an unknown person under {name}'s login, left open at an unattended terminal. Reminder: accounts are personal. Log out after use." },
                     new[] { $"Mystery solved, mostly: someone's been using {name}'s login to arrest {p.SuspectName}. {them}, the off switch is the big button. Use it. The coffee machine is still communal." });
-                Division(captain, division, colleague, said3, "ACCOUNTS");
+                Division(captain, division, colleague, notice, "ACCOUNTS");
                 Plugin.Log.LogInfo($"[warrant] colleague arrest for {p.SuspectName}: closed, someone used {name}'s login");
                 Finish(p);
                 break;

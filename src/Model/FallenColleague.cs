@@ -192,28 +192,28 @@ public static class FallenColleague
         // And if the killer was one of ours — the Captain would have said something about that, too.
         if (convicted && Arrests.IsOfficer(murderer))
         {
-            string k  = murderer.GetCitizenName();
+            string killer  = murderer.GetCitizenName();
             // The "one of us" wording covers the Captain himself as well as his colleagues; any
             // other officer gets the other-division wording.
-            bool  cap = CaptainCalls.IsColleague(murderer) || CaptainCalls.IsCaptain(murderer);
+            bool  ours = CaptainCalls.IsColleague(murderer) || CaptainCalls.IsCaptain(murderer);
             // An officer without a known employer is named as being from "another division".
             string by = (murderer.job?.employer?.name) ?? "another division";
 
-            body += " " + (cap
+            body += " " + (ours
                 ? CaptainVoice.Pick(
-                    new[] { "And you all know by now it was " + k + ". One of us. I don't have anything to say about that yet." },
-                    new[] { "It was " + k + ". One of ours. There will be questions, and I will answer them. Not you." },
-                    new[] { "And it was " + k + ". I worked beside both of them. I don't know what to tell you, except that I'm here." },
-                    new[] { $"And it was {k}. One of us. I keep reading the file and it still says {k}." },
-                    new[] { $"The convicted is {k}, a member of this division. Internal review will follow. Do not discuss the case with the press." },
-                    new[] { $"And it was {k}. I've got nothing clever for that one." })
+                    new[] { "And you all know by now it was " + killer + ". One of us. I don't have anything to say about that yet." },
+                    new[] { "It was " + killer + ". One of ours. There will be questions, and I will answer them. Not you." },
+                    new[] { "And it was " + killer + ". I worked beside both of them. I don't know what to tell you, except that I'm here." },
+                    new[] { $"And it was {killer}. One of us. I keep reading the file and it still says {killer}." },
+                    new[] { $"The convicted is {killer}, a member of this division. Internal review will follow. Do not discuss the case with the press." },
+                    new[] { $"And it was {killer}. I've got nothing clever for that one." })
                 : CaptainVoice.Pick(
-                    new[] { $"And it was {k}, from {by}. One of theirs killed one of ours. They'll be answering for that a long time." },
-                    new[] { $"The killer was {k}, {by}. That division will answer for it." },
-                    new[] { $"It was {k}, from {by}. A badge, like ours. I still can't make sense of it." },
-                    new[] { $"It was {k}. An enforcer, from {by}. I don't like what that says about any of us." },
-                    new[] { $"The convicted is {k} of {by}. The matter has been referred to that division's captain." },
-                    new[] { $"It was {k}, from {by}. I'd make a joke about inter-division rivalry, but no." }));
+                    new[] { $"And it was {killer}, from {by}. One of theirs killed one of ours. They'll be answering for that a long time." },
+                    new[] { $"The killer was {killer}, {by}. That division will answer for it." },
+                    new[] { $"It was {killer}, from {by}. A badge, like ours. I still can't make sense of it." },
+                    new[] { $"It was {killer}. An enforcer, from {by}. I don't like what that says about any of us." },
+                    new[] { $"The convicted is {killer} of {by}. The matter has been referred to that division's captain." },
+                    new[] { $"It was {killer}, from {by}. I'd make a joke about inter-division rivalry, but no." }));
         }
 
         Captain.Memo(surname, body);

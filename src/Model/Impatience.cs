@@ -43,8 +43,8 @@ public static class Impatience
         if (mc == null || murdererId < 0) return 0;
         // A set, so a victim listed in both active and inactive murders, or also passed as
         // extraVictim, counts once.
-        var open = new HashSet<int>();
-        if (extraVictim >= 0) open.Add(extraVictim);
+        var victimIds = new HashSet<int>();
+        if (extraVictim >= 0) victimIds.Add(extraVictim);
         foreach (var list in new[] { mc.activeMurders, mc.inactiveMurders })
         {
             if (list == null) continue;
@@ -54,10 +54,10 @@ public static class Impatience
                 bool reported = murder.victim?.death is { reported: true };
                 // An unreported death still counts once its location is a crime scene.
                 if (!reported && murder.location?.isCrimeScene != true) continue;
-                open.Add(murder.victimID);
+                victimIds.Add(murder.victimID);
             }
         }
-        return open.Count;
+        return victimIds.Count;
     }
 
     // Every victim on file for this killer, with nothing written off.
@@ -113,12 +113,12 @@ public static class Impatience
         if (murderer == null) return;
         Follow(murderer.humanID);
         // Level is read before Discount changes, so the log shows the level being reset from.
-        int victims = Level();
+        int level = Level();
         // Example: with 4 victims on file, Discount becomes 4 and Victims() reads 0 until a fifth
         // is found.
         Discount = RawVictims(MurdererId);
         Announced = 0;
-        Plugin.Log.LogInfo($"[captain] case \"{resolved.name}\" handed in: impatience reset (was level {victims}, {Discount} victims written off)");
+        Plugin.Log.LogInfo($"[captain] case \"{resolved.name}\" handed in: impatience reset (was level {level}, {Discount} victims written off)");
     }
 
     public static void Tick()

@@ -144,11 +144,11 @@ public static class PartialPrintsBridge
     // (26 when it can't be read).
     public static char LastLetter()
     {
-        int digits = 26;
-        try { digits = PluginDetection.GetPluginConfigEntryValue<int>(Guid, "General", "Letters Per Digit"); }
+        int lettersPerDigit = 26;
+        try { lettersPerDigit = PluginDetection.GetPluginConfigEntryValue<int>(Guid, "General", "Letters Per Digit"); }
         catch { }
         // The clamp keeps the result within A..Z; for example 10 gives 'J', and 0 or a negative
         // value gives 'A'.
-        return (char)('A' + Math.Clamp(digits, 1, 26) - 1);
+        return (char)('A' + Math.Clamp(lettersPerDigit, 1, 26) - 1);
     }
 }

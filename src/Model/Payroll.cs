@@ -36,18 +36,18 @@ public static class Payroll
     /// </summary>
     public static float PerShift()
     {
-        var year = ((Human)Player.Instance)?.job?.salary ?? Captain.RankAndFileSalary();
+        var salary = Player.Instance?.job?.salary ?? Captain.RankAndFileSalary();
 
         // A salary below a thousand is scaled up rather than paid as it stands.
-        if (year > 0f && year < 1000f)
+        if (salary > 0f && salary < 1000f)
         {
             // For example a salary of 45 becomes 45000; at 250 work days that is 180 per shift.
-            year *= 1000f;
+            salary *= 1000f;
         }
 
         return Mathf.Round(
-            year > 0f
-                ? year / Mathf.Max(1f, Plugin.Cfg.WorkDaysPerYear!.Value)
+            salary > 0f
+                ? salary / Mathf.Max(1f, Plugin.Cfg.WorkDaysPerYear!.Value)
                 : Plugin.Cfg.FallbackShiftPay!.Value);
     }
 
@@ -91,7 +91,7 @@ public static class Payroll
             Plugin.Log.LogInfo(
                 $"[pay] {Captain.Name()} works {(job?.startTimeDecimalHour ?? -1f):0.#}-{(job?.endTimeDecialHour ?? -1f):0.#} on {days}; " +
                 $"on duty now: {onDuty}; pay per shift {PerShift()} " +
-                $"(raw salary {(((Human)Player.Instance)?.job?.salary ?? -1f)}, '{((Human)Player.Instance)?.job?.salaryString}', " +
+                $"(raw salary {(Player.Instance?.job?.salary ?? -1f)}, '{Player.Instance?.job?.salaryString}', " +
                 $"rank-and-file {Captain.RankAndFileSalary()})");
         }
 

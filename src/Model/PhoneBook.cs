@@ -134,15 +134,15 @@ public static partial class PhoneBook
     /// How well an address suits as the switchboard: lower is better, and -1 for the
     /// office itself.
     /// </summary>
-    private static int SwitchboardRank(NewAddress office)
+    private static int SwitchboardRank(NewAddress address)
     {
         // The office itself ranks -1, ahead of every other address.
-        if (Employment.IsOffice(office))
+        if (Employment.IsOffice(address))
         {
             return -1;
         }
 
-        var preset = office.addressPreset;
+        var preset = address.addressPreset;
 
         // City Hall first.
         if (preset != null && preset.name == "CityHallLobby")
@@ -151,7 +151,7 @@ public static partial class PhoneBook
         }
 
         // Either lobby flag is enough for the second rank.
-        if (office.isLobbyAddress || office.isLobby)
+        if (address.isLobbyAddress || address.isLobby)
         {
             return 1;
         }
@@ -286,8 +286,8 @@ public static partial class PhoneBook
     /// </summary>
     public static void GiveAll(bool message)
     {
-        var office = AddDivision(message);
-        var captain = AddCaptainHome(message);
+        var divisionAdded = AddDivision(message);
+        var captainAdded = AddCaptainHome(message);
 
         // Both flags are set even when nothing was found, so a division with no phone is not
         // retried every poll.
@@ -295,8 +295,8 @@ public static partial class PhoneBook
         SwitchboardGiven = true;
 
         Plugin.Log.LogInfo(
-            $"[phone] division numbers in your notebook: {DivisionWhat(office)}, " +
-            $"captain's home {(captain ? "yes" : "no phone")}");
+            $"[phone] division numbers in your notebook: {DivisionWhat(divisionAdded)}, " +
+            $"captain's home {(captainAdded ? "yes" : "no phone")}");
     }
 
     private static string DivisionWhat(bool added)

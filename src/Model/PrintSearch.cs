@@ -138,7 +138,7 @@ namespace DetectiveRoutine.Model
                 Human captain = division?.director ?? WarrantMail.Sender();
                 if (captain == null) { Plugin.Log.LogWarning($"[prints] no one to answer the print search for {r.Pattern}"); return; }
 
-                List<(Human h, string shown)> matches = Fingerprints.Candidates(r.Pattern);
+                List<(Human h, string code)> matches = Fingerprints.Candidates(r.Pattern);
                 string shown = Fingerprints.Format(r.Pattern, preview: false);
                 int records = Fingerprints.FileSize();
                 // With an empty file count the letter falls back to the generic wording.
@@ -166,7 +166,7 @@ namespace DetectiveRoutine.Model
                     body = $"The lab got back to me on print {shown}. They checked it {scope}. {(matches.Count == 1 ? "One person on file matches it:" : $"{matches.Count} people on file match it:")}";
                     // One info line per match: name (profile-linked) to their shown set, and wherever
                     // the files say they live.
-                    info = matches.Select(f => MailLinks.Citizen(f.h, f.h.GetCitizenName()) + ": " + Fingerprints.Format(f.shown, preview: false) + ", "
+                    info = matches.Select(f => MailLinks.Citizen(f.h, f.h.GetCitizenName()) + ": " + Fingerprints.Format(f.code, preview: false) + ", "
                         + (f.h.home != null ? MailLinks.AddressLink(f.h.home) : "no fixed address")).ToList();
                     notice = $"Print search {Fingerprints.Format(r.Pattern, preview: true)}: {matches.Count} match{(matches.Count == 1 ? "" : "es")}.";
                 }

@@ -310,15 +310,15 @@ public static class Ratings
             if (player != null && own != null && own.companyID == division.companyID) people.Add((player, Find(player.humanID)));
             standing.People = people.Select(p => (p.Who, p.Entry?.Score ?? 0f, p.Entry?.Before ?? 0f))
                 .OrderByDescending(p => p.Item2).ToList();
-            var cap = standing.Captain != null ? Find(standing.Captain.humanID) : null;
-            standing.CaptainScore = cap?.Score ?? 0f;
-            var own2 = Find(_divisions, division.companyID);
+            var captainEntry = standing.Captain != null ? Find(standing.Captain.humanID) : null;
+            standing.CaptainScore = captainEntry?.Score ?? 0f;
+            var divisionEntry = Find(_divisions, division.companyID);
             // An empty division averages to 0, because Average throws on an empty sequence.
             // Officers at 2 and 4, a captain at 5 and a division entry at -1 make 7.
             var officers = people.Count == 0 ? 0f : people.Average(p => p.Entry?.Score ?? 0f);
             var officersBefore = people.Count == 0 ? 0f : people.Average(p => p.Entry?.Before ?? 0f);
-            standing.Score = officers + standing.CaptainScore + (own2?.Score ?? 0f);
-            standing.Before = officersBefore + (cap?.Before ?? 0f) + (own2?.Before ?? 0f);
+            standing.Score = officers + standing.CaptainScore + (divisionEntry?.Score ?? 0f);
+            standing.Before = officersBefore + (captainEntry?.Before ?? 0f) + (divisionEntry?.Before ?? 0f);
             table.Add(standing);
         }
         return table.OrderByDescending(s => s.Score).ToList();

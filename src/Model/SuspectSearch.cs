@@ -54,8 +54,8 @@ public static class SuspectSearch
                         case KeyItem:
                             // A key whose address resolves is listed by name; any other key only
                             // counts toward the "n keys" total.
-                            if (CityData.Instance?.addressDictionary is { } addr &&
-                                addr.TryGetValue(w.meta, out var na) && na != null)
+                            if (CityData.Instance?.addressDictionary is { } addresses &&
+                                addresses.TryGetValue(w.meta, out var na) && na != null)
                                 found.Add("a key to " + MailLinks.AddressLink(na));
                             else
                                 keys++;

@@ -262,14 +262,14 @@ public static class Transfer
     /// <summary>Debug: make the captain decide now.</summary>
     public static void DecideNow()
     {
-        var time = SessionData.Instance;
-        if (Current == null || time == null)
+        var session = SessionData.Instance;
+        if (Current == null || session == null)
         {
             Plugin.Log.LogInfo("[transfer] no transfer request under review");
             return;
         }
         // Pulling the due time back to now makes Tick's time check pass immediately.
-        Current.DecideAt = time.gameTime;
+        Current.DecideAt = session.gameTime;
         Plugin.Log.LogInfo("[transfer] debug: deciding the transfer request now");
         Tick();
     }
@@ -281,8 +281,8 @@ public static class Transfer
     public static void Tick()
     {
         Request? request = Current;
-        var time = SessionData.Instance;
-        if (request == null || time == null) return;
+        var session = SessionData.Instance;
+        if (request == null || session == null) return;
         // Losing the job drops the request without a decision or a memo, and the form's state is
         // left as it was.
         if (!Employment.Employed)
@@ -291,7 +291,7 @@ public static class Transfer
             return;
         }
         // Before the due time the request stays pending and nothing changes.
-        if (time.gameTime < request.DecideAt) return;
+        if (session.gameTime < request.DecideAt) return;
 
         // Cleared before the review, so the request is decided only once and the detective can ask
         // again straight after.
