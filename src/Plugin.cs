@@ -9,7 +9,7 @@ namespace DetectiveRoutine
     /// <summary>
     /// The plugin entry point.
     /// </summary>
-    [BepInPlugin("melvaro.detectiveroutine", "Detective Routine", "1.6.0")]
+    [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, "1.6.0")]
     [BepInDependency("Venomaus.SOD.Common", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("melvaro.citizencontact", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("DialogUIRework", BepInDependency.DependencyFlags.SoftDependency)]
@@ -30,7 +30,7 @@ namespace DetectiveRoutine
 
             Dialog.DialogRegistry.Install();
 
-            _harmony = new Harmony("melvaro.detectiveroutine");
+            _harmony = new Harmony(PluginInfo.Guid);
             // PatchAll applies every Harmony patch class in this assembly.
             _harmony.PatchAll();
 
@@ -43,7 +43,7 @@ namespace DetectiveRoutine
 
             InstallHeartbeat();
 
-            Log.LogInfo($"{"Detective Routine"} {"1.6.0"} loaded.");
+            Log.LogInfo($"{PluginInfo.Name} 1.6.0 loaded.");
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace DetectiveRoutine
             ClassInjector.RegisterTypeInIl2Cpp<Cruncher.PrintsApp>();
             ClassInjector.RegisterTypeInIl2Cpp<Cruncher.RosterApp>();
 
-            var go = new UnityEngine.GameObject("Detective Routine" + "Heartbeat");
+            var go = new UnityEngine.GameObject(PluginInfo.Name + "Heartbeat");
             // Scene loads do not destroy this object, so the heartbeat keeps running.
             // HideAndDontSave keeps it out of the hierarchy and out of saved scenes.
             UnityEngine.Object.DontDestroyOnLoad(go);
