@@ -113,12 +113,12 @@ public class AskForWorkLogic : IDialogLogic
                 new[] { "Nothing. Enjoy it. Or go solve a murder, the city's full of them.",
                     "Nothing. Even crime takes a day off." });
         }
-        DivisionCases.Case heldBy = DivisionCases.ById(next.CaseId);
+        DivisionCases.Case divisionCase = DivisionCases.ById(next.CaseId);
         // If the colleague or the case can't be found, the line uses "The division" or "a case",
         // so it still reads.
         Human colleague = Arrests.HumanById(next.ColleagueId);
         string name = colleague == null ? "The division" : CaseMail.Surname(colleague);
-        string chase = heldBy == null ? "a case" : DivisionCases.RefOf(heldBy);
+        string caseRef = divisionCase == null ? "a case" : DivisionCases.RefOf(divisionCase);
         // Every type that is not a summons is worded as a canvass, e.g. "Knock on doors in
         // {building}, {floors}: {people}".
         string how = next.Type == Tasks.Type.Summons
@@ -127,18 +127,18 @@ public class AskForWorkLogic : IDialogLogic
         // The how sentence has no full stop of its own. It gets one when it is joined here, e.g.
         // "... Help. Knock on doors in ...: .... Details are on your cruncher, ...".
         return CaptainVoice.Pick(v,
-            new[] { $"As it happens, yes. {name} could use help with {chase}.",
-                $"Yes. {name} is stuck on {chase}." },
-            new[] { $"Yes. {CaseMail.Cap(chase)}, with {name}.",
-                name + ". " + CaseMail.Cap(chase) + ". Help." },
-            new[] { $"Actually, yes, thank you. {name} could use a hand with {chase}.",
-                $"You're a lifesaver. {name} is stuck on {chase}." },
-            new[] { $"Yes, please! {name} is stuck on {chase}.",
-                $"Oh, would you? {CaseMail.Cap(chase)} is going nowhere." },
-            new[] { $"Yes. Support on {chase}, lead officer {name}.",
-                $"There is. {CaseMail.Cap(chase)}, {name}'s case." },
-            new[] { $"Careful what you wish for. {name} needs help with {chase}.",
-                $"Look at you, volunteering. {name} is drowning in {chase}." }) + " " + how + ". Details are on your cruncher, and the case is on your board.";
+            new[] { $"As it happens, yes. {name} could use help with {caseRef}.",
+                $"Yes. {name} is stuck on {caseRef}." },
+            new[] { $"Yes. {CaseMail.Cap(caseRef)}, with {name}.",
+                name + ". " + CaseMail.Cap(caseRef) + ". Help." },
+            new[] { $"Actually, yes, thank you. {name} could use a hand with {caseRef}.",
+                $"You're a lifesaver. {name} is stuck on {caseRef}." },
+            new[] { $"Yes, please! {name} is stuck on {caseRef}.",
+                $"Oh, would you? {CaseMail.Cap(caseRef)} is going nowhere." },
+            new[] { $"Yes. Support on {caseRef}, lead officer {name}.",
+                $"There is. {CaseMail.Cap(caseRef)}, {name}'s case." },
+            new[] { $"Careful what you wish for. {name} needs help with {caseRef}.",
+                $"Look at you, volunteering. {name} is drowning in {caseRef}." }) + " " + how + ". Details are on your cruncher, and the case is on your board.";
     }
 
 }

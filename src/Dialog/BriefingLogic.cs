@@ -56,9 +56,9 @@ public class BriefingLogic : IDialogLogic
             // The guard may have stopped guarding between showing the line and answering.
             if (scene == null) return _last = "Nothing to tell you, detective.";
             // The invitation inside is only given when the scene resolves to an address.
-            string key = SceneAccess.AddressOf(scene) != null
+            string invitation = SceneAccess.AddressOf(scene) != null
                 ? " Go ahead inside. Don't touch anything you don't have to." : "";
-            return _last = Greeting(_subject) + key + " " + Brief(scene);
+            return _last = Greeting(_subject) + invitation + " " + Brief(scene);
         }
         catch (Exception e) { Plugin.Log.LogError($"[briefing] could not brief: {e}"); return "Give me a minute, detective."; }
     }

@@ -97,7 +97,7 @@ public class CanvassLogic : IDialogLogic
         // temperament.
         if (TaskTalk.Dice.NextDouble() < 0.25)
         {
-            string said2 = kind switch
+            return kind switch
             {
                 DivisionCases.Kind.Noise => TaskTalk.One(
                     "From " + where + "? Thumping, most nights. Music, shouting, furniture. Somebody should do something.",
@@ -116,7 +116,6 @@ public class CanvassLogic : IDialogLogic
                     "I heard a door go around two in the morning. Could have been anyone.",
                     "Someone was hanging around near " + where + " for a while. Then they weren't."),
             };
-            return said2;
         }
         // Gruff is checked before nervous, and nervous before chatty. Anyone who is none of these
         // gets the plain answers.

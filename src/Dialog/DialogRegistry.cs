@@ -118,13 +118,13 @@ namespace DetectiveRoutine.Dialog
             CaptainCalls.Track(nudgeSorry, NudgeLogic.ActSorry, "[tasks]");
 
             // The captain was caught asleep.
-            DialogObject washuh = Dialogs.Builder("dr_doze_huh")
+            DialogObject dozeHuh = Dialogs.Builder("dr_doze_huh")
                 .SetText("...Huh? I'm up. I'm up.")
                 .SetDialogLogic(new WokeLogic(secret: false))
                 .AddResponse("You fell asleep.", cancelText: true)
                 .ModifyDialogOptions(o => o.ranking = TopRanking)
                 .CreateAndRegister();
-            CaptainCalls.Track(washuh, WokeLogic.ActHuh, "[doze]");
+            CaptainCalls.Track(dozeHuh, WokeLogic.ActHuh, "[doze]");
 
             DialogObject dozeSecret = Dialogs.Builder("dr_doze_secret")
                 .SetText("Don't tell the captain.")
@@ -214,7 +214,7 @@ namespace DetectiveRoutine.Dialog
             // Remember our presets so a destroyed one can be told apart from a foreign one.
             foreach (DialogObject d in new[] { briefingLine, applyLine, resignLine, badgeLine, whichDivision,
                 howsWork, introduce, captainNumber, cityHallNumber, taskSummons, taskCanvass, taskAsk,
-                taskMoreTime, taskGiveUp, nudgeOnIt, nudgeSorry, washuh, dozeSecret, fetch, fetchHousemate,
+                taskMoreTime, taskGiveUp, nudgeOnIt, nudgeSorry, dozeHuh, dozeSecret, fetch, fetchHousemate,
                 putCaptainOn, extraShift, hurryLab, transferCall, hospitalBill })
                 if (d.Preset != null) DeadPresetProbe.Ours.Add(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)d.Preset).Pointer);
 
@@ -222,7 +222,7 @@ namespace DetectiveRoutine.Dialog
             // missing from its category.
             Place("Investigation", briefingLine);
             Place("Badge", badgeLine, taskSummons, fetch, fetchHousemate);
-            Place("Dialogue", washuh, dozeSecret);
+            Place("Dialogue", dozeHuh, dozeSecret);
             Place("Work", applyLine, resignLine, whichDivision, howsWork, taskAsk, taskMoreTime,
                 taskGiveUp, nudgeOnIt, nudgeSorry, taskCanvass, introduce, captainNumber, cityHallNumber,
                 putCaptainOn, extraShift, hurryLab, transferCall);

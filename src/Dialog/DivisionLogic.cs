@@ -69,16 +69,16 @@ public class DivisionLogic : IDialogLogic
     {
         try
         {
-            Company inBadge = saysTo?.job?.employer;
-            if (inBadge == null)
+            Company employer = saysTo?.job?.employer;
+            if (employer == null)
             {
                 return Fallback;
             }
             // A blank company name falls back to "Enforcer Division".
-            string name = string.IsNullOrWhiteSpace(inBadge.name) ? "Enforcer Division" : inBadge.name;
+            string name = string.IsNullOrWhiteSpace(employer.name) ? "Enforcer Division" : employer.name;
             Company mine = Employment.Division;
             // Compared by pointer: two wrappers of the same company are different objects.
-            if (Employment.Employed && mine != null && mine.Pointer == inBadge.Pointer)
+            if (Employment.Employed && mine != null && mine.Pointer == employer.Pointer)
             {
                 // The player's own division answers either as the captain or as a teasing
                 // colleague.
@@ -89,15 +89,14 @@ public class DivisionLogic : IDialogLogic
                 }
                 return Teasing[Dice.Next(Teasing.Length)];
             }
-            NewGameLocation address = inBadge.address;
+            NewGameLocation address = employer.address;
             // This is null when the company has no address or the address has no floor, and then
             // only the name is given.
             int? floor = address?.floor?.floor;
             // For example, name "Homicide" on floor 2 gives "Homicide, 2nd floor at City Hall."
-            string where = floor.HasValue
+            return floor.HasValue
                 ? $"{name}, {Ordinal(floor.Value)} floor at City Hall."
                 : $"{name}.";
-            return where;
         }
         catch (Exception e)
         {

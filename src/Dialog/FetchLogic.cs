@@ -60,11 +60,11 @@ public class FetchLogic : SOD.Common.Helpers.DialogObjects.IDialogLogic
 
     private static bool AtWork(Human h)
     {
-        var job = h.job?.employer;
-        var address = job?.address;
+        var employer = h.job?.employer;
+        var address = employer?.address;
         // Division employers are excluded, so this option is never offered by a division's own
         // staff.
-        if (job == null || address == null || h.isDead || h.isAsleep || Model.Divisions.IsDivision(job))
+        if (employer == null || address == null || h.isDead || h.isAsleep || Model.Divisions.IsDivision(employer))
         {
             return false;
         }
@@ -127,10 +127,10 @@ public class FetchLogic : SOD.Common.Helpers.DialogObjects.IDialogLogic
     {
         // The real name is used only once the player has tied it to the photo, so the option never
         // reveals an unlearned name.
-        var english = Named(target);
+        var targetName = Named(target);
         var text = Model.Employment.Employed
-            ? $"Enforcers. I need a word with {english}. Could you fetch them?"
-            : $"Could you get {english} out here for me?";
+            ? $"Enforcers. I need a word with {targetName}. Could you fetch them?"
+            : $"Could you get {targetName} out here for me?";
         // _shownText is set only after a successful write, so a failed lookup is retried on the
         // next call.
         if (text == _shownText || string.IsNullOrEmpty(preset?.msgID))
@@ -229,9 +229,9 @@ public class FetchLogic : SOD.Common.Helpers.DialogObjects.IDialogLogic
     /// given point. Failing that, the nearest door of all.
     internal static NewDoor DoorFor(NewAddress office, Vector3 near)
     {
-        NewDoor inReserve = null, anywhere = null;
-        var sendingInReserve = float.MaxValue;
-        var sendingAnywhere = float.MaxValue;
+        NewDoor borderDoor = null, anywhere = null;
+        var borderDistance = float.MaxValue;
+        var nearestDistance = float.MaxValue;
         // A door can appear both among the address entrances and among a room's entrances. It is
         // counted once.
         var seen = new HashSet<nint>();
@@ -276,23 +276,23 @@ public class FetchLogic : SOD.Common.Helpers.DialogObjects.IDialogLogic
             }
 
             var distance = Vector3.Distance(entrance.worldAccessPoint, near);
-            if (distance < sendingAnywhere)
+            if (distance < nearestDistance)
             {
-                sendingAnywhere = distance;
+                nearestDistance = distance;
                 anywhere = door;
             }
 
             // A door whose two sides differ in forbidden status lies on the border of a forbidden
             // area. For example, a border door 12 away beats an inner door 3 away.
-            if (Forbidden(entrance.fromNode?.room) != Forbidden(entrance.toNode?.room) && distance < sendingInReserve)
+            if (Forbidden(entrance.fromNode?.room) != Forbidden(entrance.toNode?.room) && distance < borderDistance)
             {
-                sendingInReserve = distance;
-                inReserve = door;
+                borderDistance = distance;
+                borderDoor = door;
             }
         }
 
         // Null only when no entrance has a door.
-        return inReserve ?? anywhere;
+        return borderDoor ?? anywhere;
     }
 
     /// <summary>

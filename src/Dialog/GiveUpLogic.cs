@@ -50,13 +50,13 @@ public class GiveUpLogic : IDialogLogic
         Human colleague = Arrests.HumanById(a.ColleagueId);
         string name = colleague == null ? "the division" : CaseMail.Surname(colleague);
         // Read before GiveUp is called.
-        bool shiftLost = Tasks.ShiftStillOn(a);
+        bool shiftStillOn = Tasks.ShiftStillOn(a);
         // The returned count sets the tone. Below 3 he gives the mild lines, and 3 and up gets the
         // pointed ones.
         int gaveUp = Tasks.GiveUp(a);
         // Begins with a space and is appended to every line. It is empty when no shift is still
         // on.
-        string owes = shiftLost ? " You still owe me a shift report." : "";
+        string owes = shiftStillOn ? " You still owe me a shift report." : "";
         Voice v = CaptainVoice.Of(saysTo);
         // A third this week, and he has opinions.
         if (gaveUp >= 3)

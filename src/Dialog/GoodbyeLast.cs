@@ -27,7 +27,7 @@ public static class GoodbyeLast
             }
 
             DialogPreset goodbye = null;
-            var firstOther = int.MaxValue;
+            var lowestOther = int.MaxValue;
             for (var i = 0; i < all.Count; i++)
             {
                 var preset = all[i];
@@ -41,9 +41,9 @@ public static class GoodbyeLast
                 {
                     goodbye = preset;
                 }
-                else if (preset.ranking < firstOther)
+                else if (preset.ranking < lowestOther)
                 {
-                    firstOther = preset.ranking;
+                    lowestOther = preset.ranking;
                 }
             }
 
@@ -55,7 +55,7 @@ public static class GoodbyeLast
 
             // One below the lowest other ranking, and never above -1. Lowest 5 gives -1, lowest -3
             // gives -4, no others gives -1.
-            var target = (firstOther == int.MaxValue ? 0 : System.Math.Min(firstOther, 0)) - 1;
+            var target = (lowestOther == int.MaxValue ? 0 : System.Math.Min(lowestOther, 0)) - 1;
             // Leaving an already low enough ranking makes repeated Start calls change nothing.
             if (goodbye.ranking <= target)
             {

@@ -74,8 +74,8 @@ public class HowsWorkLogic : IDialogLogic
     {
         // Humility counts half. For example, agreeableness 0.3 and humility 0.2 give 0.4, which is
         // under 0.45, so the answer is curt.
-        float guard = h.agreeableness + 0.5f * h.humility;
-        if (guard < 0.45f) return One("Confidential. Mind your own division.", "None of your business, detective.", "Not your division, not your business.");
+        float civility = h.agreeableness + 0.5f * h.humility;
+        if (civility < 0.45f) return One("Confidential. Mind your own division.", "None of your business, detective.", "Not your division, not your business.");
         return One("That's confidential.", "Sorry, detective, that's confidential.", "Can't talk about it. Different division, different cases.");
     }
 
@@ -157,13 +157,13 @@ public class HowsWorkLogic : IDialogLogic
             return warm ? One("Nothing on my desk right now. Don't tell the captain.", "Between cases. Pure bliss. Coffee?")
                 : One("Nothing on my desk right now.", "Between cases, for the moment.");
         }
-        string g = DivisionCases.KindName(mine.Kind), ref2 = DivisionCases.RefOf(mine);
+        string kindName = DivisionCases.KindName(mine.Kind), caseRef = DivisionCases.RefOf(mine);
         // Stalled comes before progress, so a stuck case never reports its fraction.
         if (mine.IsStalled)
         {
-            if (prickly) return One($"Don't ask. {Cap(ref2)} is dead in the water.", $"{g} case. Stuck. Happy now?");
-            return warm ? One($"Honestly? {Cap(ref2)} has me stumped. Every lead goes nowhere.", $"I've hit a wall with {ref2}. If you've got ideas, I'm all ears.")
-                : One($"{Cap(ref2)} has stalled. Can't see a way forward.", $"Stuck on {ref2}, I'm afraid.");
+            if (prickly) return One($"Don't ask. {Cap(caseRef)} is dead in the water.", $"{kindName} case. Stuck. Happy now?");
+            return warm ? One($"Honestly? {Cap(caseRef)} has me stumped. Every lead goes nowhere.", $"I've hit a wall with {caseRef}. If you've got ideas, I'm all ears.")
+                : One($"{Cap(caseRef)} has stalled. Can't see a way forward.", $"Stuck on {caseRef}, I'm afraid.");
         }
         float f = DivisionCases.Fraction(mine);
         // Setbacks change only the wording, never the progress band.
@@ -174,30 +174,30 @@ public class HowsWorkLogic : IDialogLogic
         {
             if (hard)
             {
-                if (prickly) return One($"{g} case. Going nowhere fast.", Cap(ref2) + ". It's a mess.");
-                return warm ? One($"{g} case. Going nowhere fast, honestly. Everyone I talk to says something different.",
-                                  $"Oh, {ref2}. Every time I think I've got a lead, it falls apart.")
-                    : One($"{g} case. Going nowhere fast, honestly.", $"Still on {ref2}. Rough start.");
+                if (prickly) return One($"{kindName} case. Going nowhere fast.", Cap(caseRef) + ". It's a mess.");
+                return warm ? One($"{kindName} case. Going nowhere fast, honestly. Everyone I talk to says something different.",
+                                  $"Oh, {caseRef}. Every time I think I've got a lead, it falls apart.")
+                    : One($"{kindName} case. Going nowhere fast, honestly.", $"Still on {caseRef}. Rough start.");
             }
-            if (prickly) return One($"Just started {ref2}. Leave me to it.", $"{g} case. Early days.");
-            return warm ? One($"Just picked up {ref2}. Fresh case, fresh coffee.", $"Starting on {ref2}. Already talked to half the block.")
-                : One($"Just getting started on {ref2}.", $"{g} case. Early days yet.");
+            if (prickly) return One($"Just started {caseRef}. Leave me to it.", $"{kindName} case. Early days.");
+            return warm ? One($"Just picked up {caseRef}. Fresh case, fresh coffee.", $"Starting on {caseRef}. Already talked to half the block.")
+                : One($"Just getting started on {caseRef}.", $"{kindName} case. Early days yet.");
         }
         if (f < 0.67f)
         {
             if (hard)
             {
-                if (prickly) return One($"Still on {ref2}. Two steps forward, one back.", Cap(ref2) + ". Slow going.");
-                return warm ? One($"Still on {ref2}. Two steps forward, one back, you know how it is.",
-                                  $"{Cap(ref2)} is getting there, slowly. Some days I wonder.")
-                    : One($"Still on {ref2}. Two steps forward, one back.", $"Halfway through {ref2}, give or take a setback.");
+                if (prickly) return One($"Still on {caseRef}. Two steps forward, one back.", Cap(caseRef) + ". Slow going.");
+                return warm ? One($"Still on {caseRef}. Two steps forward, one back, you know how it is.",
+                                  $"{Cap(caseRef)} is getting there, slowly. Some days I wonder.")
+                    : One($"Still on {caseRef}. Two steps forward, one back.", $"Halfway through {caseRef}, give or take a setback.");
             }
-            if (prickly) return One($"Still on {ref2}. Getting somewhere.", Cap(ref2) + ". Moving.");
-            return warm ? One($"Still on {ref2}. Getting somewhere, actually. Feels good.", $"{Cap(ref2)} is coming together nicely.")
-                : One($"Still on {ref2}. Getting somewhere.", $"Making progress on {ref2}.");
+            if (prickly) return One($"Still on {caseRef}. Getting somewhere.", Cap(caseRef) + ". Moving.");
+            return warm ? One($"Still on {caseRef}. Getting somewhere, actually. Feels good.", $"{Cap(caseRef)} is coming together nicely.")
+                : One($"Still on {caseRef}. Getting somewhere.", $"Making progress on {caseRef}.");
         }
-        if (prickly) return One($"Nearly done with {ref2}. Don't distract me.", Cap(ref2) + ". Almost there.");
-        return warm ? One($"Nearly there with {ref2}! A couple more days, tops.", $"I can smell the end of {ref2}. Paperwork, here I come.")
-            : One($"Nearly there with {ref2}.", $"Wrapping up {ref2}, a couple more days.");
+        if (prickly) return One($"Nearly done with {caseRef}. Don't distract me.", Cap(caseRef) + ". Almost there.");
+        return warm ? One($"Nearly there with {caseRef}! A couple more days, tops.", $"I can smell the end of {caseRef}. Paperwork, here I come.")
+            : One($"Nearly there with {caseRef}.", $"Wrapping up {caseRef}, a couple more days.");
     }
 }

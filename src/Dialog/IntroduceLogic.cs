@@ -112,9 +112,9 @@ public class IntroduceLogic : IDialogLogic
     static void EnsureNameKeys()
     {
         // Without a registered line or a first response there is nothing to give keys to.
-        var asked = Line?.Responses.Count > 0 ? Line.Responses[0].ResponseInfo : null;
-        if (asked == null) return;
-        if (_keysReady && asked.tieKeys?.Count > 0) return;
+        var firstAnswer = Line?.Responses.Count > 0 ? Line.Responses[0].ResponseInfo : null;
+        if (firstAnswer == null) return;
+        if (_keysReady && firstAnswer.tieKeys?.Count > 0) return;
 
         // Keys and discoveries are collected across every successful answer, without duplicates.
         var keys = new List<Evidence.DataKey>();
@@ -160,10 +160,10 @@ public class IntroduceLogic : IDialogLogic
         // reusing the managed lists.
         var gameKeys = new Il2CppSystem.Collections.Generic.List<Evidence.DataKey>();
         foreach (var k in keys) gameKeys.Add(k);
-        asked.tieKeys = gameKeys;
+        firstAnswer.tieKeys = gameKeys;
         var gameDiscoveries = new Il2CppSystem.Collections.Generic.List<Evidence.Discovery>();
         foreach (var d in discoveries) gameDiscoveries.Add(d);
-        asked.applyDiscovery = gameDiscoveries;
+        firstAnswer.applyDiscovery = gameDiscoveries;
         _keysReady = true;
         Plugin.Log.LogInfo($"[dialog] introduce: name keys {(fromGame ? "copied from the game's Introduce line" : "set to the default (Introduce line not found)")}: {string.Join(", ", keys)}; discoveries: {(discoveries.Count == 0 ? "none" : string.Join(", ", discoveries))}");
     }

@@ -64,8 +64,8 @@ internal static class SceneAccess
         if (address == null)
         {
             // No address to let the player into: the scene is only marked as attended when it has a key.
-            var caseAtExterior = CallOuts.SceneKey(scene.Location);
-            if (caseAtExterior != null) CallOuts.Attend(caseAtExterior.Value, "reported to the guard");
+            var sceneKey = CallOuts.SceneKey(scene.Location);
+            if (sceneKey != null) CallOuts.Attend(sceneKey.Value, "reported to the guard");
             return false;
         }
         // On probation the pass lasts a quarter as long.

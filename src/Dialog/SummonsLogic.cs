@@ -59,7 +59,7 @@ public class SummonsLogic : IDialogLogic
         Tasks.Serve(a, saysTo);
         // An unknown case id becomes Fraud, which takes the default lines.
         DivisionCases.Kind kind = DivisionCases.ById(a.CaseId)?.Kind ?? DivisionCases.Kind.Fraud;
-        string said1 = kind switch
+        string aboutCase = kind switch
         {
             DivisionCases.Kind.MissingPerson => TaskTalk.Gruff(saysTo)
                 ? TaskTalk.One("Missing? I wasn't missing. I just didn't want to be found.", "I'm standing right here. Some missing person.")
@@ -77,15 +77,15 @@ public class SummonsLogic : IDialogLogic
                     ? TaskTalk.One("A statement? About the business? Is this about the accounts?", "Am I in trouble? I only sign what they put in front of me.")
                     : TaskTalk.One("About the company? Of course. We've nothing to hide.", "A statement? Certainly. I'll bring the paperwork."),
         };
-        // Chosen separately and appended to said1, which is why every line starts with a space.
+        // Chosen separately and appended to aboutCase, which is why every line starts with a space.
         // Temperament is checked in order: gruff, then nervous, then chatty.
-        string said2 = TaskTalk.Gruff(saysTo)
+        string promise = TaskTalk.Gruff(saysTo)
             ? TaskTalk.One(" Fine. I'll come in when I get a minute.", " I'll come when I come.", " Give it here.")
             : TaskTalk.Nervous(saysTo)
                 ? TaskTalk.One(" All right. I'll come to the station.", " I'll be there. I promise.", " Should I bring someone?")
                 : TaskTalk.Chatty(saysTo)
                     ? TaskTalk.One(" I'll drop by the station, no problem. Is the coffee any good there?", " Sure, I'll swing by. Haven't been to City Hall in ages.")
                     : TaskTalk.One(" I'll come by the station.", " All right. I'll be there.");
-        return said1 + said2;
+        return aboutCase + promise;
     }
 }

@@ -83,9 +83,9 @@ public static class CarryablePrintouts
         try
         {
             InteractableActionsPreset carry = null;
-            var gt = Toolbox.Instance?.GetInteractablePreset("Screwdriver");
-            if (gt?.actionsPreset != null)
-                foreach (var a in gt.actionsPreset)
+            var screwdriver = Toolbox.Instance?.GetInteractablePreset("Screwdriver");
+            if (screwdriver?.actionsPreset != null)
+                foreach (var a in screwdriver.actionsPreset)
                     if (a != null && a.name == "InspectableInventory")
                         carry = a;
             if (carry == null)

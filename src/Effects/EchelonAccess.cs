@@ -29,22 +29,22 @@ public static class EchelonAccess
     {
         // The check runs for every room of the building, so keep the verdict
         // for a second per building instead of going back through our lists.
-        int building_ = building.buildingID;
+        int buildingId = building.buildingID;
         // Unscaled time keeps the one-second window real time, whatever the game's time scale.
-        float now_ = Time.unscaledTime;
+        float now = Time.unscaledTime;
         // Only one building is cached, so checks that alternate between buildings recompute every
         // time.
-        if (building_ == _cachedBuilding && now_ - _cachedAt < 1f) return _cachedAllowed;
-        _cachedBuilding = building_; _cachedAt = now_;
+        if (buildingId == _cachedBuilding && now - _cachedAt < 1f) return _cachedAllowed;
+        _cachedBuilding = buildingId; _cachedAt = now;
 
         string why = Why(building);
         _cachedAllowed = why != null;
 
         // Logs once per building until another building is announced, so re-entering the same one
         // stays quiet.
-        if (why != null && building_ != _announcedBuilding)
+        if (why != null && buildingId != _announcedBuilding)
         {
-            _announcedBuilding = building_;
+            _announcedBuilding = buildingId;
             Plugin.Log.LogInfo($"[access] echelons in {building.name} open to you: {why}");
         }
         return _cachedAllowed;

@@ -151,19 +151,19 @@ public static class Hospital
     {
         // The same count with its first letter capitalised, for the start of a sentence: "twice"
         // becomes "Twice".
-        string cost = fee > 0 ? $"Cr {fee}" : "the bill", times = Times(count), where = times[0].ToString().ToUpperInvariant() + times[1..];
+        string cost = fee > 0 ? $"Cr {fee}" : "the bill", times = Times(count), capitalTimes = times[0].ToString().ToUpperInvariant() + times[1..];
         // Each array is one of the captain's voices; Pick chooses the set and a line within it.
         if (level <= 0) return Model.CaptainVoice.Pick(
             new[]
             {
                 "|receiver.casualname|, the hospital sent us your bill again. That's " + times + " this fortnight. The division isn't your insurance company.",
-                $"|receiver.casualname|, another hospital bill on the division's desk: {cost}. {where} in two weeks. " +
+                $"|receiver.casualname|, another hospital bill on the division's desk: {cost}. {capitalTimes} in two weeks. " +
                     "Watch yourself out there.",
-                "|receiver.casualname|, accounts just asked me why the division keeps paying your hospital bills. " + where + " this fortnight. I didn't have a good answer.",
+                "|receiver.casualname|, accounts just asked me why the division keeps paying your hospital bills. " + capitalTimes + " this fortnight. I didn't have a good answer.",
             },
             new[]
             {
-                $"|receiver.casualname|, hospital bill. {cost}. {where} this fortnight. We're not your insurance.",
+                $"|receiver.casualname|, hospital bill. {cost}. {capitalTimes} this fortnight. We're not your insurance.",
                 "|receiver.casualname|, " + times + " in two weeks the hospital has billed us for you. Be more careful.",
             },
             new[]
@@ -174,14 +174,14 @@ public static class Hospital
             },
             new[]
             {
-                $"|receiver.casualname|, the hospital called about you again. {where} this fortnight! I nearly dropped the phone. The bill's {cost}.",
-                $"|receiver.casualname|, another hospital bill: {cost}. {where} in two weeks. Every time accounts rings, I think it's worse news.",
+                $"|receiver.casualname|, the hospital called about you again. {capitalTimes} this fortnight! I nearly dropped the phone. The bill's {cost}.",
+                $"|receiver.casualname|, another hospital bill: {cost}. {capitalTimes} in two weeks. Every time accounts rings, I think it's worse news.",
             },
             new[]
             {
                 $"|receiver.casualname|, the division has paid {cost} for your hospital stay. That's {times} this fortnight. " +
                     "The medical budget is not meant for repeat visits.",
-                $"|receiver.casualname|, hospital invoice received: {cost}. {where} this fortnight. I've had to log it with accounts.",
+                $"|receiver.casualname|, hospital invoice received: {cost}. {capitalTimes} this fortnight. I've had to log it with accounts.",
             },
             new[]
             {
@@ -196,12 +196,12 @@ public static class Hospital
                 $"|receiver.casualname|, {times} in two weeks. I signed off on {cost} for your bed this morning, " +
                     "and I'm running out of ways to explain it upstairs.",
                 "|receiver.casualname|, the ward knows the division's account number by heart now. That's " + times + " this fortnight. Whatever you're doing, stop doing it.",
-                $"|receiver.casualname|, {cost}. Again. {where} this fortnight. " +
+                $"|receiver.casualname|, {cost}. Again. {capitalTimes} this fortnight. " +
                     "This budget is supposed to cover the whole division, not one detective.",
             },
             new[]
             {
-                $"|receiver.casualname|, {cost}. Again. {where} this fortnight. Stop it. I need you in one piece.",
+                $"|receiver.casualname|, {cost}. Again. {capitalTimes} this fortnight. Stop it. I need you in one piece.",
                 "|receiver.casualname|, " + times + " in two weeks. Whatever you're doing, stop.",
             },
             new[]
@@ -214,37 +214,37 @@ public static class Hospital
             {
                 $"|receiver.casualname|, {times} in two weeks. I signed {cost} for your bed and my pen was shaking. " +
                     "I don't know how to explain this upstairs.",
-                $"|receiver.casualname|, {cost}, again. {where} this fortnight. One of these times it won't be a bill, it'll be a call.",
+                $"|receiver.casualname|, {cost}, again. {capitalTimes} this fortnight. One of these times it won't be a bill, it'll be a call.",
             },
             new[]
             {
                 $"|receiver.casualname|, {times} in two weeks. I approved {cost} this morning and had to attach a written justification. " +
                     "I'd rather not write another.",
-                $"|receiver.casualname|, {cost}. {where} this fortnight. The medical budget covers the whole division, not one detective.",
+                $"|receiver.casualname|, {cost}. {capitalTimes} this fortnight. The medical budget covers the whole division, not one detective.",
             },
             new[]
             {
                 $"|receiver.casualname|, {times} in two weeks. I signed off on {cost} for your bed this morning. " +
                     "At this rate we should have your name stitched on the pillow.",
-                "|receiver.casualname|, the ward knows the division's account number by heart now. " + where + " this fortnight. I'm glad you keep coming back from there. I'd be gladder if you stopped going.",
+                "|receiver.casualname|, the ward knows the division's account number by heart now. " + capitalTimes + " this fortnight. I'm glad you keep coming back from there. I'd be gladder if you stopped going.",
             });
         return Model.CaptainVoice.Pick(
             new[]
             {
                 "|receiver.casualname|, " + times + " in two weeks. I am not paying for a private room at City Hall. Next time, think before you walk into whatever keeps putting you there.",
-                "|receiver.casualname|, accounts have stopped asking and started sending me the bills directly. " + where + " this fortnight. I want a detective, not a patient.",
+                "|receiver.casualname|, accounts have stopped asking and started sending me the bills directly. " + capitalTimes + " this fortnight. I want a detective, not a patient.",
                 $"|receiver.casualname|, {cost}, and that's {times} this fortnight. The division isn't your insurance company, " +
                     "and I'm done pretending otherwise.",
-                $"|receiver.casualname|, {cost}. {where} in two weeks. The nurses have started asking after you by name. " +
+                $"|receiver.casualname|, {cost}. {capitalTimes} in two weeks. The nurses have started asking after you by name. " +
                     "That is not a good sign.",
                 $"|receiver.casualname|, another bed, another bill: {cost}. That's {times} this fortnight. " +
                     "If you're trying to set a record, you've set it.",
             },
             new[]
             {
-                $"|receiver.casualname|, {cost}. {where} this fortnight. I want a detective, not a patient.",
+                $"|receiver.casualname|, {cost}. {capitalTimes} this fortnight. I want a detective, not a patient.",
                 "|receiver.casualname|, " + times + " in two weeks. I need you at your desk, not in a hospital bed.",
-                $"|receiver.casualname|, {cost}. {where}. Enough.",
+                $"|receiver.casualname|, {cost}. {capitalTimes}. Enough.",
                 "|receiver.casualname|, " + times + " this fortnight. Next time, stay on your feet.",
             },
             new[]
@@ -259,22 +259,22 @@ public static class Hospital
             new[]
             {
                 $"|receiver.casualname|, {times} in two weeks. Accounts send me the bills directly now: {cost}. I can't sleep for thinking about it.",
-                $"|receiver.casualname|, {cost}. {where} this fortnight. Every time the phone rings I think it's the hospital. Please stop.",
+                $"|receiver.casualname|, {cost}. {capitalTimes} this fortnight. Every time the phone rings I think it's the hospital. Please stop.",
                 $"|receiver.casualname|, {times} in two weeks. I keep a bottle of antacids in my desk now. {cost}. Please.",
-                $"|receiver.casualname|, the hospital again, {cost}. {where} this fortnight. I've started flinching at the word 'ward'.",
+                $"|receiver.casualname|, the hospital again, {cost}. {capitalTimes} this fortnight. I've started flinching at the word 'ward'.",
             },
             new[]
             {
                 $"|receiver.casualname|, {cost}, and that's {times} this fortnight. Accounts has opened a file on it. " +
                     "The division isn't your insurance company.",
                 "|receiver.casualname|, " + times + " in two weeks. I've been asked to report on it formally. I want a detective, not a patient.",
-                $"|receiver.casualname|, {cost}. {where} this fortnight. I've had to fill in the incident form again. " +
+                $"|receiver.casualname|, {cost}. {capitalTimes} this fortnight. I've had to fill in the incident form again. " +
                     "The form has a box for 'cause'. I'd like to be able to fill it in.",
                 $"|receiver.casualname|, hospital invoice: {cost}, {times} in two weeks. This is now a standing item on my report upstairs.",
             },
             new[]
             {
-                $"|receiver.casualname|, {cost}. {where} this fortnight. The nurses have started sending me holiday cards. " +
+                $"|receiver.casualname|, {cost}. {capitalTimes} this fortnight. The nurses have started sending me holiday cards. " +
                     "Please stay out of there; I'm running out of shelf space.",
                 "|receiver.casualname|, " + times + " in two weeks. At this rate the hospital will start sending you a Christmas card. And me the bill.",
                 $"|receiver.casualname|, another bed, another bill: {cost}. That's {times} this fortnight. " +

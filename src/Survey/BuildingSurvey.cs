@@ -13,7 +13,7 @@ public static class BuildingSurvey
         // Any exception ends the whole survey and is logged as an error.
         try
         {
-            var player = (Actor)Player.Instance;
+            var player = Player.Instance;
             // Inside a building, or failing that at an address that has one.
             var building = Player.Instance?.currentBuilding ?? player?.currentGameLocation?.thisAsAddress?.building;
             if (building == null) { Plugin.Log.LogInfo("[building] not in a building"); return; }

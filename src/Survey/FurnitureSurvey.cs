@@ -15,12 +15,12 @@ public static class FurnitureSurvey
         try
         {
             // Any missing link in this chain counts as "not at an address".
-            var cl = ((Actor)Player.Instance)?.currentGameLocation?.thisAsAddress;
-            if (cl == null) { Plugin.Log.LogInfo("[furniture] not at an address"); return; }
-            Plugin.Log.LogInfo($"[furniture] {cl.name} [{cl.addressPreset?.name}]");
+            var address = Player.Instance?.currentGameLocation?.thisAsAddress;
+            if (address == null) { Plugin.Log.LogInfo("[furniture] not at an address"); return; }
+            Plugin.Log.LogInfo($"[furniture] {address.name} [{address.addressPreset?.name}]");
             // Maps owner key to furniture location to its holders. An empty or null holder list
             // logs "nobody".
-            var b = cl.furnitureBelongsTo;
+            var b = address.furnitureBelongsTo;
             if (b != null)
                 foreach (var own in b)
                     foreach (var loc in own.Value)
@@ -30,8 +30,8 @@ public static class FurnitureSurvey
                             foreach (var h in loc.Value) who.Add(h?.GetCitizenName() ?? "?");
                         Plugin.Log.LogInfo($"[furniture]   owned {own.Key}: {Describe(loc.Key)} -> {(who.Count == 0 ? "nobody" : string.Join(", ", who))}");
                     }
-            if (cl.rooms != null)
-                foreach (var room in cl.rooms)
+            if (address.rooms != null)
+                foreach (var room in address.rooms)
                 {
                     var items = room?.individualFurniture;
                     if (items == null) continue;
@@ -49,9 +49,9 @@ public static class FurnitureSurvey
                     }
                 }
             // Desk counts need a company, so they are logged only for company addresses.
-            if (cl.company != null)
-                Plugin.Log.LogInfo($"[furniture]   work positions: {Model.Desks.All(cl).Count}, free: {Model.Desks.Free(cl).Count}");
-            var roster = cl.company?.companyRoster;
+            if (address.company != null)
+                Plugin.Log.LogInfo($"[furniture]   work positions: {Model.Desks.All(address).Count}, free: {Model.Desks.Free(address).Count}");
+            var roster = address.company?.companyRoster;
             if (roster != null)
                 foreach (var o in roster)
                 {
