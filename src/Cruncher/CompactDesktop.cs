@@ -51,7 +51,7 @@ public static class CompactDesktop
             var avail = container.rect.width - pad.left - pad.right;
             // Never enlarges: with 5 cells of 100 and 4 gaps of 10 in 450 units, s = 450 / 540 ≈
             // 0.83.
-            float s = Mathf.Min(1f, avail / (5f * cellSize.x + 4f * grid.spacing.x));
+            float s = Mathf.Min(1f, avail / (Columns * cellSize.x + (Columns - 1) * grid.spacing.x));
             if (diag)
                 Plugin.Log.LogInfo($"[cruncher] desktop layout: GridLayoutGroup, cell {grid.cellSize}, spacing {grid.spacing}, " +
                                    $"constraint {grid.constraint}/{grid.constraintCount}, parent {container.rect.size}, {icons.Count} icons");
@@ -74,33 +74,33 @@ public static class CompactDesktop
         var start = first.rect.anchoredPosition;
         float left = start.x;
         float top = start.y;
-        float vanillaGap = VanillaGap;
+        float gap = VanillaGap;
         if (icons.Count > 1 && icons[1]?.rect != null)
         {
             // The measured gap replaces the vanilla one only when it is positive and narrower than
             // a cell; otherwise icon 1 is taken to sit on another row.
             float g = icons[1].rect.anchoredPosition.x - start.x - cellSize.x;
-            if (g > 0f && g < cellSize.x) vanillaGap = g;
+            if (g > 0f && g < cellSize.x) gap = g;
         }
 
         // Fit the columns between the first icon and the right edge, and the rows into the parent.
-        float scale = (VanillaRight - left) / (Columns * cellSize.x + (Columns - 1) * vanillaGap);
+        float scale = (VanillaRight - left) / (Columns * cellSize.x + (Columns - 1) * gap);
         // Ceiling division: 11 icons make 3 rows.
         int rows = (icons.Count + Columns - 1) / Columns;
         // Only three or more rows are checked against the parent height; the top offset is kept as
         // a margin above and below.
         if (rows > 2 && container != null && container.rect.height > 0f)
         {
-            float height = (container.rect.height - 2f * Mathf.Abs(top)) / (rows * cellSize.y + (rows - 1) * vanillaGap);
-            if (height > 0f) scale = Mathf.Min(scale, height);
+            float fitScale = (container.rect.height - 2f * Mathf.Abs(top)) / (rows * cellSize.y + (rows - 1) * gap);
+            if (fitScale > 0f) scale = Mathf.Min(scale, fitScale);
         }
         // Never below 0.30 of the prefab, even if the rows then overflow.
         scale = Mathf.Clamp(scale, 0.30f, 1f);
 
         // Same pivot as the start, so the top-left edge stays there.
         var pivot = first.rect.pivot;
-        float step = (cellSize.x + vanillaGap) * scale;
-        float down = (cellSize.y + vanillaGap) * scale;
+        float step = (cellSize.x + gap) * scale;
+        float down = (cellSize.y + gap) * scale;
         // Edges come from the unscaled cell, and positions add back the scaled pivot offset, so
         // the top-left corner is fixed while the icon shrinks.
         float leftEdge = left - pivot.x * cellSize.x;
@@ -119,7 +119,7 @@ public static class CompactDesktop
         if (diag)
         {
             var label = first.iconText;
-            Plugin.Log.LogInfo($"[cruncher] desktop layout: manual anchoredPosition (no LayoutGroup on {container?.name ?? "?"}), {icons.Count} icons, cell {cellSize}, start {start}, gap {vanillaGap:0.####}, right edge {VanillaRight}, " +
+            Plugin.Log.LogInfo($"[cruncher] desktop layout: manual anchoredPosition (no LayoutGroup on {container?.name ?? "?"}), {icons.Count} icons, cell {cellSize}, start {start}, gap {gap:0.####}, right edge {VanillaRight}, " +
                                $"pivot {pivot}, anchors {first.rect.anchorMin}-{first.rect.anchorMax}, parent {(container != null ? container.rect.size.ToString() : "?")}, " +
                                $"label {(label != null ? $"{label.fontSize:0.##}pt" : "none")}");
             Plugin.Log.LogInfo($"[cruncher] desktop layout: now {Columns}x{rows}, scale {scale:0.###}, cell {cellSize * scale}, step ({step:0.####}, {down:0.####})");

@@ -105,7 +105,7 @@ namespace DetectiveRoutine.Cruncher
             _bottom = Retro.RetroUi.Rect(reader, "Bottom", 0f, 0f, 1f, 0.11f);
             // How many queue rows the list's height holds, derived from the same
             // row size the drawing uses, so the overflow line agrees with it.
-            _queueRows = Math.Max(2, (int)(_queue.rect.height / Retro.RetroUi.Size(0.068f)) - 1);
+            _queueRows = Math.Max(2, (int)(_queue.rect.height / Retro.RetroUi.Size(Retro.RetroUi.RowH)) - 1);
             _chipsPerPage = Math.Max(2, 5);
             if (Plugin.Cfg.DebugLogging.Value)
             {
@@ -310,21 +310,21 @@ namespace DetectiveRoutine.Cruncher
         {
             RectTransform list = _queue;
             // A zero-height list would otherwise divide by zero.
-            float scale = Math.Max(1e-4f, list.rect.height);
-            float lucky = Retro.RetroUi.Size(0.068f) / scale;
+            float listHeight = Math.Max(1e-4f, list.rect.height);
+            float rowHeight = Retro.RetroUi.Size(Retro.RetroUi.RowH) / listHeight;
             // The four queue columns across the list's width.
             float[] column = { 0.02f, 0.25f, 0.52f, 0.8f, 0.98f };
             RectTransform head = Cruncher.Retro.RetroUi.Panel(list, "Head",
-                Retro.RetroUi.Strip, 0f, 1f - lucky * 0.92f, 1f, 1f - lucky * 0.08f);
-            string[] wants = { "Code", "On", "Status", "Time" };
+                Retro.RetroUi.Strip, 0f, 1f - rowHeight * 0.92f, 1f, 1f - rowHeight * 0.08f);
+            string[] headings = { "Code", "On", "Status", "Time" };
             for (int index = 0; index < 4; index++)
-                Retro.RetroUi.Label(head, wants[index], 0.038250003f, Retro.RetroUi.Ink, column[index],
+                Retro.RetroUi.Label(head, headings[index], 0.038250003f, Retro.RetroUi.Ink, column[index],
                     0f, column[index + 1] - 0.01f, 1f, index == 3 ? TextAlignmentOptions.Right : TextAlignmentOptions.Left,
                     Retro.RetroUi.CapsFont, 0.027000003f);
             if (s.Queue.Count == 0)
             {
                 Retro.RetroUi.Label(list, s.Tip, 0.0387f, Retro.RetroUi.Grey, 0.02f,
-                    1f - lucky * 2f, 0.98f, 1f - lucky, TextAlignmentOptions.Left, null, 0.025800003f);
+                    1f - rowHeight * 2f, 0.98f, 1f - rowHeight, TextAlignmentOptions.Left, null, 0.025800003f);
                 return;
             }
             // When the queue is longer than the window, the last slot carries the "+N more" line.
@@ -335,7 +335,7 @@ namespace DetectiveRoutine.Cruncher
                 LabRow row = s.Queue[i];
                 // Row i sits one slot below the header, so its top is 1 − (i + 1) × the row
                 // height.
-                float top = 1f - (i + 1) * lucky, bottom = Math.Max(0f, top - lucky);
+                float top = 1f - (i + 1) * rowHeight, bottom = Math.Max(0f, top - rowHeight);
                 if (row.Ready)
                     Retro.RetroUi.Panel(list, "Ready", ReadyFill, 0f, bottom, 1f, top);
                 else if (i % 2 == 1)
@@ -353,7 +353,7 @@ namespace DetectiveRoutine.Cruncher
             }
             if (shown < s.Queue.Count)
                 Retro.RetroUi.Label(list, $"+{s.Queue.Count - shown} more", 0.036550004f, Retro.RetroUi.Grey,
-                    0.02f, Math.Max(0f, 1f - (shown + 2) * lucky), 0.98f, 1f - (shown + 1) * lucky,
+                    0.02f, Math.Max(0f, 1f - (shown + 2) * rowHeight), 0.98f, 1f - (shown + 1) * rowHeight,
                     TextAlignmentOptions.Left, null, 0f);
         }
     }

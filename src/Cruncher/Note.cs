@@ -88,7 +88,7 @@ public static class Note
         if (cached != null && toolbox.allDDSTrees.TryGetValue(cached, out var hit) && hit != null) return hit;
         DDSSaveClasses.DDSTreeSave best = null;
         int bestScore = -1;
-        string nameTree = InteriorControls.Instance?.note?.spawnEvidence?.ddsDocumentID;
+        string noteTreeId = InteriorControls.Instance?.note?.spawnEvidence?.ddsDocumentID;
         foreach (var pair in toolbox.allDDSTrees)
         {
             DDSSaveClasses.DDSTreeSave tree = pair.Value;
@@ -96,7 +96,7 @@ public static class Note
             if (tree?.messages == null || tree.messages.Count == 0 || pair.Key.StartsWith("DR_Note_")) continue;
             if (tree.treeType != DDSSaveClasses.TreeType.Event) continue;
             int score = 0;
-            if (pair.Key == nameTree) score += 100;                                      // the note preset's own document tree
+            if (pair.Key == noteTreeId) score += 100;                                      // the note preset's own document tree
             if (tree.messages[0].isHandwriting) score += 10;
             if ((tree.name ?? pair.Key).ToLowerInvariant().Contains("note")) score += 5;
             if (tree.messages.Count == 1) score += 2;                                     // a note is one message

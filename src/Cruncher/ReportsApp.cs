@@ -190,8 +190,8 @@ public class ReportsApp : CruncherAppContent
                 // a clock jump (sleep, load, skip) or a step backwards writes nothing. Write
                 // returns true once the report is finished, which ends writing and rebuilds the
                 // list.
-                var spent = !asleep && delta > 0f && delta < 1f && Reports.Write(_writing, delta * Reports.WriteRate());
-                if (spent)
+                var finished = !asleep && delta > 0f && delta < 1f && Reports.Write(_writing, delta * Reports.WriteRate());
+                if (finished)
                 {
                     StopWriting();
                     Fill();
@@ -211,11 +211,11 @@ public class ReportsApp : CruncherAppContent
             if (_retro != null) { if (Time.unscaledTime >= _retroQuiet) RetroUpdate(); return; }
             if (_list == null) return;
             Subtitles();
-            var now2 = _list.selected;
+            var selected = _list.selected;
             // The selection is polled each frame; only a change drops the pending Discard
             // confirmation and stops writing.
-            if (now2 == _shown) return;
-            _shown = now2;
+            if (selected == _shown) return;
+            _shown = selected;
             _confirmDiscard = null;
             StopWriting();
             Show();
@@ -294,8 +294,8 @@ public class ReportsApp : CruncherAppContent
             // Whole days are floored; under one day the hours are rounded up, so 30.5 h left reads
             // "1d left" and 0.2 h reads "1h left".
             var days = Mathf.FloorToInt(left / 24f);
-            var urg = days >= 1 ? $"{days}d left" : $"{Mathf.CeilToInt(left)}h left";
-            return r.Urgent ? Paint(Red, "Urgent", urg) : Paint(Amber, "To write", urg);
+            var timeLeft = days >= 1 ? $"{days}d left" : $"{Mathf.CeilToInt(left)}h left";
+            return r.Urgent ? Paint(Red, "Urgent", timeLeft) : Paint(Amber, "To write", timeLeft);
         }
         return r.Kind switch
         {
@@ -406,13 +406,13 @@ public class ReportsApp : CruncherAppContent
         if (_button != null && _button.activeSelf != (r == null || !r.Done)) _button.SetActive(r == null || !r.Done);
         // Discard is offered only on unfinished requests and never while writing, matching the
         // checks in Discard.
-        var filable = r != null && !r.Done && Reports.IsRequest(r.Kind) && _writing == null;
-        if (_discard != null && _discard.activeSelf != filable) _discard.SetActive(filable);
+        var discardable = r != null && !r.Done && Reports.IsRequest(r.Kind) && _writing == null;
+        if (_discard != null && _discard.activeSelf != discardable) _discard.SetActive(discardable);
         // The label reads Confirm only while the first press was on this same report.
         if (_discardText != null) _discardText.text = _confirmDiscard != null && _confirmDiscard == r ? "Confirm" : "Discard";
-        var toggable = r != null && !r.Done && r.Kind == Kind.Transfer && _writing == null;
-        if (_target != null && _target.activeSelf != toggable) _target.SetActive(toggable);
-        if (toggable && _targetText != null) _targetText.text = Transfer.Target(r) is { } tt ? "To: " + Transfer.ShortName(tt) : "To: none";
+        var canRetarget = r != null && !r.Done && r.Kind == Kind.Transfer && _writing == null;
+        if (_target != null && _target.activeSelf != canRetarget) _target.SetActive(canRetarget);
+        if (canRetarget && _targetText != null) _targetText.text = Transfer.Target(r) is { } tt ? "To: " + Transfer.ShortName(tt) : "To: none";
         var (header, body) = Content(r, now, _byOption.Count);
         if (_header != null) _header.text = header;
         if (_body != null) _body.text = body;
@@ -537,8 +537,8 @@ public class ReportsApp : CruncherAppContent
             s.Fields.Add(RetroUi.Line.WrapField("To", tgt != null ? tgt.company?.name ?? Transfer.ShortName(tgt) : "no division with a free desk", tgt != null ? null : RetroUi.Grey));
         }
         AddEvidence(s, r);
-        var ink = _writing == r ? Reports.Focused() ? "writing, focused" : "writing..." : "";
-        s.Fields.Add(RetroUi.Line.BarLine($"Written: {Mathf.FloorToInt(100f * r.Progress / Mathf.Max(0.01f, r.Hours))}%", ink, RetroUi.Hex((Reports.Focused() ? Green : Blue).TrimStart('#')), Mathf.Clamp01(r.Progress / Mathf.Max(0.01f, r.Hours)), RetroUi.Hex(UrgencyColour(r, now).TrimStart('#'))));
+        var writingState = _writing == r ? Reports.Focused() ? "writing, focused" : "writing..." : "";
+        s.Fields.Add(RetroUi.Line.BarLine($"Written: {Mathf.FloorToInt(100f * r.Progress / Mathf.Max(0.01f, r.Hours))}%", writingState, RetroUi.Hex((Reports.Focused() ? Green : Blue).TrimStart('#')), Mathf.Clamp01(r.Progress / Mathf.Max(0.01f, r.Hours)), RetroUi.Hex(UrgencyColour(r, now).TrimStart('#'))));
         s.Body.Add(Brief(r));
         if (_confirmDiscard == r) { s.Body.Add(""); s.Body.Add(ConfirmNote(r)); }
         if (r.Kind == Kind.Transfer && _writing == null) s.Actions.Add(new RetroAction("Change division", CycleTarget));

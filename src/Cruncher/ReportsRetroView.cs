@@ -90,11 +90,11 @@ internal sealed class ReportsRetroView
             if (child.activeSelf) { _hidden.Add(child); child.SetActive(false); }
         }
 
-        (RectTransform window, TextMeshProUGUI subtitle, (float fx, float fy, float fw, float fh) frame) =
+        (RectTransform window, TextMeshProUGUI subtitle, (float x0, float y0, float x1, float y1) frame) =
             RetroUi.Window(parent, "Reports Due", Exit);
         _window = window;
         _subtitle = subtitle;
-        RectTransform win = RetroUi.Rect(window, "ReportsUI", frame.fx, frame.fy, frame.fw, frame.fh);
+        RectTransform win = RetroUi.Rect(window, "ReportsUI", frame.x0, frame.y0, frame.x1, frame.y1);
 
         _stack = RetroUi.Rect(win, "Stack", 0f, BodyY0, Split, 1f);
         _stackNav = RetroUi.Rect(win, "StackNav", 0f, 0f, Split, NavY1);
@@ -110,10 +110,10 @@ internal sealed class ReportsRetroView
         _bottom = RetroUi.Rect(win, "Bottom", Split + 0.01f, 0f, 1f, NavY1);
 
         // How much the window gives: one line is RetroUi.Size(0.068).
-        _rows = Math.Max(3, (int)(_rowsArea.rect.height / RetroUi.Size(0.068f)));
+        _rows = Math.Max(3, (int)(_rowsArea.rect.height / RetroUi.Size(RetroUi.RowH)));
         // Characters per line from an average glyph width of 60% of the text size, less two for
         // margin, kept between 16 and 90; a 300 wide area at size 10 gives 300/6 - 2 = 48.
-        Wrap = Math.Clamp((int)(_rowsArea.rect.width / (RetroUi.Size(0.043f) * 0.60f)) - 2, 16, 90);
+        Wrap = Math.Clamp((int)(_rowsArea.rect.width / (RetroUi.Size(RetroUi.Text) * 0.60f)) - 2, 16, 90);
         if (Plugin.Cfg.DebugLogging.Value)
             Plugin.Log.LogInfo($"[cruncher] reports retro: window {root.rect.width:0.###}×{root.rect.height:0.###}, {_rows} rows, wrap {Wrap}; hid [{string.Join(", ", _hidden.Select(g => g.name))}]; fonts {RetroUi.FontsText()}");
     }
@@ -179,8 +179,7 @@ internal sealed class ReportsRetroView
             items.Add(new("", i));
         }
 
-        float height = _stack.rect.height;
-        float available = height / Math.Max(0.0001f, RetroUi.Size(1f));
+        float available = _stack.rect.height / Math.Max(0.0001f, RetroUi.Size(1f));
         var result = new List<List<Item>> { new() };
         float used = 0;
         for (int i = 0; i < items.Count; i++)

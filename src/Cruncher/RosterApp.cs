@@ -339,8 +339,8 @@ namespace DetectiveRoutine.Cruncher
             if (h == null) return "";
             if (!e.Own)
                 return h.isOnDuty
-                    ? ReportsApp.Paint("#1C7A35", "On duty", h.job.employer.name)
-                    : ReportsApp.Paint("#5E5E70", "Off duty", h.job.employer.name);
+                    ? ReportsApp.Paint(ReportsApp.Green, "On duty", h.job.employer.name)
+                    : ReportsApp.Paint(ReportsApp.Gray, "Off duty", h.job.employer.name);
             return OwnSubtitle(h, now);
         }
 
@@ -353,13 +353,13 @@ namespace DetectiveRoutine.Cruncher
             // leave turns its day into "back <day>".
             switch (ActivityOf(h, now, out detail))
             {
-                case Activity.Wanted: return ReportsApp.Paint("#B0182A", "Suspended", "wanted");
-                case Activity.Custody: return ReportsApp.Paint("#B0182A", "In custody", null);
-                case Activity.Arrest: return ReportsApp.Paint("#2343A8", "Arrest team", detail);
-                case Activity.Guard: return ReportsApp.Paint("#A85F00", "Guarding scene", detail);
-                case Activity.SickLeave: return ReportsApp.Paint("#B0182A", "Sick leave", "back " + detail);
-                case Activity.Patrol: return ReportsApp.Paint("#1C7A35", "On shift", "on patrol");
-                default: return ReportsApp.Paint("#5E5E70", "Off duty", null);
+                case Activity.Wanted: return ReportsApp.Paint(ReportsApp.Red, "Suspended", "wanted");
+                case Activity.Custody: return ReportsApp.Paint(ReportsApp.Red, "In custody", null);
+                case Activity.Arrest: return ReportsApp.Paint(ReportsApp.Blue, "Arrest team", detail);
+                case Activity.Guard: return ReportsApp.Paint(ReportsApp.Amber, "Guarding scene", detail);
+                case Activity.SickLeave: return ReportsApp.Paint(ReportsApp.Red, "Sick leave", "back " + detail);
+                case Activity.Patrol: return ReportsApp.Paint(ReportsApp.Green, "On shift", "on patrol");
+                default: return ReportsApp.Paint(ReportsApp.Gray, "Off duty", null);
             }
         }
 
@@ -451,7 +451,7 @@ namespace DetectiveRoutine.Cruncher
                 foreach (var c in open)
                     lines.Add($"  {DivisionCases.ShortOf(c)}: {DivisionCases.NameOf(c.OwnerId)}, {CaseState(c)}");
                 foreach (var c in RecentClosed(h.job.employer.companyID, now))
-                    lines.Add("  " + DivisionCases.ShortOf(c) + ": " + ReportsApp.Paint("#1C7A35", "closed", ShortDay(c.ClosedAt, now) + ", by " + DivisionCases.NameOf(c.ClosedBy)));
+                    lines.Add("  " + DivisionCases.ShortOf(c) + ": " + ReportsApp.Paint(ReportsApp.Green, "closed", ShortDay(c.ClosedAt, now) + ", by " + DivisionCases.NameOf(c.ClosedBy)));
                 return lines;
             }
 
@@ -464,7 +464,7 @@ namespace DetectiveRoutine.Cruncher
             foreach (var next in DivisionCases.OwnedBy(h.humanID).Where(c => current == null || c.Id != current.Id))
                 lines.Add("  Next: " + DivisionCases.ShortOf(next));
             foreach (var closed in DivisionCases.ClosedBy(h.humanID))
-                lines.Add("  " + DivisionCases.ShortOf(closed) + ": " + ReportsApp.Paint("#1C7A35", "closed", ShortDay(closed.ClosedAt, now)));
+                lines.Add("  " + DivisionCases.ShortOf(closed) + ": " + ReportsApp.Paint(ReportsApp.Green, "closed", ShortDay(closed.ClosedAt, now)));
             return lines;
         }
 
@@ -482,8 +482,8 @@ namespace DetectiveRoutine.Cruncher
             // The fraction is rounded to a whole percent: 0.666 gives "67%".
             int percent = Mathf.RoundToInt(DivisionCases.Fraction(c) * 100f);
             return c.IsStalled
-                ? ReportsApp.Paint("#A85F00", "stuck", $"{percent}%")
-                : ReportsApp.Paint("#2343A8", $"{percent}%", null);
+                ? ReportsApp.Paint(ReportsApp.Amber, "stuck", $"{percent}%")
+                : ReportsApp.Paint(ReportsApp.Blue, $"{percent}%", null);
         }
 
         [HideFromIl2Cpp]
@@ -590,15 +590,15 @@ namespace DetectiveRoutine.Cruncher
             var current = Shifts.All.FirstOrDefault(s => now >= s.Start && now < s.End && s.State != Shifts.State.Cancelled);
             if (current != null)
                 return current.State != Shifts.State.Scheduled
-                    ? ReportsApp.Paint("#1C7A35", "On shift", "until " + Shifts.Clock(current.End))
-                    : ReportsApp.Paint("#B0182A", "Sign in", "shift until " + Shifts.Clock(current.End));
+                    ? ReportsApp.Paint(ReportsApp.Green, "On shift", "until " + Shifts.Clock(current.End))
+                    : ReportsApp.Paint(ReportsApp.Red, "Sign in", "shift until " + Shifts.Clock(current.End));
 
             var next = Shifts.All
                 .Where(s => s.Start > now && s.State == Shifts.State.Scheduled)
                 .OrderBy(s => s.Start)
                 .FirstOrDefault();
-            if (next == null) return ReportsApp.Paint("#5E5E70", "No shifts", "planned");
-            return ReportsApp.Paint("#2343A8", "Next", ShortDay(next.Start, now) + " " + Shifts.Clock(next.Start));
+            if (next == null) return ReportsApp.Paint(ReportsApp.Gray, "No shifts", "planned");
+            return ReportsApp.Paint(ReportsApp.Blue, "Next", ShortDay(next.Start, now) + " " + Shifts.Clock(next.Start));
         }
 
         [HideFromIl2Cpp]
@@ -608,7 +608,7 @@ namespace DetectiveRoutine.Cruncher
             if (Tasks.Enabled && Tasks.Active.Count > 0)
             {
                 foreach (var task in Tasks.Active)
-                    body.Add(Tasks.Label(task) + ": " + ReportsApp.Paint("#2343A8", Tasks.ProgressText(task), "due " + ShortDay(task.DueAt, now) + " " + ShiftHour(task.DueAt)));
+                    body.Add(Tasks.Label(task) + ": " + ReportsApp.Paint(ReportsApp.Blue, Tasks.ProgressText(task), "due " + ShortDay(task.DueAt, now) + " " + ShiftHour(task.DueAt)));
                 body.Add("");
             }
             ShowShiftsBody(body, CalendarShifts(now).ToList(), now);

@@ -113,7 +113,7 @@ internal sealed class RosterRetroView
 
         // For example, a body 340 high with rows of 34 gives 10 rows. There are never fewer than
         // 3.
-        _rows = Math.Max(3, (int)(_body.rect.height / RetroUi.Size(0.068f)));
+        _rows = Math.Max(3, (int)(_body.rect.height / RetroUi.Size(RetroUi.RowH)));
 
         // The standings button takes its height and a gap from the column when it shows.
         float ownRow = Employment.Employed && Ratings.Enabled ? RetroUi.Size(ButtonH + TileGap) : 0f;
@@ -125,8 +125,8 @@ internal sealed class RosterRetroView
 
         // Characters per line, derived from the room and the font size. A glyph averages
         // about 0.6 of the font size; two characters are left spare for the indent and padding.
-        _wrapWide = Math.Clamp((int)(_wideBody.rect.width / (RetroUi.Size(0.043f) * 0.6f)) - 2, 16, 120);
-        _wrap = Math.Clamp((int)(_body.rect.width / (RetroUi.Size(0.043f) * 0.6f)) - 2, 16, 90);
+        _wrapWide = Math.Clamp((int)(_wideBody.rect.width / (RetroUi.Size(RetroUi.Text) * 0.6f)) - 2, 16, 120);
+        _wrap = Math.Clamp((int)(_body.rect.width / (RetroUi.Size(RetroUi.Text) * 0.6f)) - 2, 16, 90);
 
         if (Plugin.Cfg.DebugLogging.Value)
             Plugin.Log.LogInfo(
@@ -296,7 +296,7 @@ internal sealed class RosterRetroView
                 : tiles.Count > 0 ? tiles[0].Key : None;
         }
 
-        string aim = own == null
+        string subtitle = own == null
             ? ""
             : $"{ShortDivision(own.name)} · {enforcers.Count(h => h.isOnDuty)} of {enforcers.Count} on shift";
 
@@ -342,7 +342,7 @@ internal sealed class RosterRetroView
         // what is drawn goes in: the visible page of tiles and the visible body page, left and
         // right.
         string signature = string.Join("\x1F",
-            _selected, _listPage, _listPages, _bodyPage, _bodyPages, aim,
+            _selected, _listPage, _listPages, _bodyPage, _bodyPages, subtitle,
             string.Join("\x1E", page.Select(x => $"{x.Key}:{x.Title}:{x.Status}")),
             string.Join("\x1E", header),
             string.Join("\x1E", pages[_bodyPage].Concat(rpages[_bodyPage])
@@ -353,7 +353,7 @@ internal sealed class RosterRetroView
         if (signature == _signature) return;
         _signature = signature;
 
-        if (_subtitle != null) _subtitle.text = aim;
+        if (_subtitle != null) _subtitle.text = subtitle;
 
         // The standings page spreads its two tables across the whole window; every other
         // page keeps the tiles beside the body.
@@ -436,7 +436,7 @@ internal sealed class RosterRetroView
         // that would overrun the column bottoms out at its floor.
 
         bool active = tile.Key == _selected;
-        var (tile_, inner) = RetroUi.Framed(_tiles, "Tile", active ? RetroUi.Selected : RetroUi.Field,
+        var (frame, inner) = RetroUi.Framed(_tiles, "Tile", active ? RetroUi.Selected : RetroUi.Field,
             raised: !active, 0f, tb, 1f, ti, 0.006f);
 
         // A margin marker on the chosen tile, within the frame.
@@ -449,7 +449,7 @@ internal sealed class RosterRetroView
             TextAlignmentOptions.Left, null, 0.043f * 0.75f);
 
         int key = tile.Key;
-        RetroUi.Clickable(tile_, () => Select(key));
+        RetroUi.Clickable(frame, () => Select(key));
     }
 
     // The page's title and the two lines under it.
@@ -812,17 +812,17 @@ internal sealed class RosterRetroView
                 lines.Add(title);
 
             int percent = Mathf.RoundToInt(DivisionCases.Fraction(current) * 100f);
-            RetroUi.Line percent_ = RetroUi.Line.BarLine(percent + "%",
+            RetroUi.Line progressBar = RetroUi.Line.BarLine(percent + "%",
                 current.IsStalled ? "stuck" : "in progress",
                 current.IsStalled ? RetroUi.Amber : RetroUi.Blue,
                 DivisionCases.Fraction(current), current.IsStalled ? RetroUi.Amber : RetroUi.Blue);
-            percent_.KeepWithPrevious = true;
-            lines.Add(percent_);
+            progressBar.KeepWithPrevious = true;
+            lines.Add(progressBar);
 
-            RetroUi.Line kept = RetroUi.Line.TextLine("Setbacks", $"{current.Setbacks} / {DivisionCases.SetbackSize}",
+            RetroUi.Line setbacksLine = RetroUi.Line.TextLine("Setbacks", $"{current.Setbacks} / {DivisionCases.SetbackSize}",
                 RetroUi.Grey, current.Setbacks >= DivisionCases.SetbackSize - 2 ? RetroUi.Amber : RetroUi.Grey);
-            kept.KeepWithPrevious = true;
-            lines.Add(kept);
+            setbacksLine.KeepWithPrevious = true;
+            lines.Add(setbacksLine);
 
             if (current.Claimed && Tasks.ForCase(current.Id) != null)
             {
@@ -843,9 +843,9 @@ internal sealed class RosterRetroView
 
     private static string HelpingText()
     {
-        string from = CaseMail.PlayerSurname();
+        string surname = CaseMail.PlayerSurname();
         // With no player surname the line addresses the reader directly.
-        return from.Length > 0 ? $"Detective {from} is helping" : "You're helping";
+        return surname.Length > 0 ? $"Detective {surname} is helping" : "You're helping";
     }
 
     // A case listed: its name on its own row, its person and status right under it in

@@ -218,15 +218,15 @@ namespace DetectiveRoutine.Cruncher
                     ComputeSubtitles();
                 }
                 Subtitles();
-                var now = _list.selected;
+                var selected = _list.selected;
                 // When the selection is unchanged the page is redrawn only on the one-second
                 // refresh, so a Confirm prompt or a turned page stays put between refreshes.
-                if (now == _shown)
+                if (selected == _shown)
                 {
                     if (refresh) Show();
                     return;
                 }
-                _shown = now;
+                _shown = selected;
                 // A new selection drops the last result and any pending Confirm, and goes back to
                 // page 1, so nothing carries over from the previous entry.
                 _lastResult = null;
@@ -336,7 +336,7 @@ namespace DetectiveRoutine.Cruncher
             var id = entry.Suspect.Human.humanID;
             // Checked in order: under review, then a draft in Reports, then an operation shown. A
             // draft hides any older operation so the line matches the application in progress.
-            if (DetectiveRoutine.Model.Arrests.Current?.TargetId == id) return ReportsApp.Paint("#A85F00", "Under review");
+            if (DetectiveRoutine.Model.Arrests.Current?.TargetId == id) return ReportsApp.Paint(ReportsApp.Amber, "Under review");
             if (Reports.UnwrittenArrest(id) != null) return $"Arrest, {grounds}";
             var op = Arrests.ShownFor(id, now);
             return op == null ? $"Arrest, {grounds}" : OpSubtitle(op);
@@ -345,12 +345,12 @@ namespace DetectiveRoutine.Cruncher
         [HideFromIl2Cpp]
         private static string OpSubtitle(Arrests.Operation op) => op.State switch
         {
-            Arrests.OpState.EnRoute => ReportsApp.Paint("#2343A8", "Team en route"),
-            Arrests.OpState.Regrouping => ReportsApp.Paint("#B0182A", "Retry", Shifts.Clock(op.RetryAt)),
-            Arrests.OpState.InCustody => ReportsApp.Paint("#1C7A35", "In custody"),
-            Arrests.OpState.Convicted => ReportsApp.Paint("#1C7A35", "Convicted"),
-            Arrests.OpState.Released => ReportsApp.Paint("#5E5E70", "Released"),
-            _ => ReportsApp.Paint("#5E5E70", "Called off"),
+            Arrests.OpState.EnRoute => ReportsApp.Paint(ReportsApp.Blue, "Team en route"),
+            Arrests.OpState.Regrouping => ReportsApp.Paint(ReportsApp.Red, "Retry", Shifts.Clock(op.RetryAt)),
+            Arrests.OpState.InCustody => ReportsApp.Paint(ReportsApp.Green, "In custody"),
+            Arrests.OpState.Convicted => ReportsApp.Paint(ReportsApp.Green, "Convicted"),
+            Arrests.OpState.Released => ReportsApp.Paint(ReportsApp.Gray, "Released"),
+            _ => ReportsApp.Paint(ReportsApp.Gray, "Called off"),
         };
 
         [HideFromIl2Cpp]
@@ -632,12 +632,12 @@ namespace DetectiveRoutine.Cruncher
             if (entry == null)
             {
                 form.Title = "WARRANT REQUESTS";
-                var pending = new List<string>();
-                Compose(null, _retroEntries.Count, pending, form.Notes);
+                var header = new List<string>();
+                Compose(null, _retroEntries.Count, header, form.Notes);
                 // Compose's first header line becomes the opening note, ending in a full stop. Any
                 // later header lines are the under-review ones and show as Pending fields.
-                foreach (var line in pending.Skip(1)) AddWrapped(form, "Pending", line);
-                form.Notes.Insert(0, pending.Count > 0 ? pending[0] + "." : "");
+                foreach (var line in header.Skip(1)) AddWrapped(form, "Pending", line);
+                form.Notes.Insert(0, header.Count > 0 ? header[0] + "." : "");
                 return form;
             }
             if (entry.Hint != null)
@@ -1149,15 +1149,15 @@ namespace DetectiveRoutine.Cruncher
             if (entry.Place != null)
             {
                 var id = entry.Place.Address.id;
-                var local = Reports.UnwrittenWarrant(id);
+                var warrantDraft = Reports.UnwrittenWarrant(id);
                 // A request under review is withdrawn from review. Otherwise only a draft in
                 // Reports can be discarded.
-                return Warrants.Current?.AddressId == id ? Warrants.Withdraw() : local != null && Reports.Discard(local);
+                return Warrants.Current?.AddressId == id ? Warrants.Withdraw() : warrantDraft != null && Reports.Discard(warrantDraft);
             }
             if (entry.Suspect == null) return false;
-            var human = entry.Suspect.Human.humanID;
-            var draft = Reports.UnwrittenArrest(human);
-            return DetectiveRoutine.Model.Arrests.Current?.TargetId == human ? DetectiveRoutine.Model.Arrests.Withdraw() : draft != null && Reports.Discard(draft);
+            var targetId = entry.Suspect.Human.humanID;
+            var draft = Reports.UnwrittenArrest(targetId);
+            return DetectiveRoutine.Model.Arrests.Current?.TargetId == targetId ? DetectiveRoutine.Model.Arrests.Withdraw() : draft != null && Reports.Discard(draft);
         }
 
         [HideFromIl2Cpp]

@@ -70,7 +70,7 @@ namespace DetectiveRoutine.Cruncher
             _bottom = RetroUi.Rect(content, "Bottom", 0.37f, 0, 1, NavY1);
             // The paper holds as many rows of this height as fit, but never fewer than 4, so a
             // tiny window still pages sensibly.
-            _rows = Math.Max(4, (int)(_rowsArea.rect.height / RetroUi.Size(0.068f)));
+            _rows = Math.Max(4, (int)(_rowsArea.rect.height / RetroUi.Size(RetroUi.RowH)));
             // The 0.13 pitch is TileH plus TileGap. One gap is added to the height because the
             // last tile needs no gap below it. Never fewer than 2 tiles a page.
             _tilesPerPage = Math.Max(2, (int)((_tiles.rect.height + RetroUi.Size(TileGap))
@@ -78,7 +78,7 @@ namespace DetectiveRoutine.Cruncher
             // Characters are taken as about 0.6 of the font size wide, minus 2 columns of slack.
             // The result is clamped to 16..90 so the wrapped text stays readable on extreme window
             // sizes.
-            Wrap = Math.Clamp((int)(_rowsArea.rect.width / (RetroUi.Size(0.043f) * 0.6f)) - 2, 16, 90);
+            Wrap = Math.Clamp((int)(_rowsArea.rect.width / (RetroUi.Size(RetroUi.Text) * 0.6f)) - 2, 16, 90);
             if (Plugin.Cfg.DebugLogging.Value)
                 Plugin.Log.LogInfo($"[cruncher] warrants retro: window {root.rect.width:0.###}×{root.rect.height:0.###}, "
                     + $"{_rows} rows, {_tilesPerPage} tiles a page, wrap {Wrap}; "
@@ -270,7 +270,7 @@ namespace DetectiveRoutine.Cruncher
             var rows = _rowsArea!;
             // Guards against division by zero before layout has given the area a height.
             float height = Math.Max(0.0001f, rows.rect.height);
-            float row = RetroUi.Size(0.068f) / height;
+            float row = RetroUi.Size(RetroUi.RowH) / height;
             // Fractions are measured up from the bottom. The stamp starts formRows rows below the
             // top, nudged by 0.15 of a row, and spans 1.5 rows. For example, with row = 0.05 and 4
             // form rows it runs from 0.8075 to 0.8825.

@@ -18,7 +18,7 @@ internal sealed class WarrantForm
     /// <summary>
     /// Null when the form carries no stamp.
     /// </summary>
-    public (string Office, string Report)? Stamp;
+    public (string Text, string Hex)? Stamp;
 
     public string Title = "";
     public readonly List<RetroUi.Line> Fields = new();

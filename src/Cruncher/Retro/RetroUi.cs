@@ -106,9 +106,9 @@ internal static partial class RetroUi
         if (msg is null) msg = list?.elementText2 ?? any;
         Copy(From(msg), BodyFont);
         // Captions prefer the list element's first text, then the title, then any text.
-        var cue = list?.elementText;
-        if (cue is null) cue = title ?? any;
-        Copy(From(cue), CapsFont);
+        var caption = list?.elementText;
+        if (caption is null) caption = title ?? any;
+        Copy(From(caption), CapsFont);
         Copy(From(title ?? list?.elementText ?? any), TitleFont);
 
         // The search includes inactive children. It stops at the first component that has a sound,
