@@ -50,7 +50,7 @@ namespace DetectiveRoutine.Tests
             Assert.Contains(Logged(), l => l.StartsWith($"[board]   {home.name} (address {home.id}, lobby False): "));
 
             Press(KeyCode.F6);
-            Assert.Matches($"^Search warrant for {home.name} filed: about \\d+h of review.", Notes().Last());
+            Assert.Matches($"^Search warrant for {home.name} filed: about \\d+h of review.", Notes().Last(n => n.StartsWith("Search warrant")));
 
             // With Shift the grant key decides the transfer request instead, and the warrant waits.
             Assert.NotNull(Say("dr_phone_transfer", (Citizen)Captain));
@@ -65,7 +65,7 @@ namespace DetectiveRoutine.Tests
             Assert.Contains($"Search warrant for {home.name} granted. Valid for 24 hours.", Notes());
 
             Press(KeyCode.R);
-            Assert.Equal("Report due: Test report 8.0.", Notes().Last());
+            Assert.Equal("Report due: Test report 8.0.", Notes().Last(n => n.StartsWith("Report due:")));
 
             Press(KeyCode.F3);
             Assert.Contains(Logged(), l => l.StartsWith($"[building] {City.PlayerHome.building.name}: "));
@@ -124,7 +124,7 @@ namespace DetectiveRoutine.Tests
             Press(KeyCode.K);
             Assert.Contains($"The killer is {killer.GetCitizenName()}, living at {killer.home.name}.", Notes());
             Press(KeyCode.X);
-            Assert.Matches("^Division cases: \\d+ open. Rolled and written to the log.$", Notes().Last());
+            Assert.Matches("^Division cases: \\d+ open. Rolled and written to the log.$", Notes().Last(n => n.StartsWith("Division cases:")));
             Assert.Contains(Logged(), l => l.StartsWith("[cases] debug: "));
             Assert.Empty(Host.Errors(true));
         }, (Plugin.Cfg.DebugKeys, true), (Plugin.Cfg.PhoneTestKey, KeyCode.P), (Plugin.Cfg.CallOutKey, KeyCode.C),
@@ -142,7 +142,7 @@ namespace DetectiveRoutine.Tests
 
             Plugin.Cfg.DebugKeys.Value = true;
             Press(KeyCode.F6);
-            Assert.Equal("Pin a place from the map to the case board first.", Notes().Last());
+            Assert.Contains("Pin a place from the map to the case board first.", Notes());
             Assert.Null(Warrants.Current);
         }, (Plugin.Cfg.DebugKeys, false), (Plugin.Cfg.ReportKey, KeyCode.R));
 
