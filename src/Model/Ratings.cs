@@ -193,7 +193,6 @@ public static class Ratings
         if (!Enabled) return;
         foreach (var m in injured)
         {
-            Add(m.HumanId, 0f, $"hurt arresting {op.TargetName}");
             Me(-10, $"{m.Name} hurt: the team wasn't warned {op.TargetName} was armed");
         }
     }
