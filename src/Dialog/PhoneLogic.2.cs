@@ -18,7 +18,7 @@ public abstract class PhoneLogic : IDialogLogic
 
     public DialogController.ForceSuccess ShouldDialogSucceedOverride(DialogController instance,
         EvidenceWitness.DialogOption dialog, Citizen saysTo, NewNode where, Actor saidBy)
-        => DialogController.ForceSuccess.SUCCESS;
+        => DialogController.ForceSuccess.success;
 
     public void OnDialogExecute(DialogController instance, Citizen saysTo, Interactable saysToInteractable,
         NewNode where, Actor saidBy, bool success, NewRoom roomRef, SideJob jobRef)
